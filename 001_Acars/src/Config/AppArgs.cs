@@ -1,0 +1,44 @@
+using System;
+
+namespace Acars.Config
+{
+    public class AppArgs
+    {
+        public string BidId { get; set; }
+        public string FlightId { get; set; }
+        public bool IsFilled { get; set; }
+
+        public static AppArgs ParseUriArgs(string[] args)
+        {
+            var appArgs = new AppArgs();
+            foreach (var arg in args)
+            {
+                // A case-sensitive prefix check; only the kind segment is compared without regard
+                // to case.
+                if (arg.StartsWith("vmsacars"))
+                {
+                    var appArg = arg.Replace("vmsacars:", "");
+                    if (appArg.StartsWith("/"))
+                        appArg = appArg.Substring(1);
+
+                    var appArgsLogo = appArg.Split('/');
+                    switch (appArgsLogo[0].ToUpperInvariant())
+                    {
+                        case "BID":
+                        case "BIDS":
+                            appArgs.BidId = appArgsLogo[1];
+                            appArgs.IsFilled = true;
+                            return appArgs;
+
+                        case "FLIGHT":
+                        case "FLIGHTS":
+                            appArgs.FlightId = appArgsLogo[1];
+                            appArgs.IsFilled = true;
+                            return appArgs;
+                    }
+                }
+            }
+            return appArgs;
+        }
+    }
+}

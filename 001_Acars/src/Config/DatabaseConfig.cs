@@ -1,0 +1,6 @@
+namespace Acars.Config;
+
+public class DatabaseConfig
+{
+    public string ConnectionString { get; set; } = "";
+}

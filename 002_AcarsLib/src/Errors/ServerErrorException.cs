@@ -1,0 +1,13 @@
+using System;
+
+namespace AcarsLib.Errors
+{
+    [Serializable]
+    public class ServerErrorException : Exception
+    {
+        public ServerErrorException()
+        {
+            
+        }
+    }
+}
