@@ -39,7 +39,7 @@ namespace Acars.AirportDatabase
 
         private readonly AppStateManager _appStateManager;
         private readonly IAppService _appService;
-        private BglReader.LocalizedStrings _localizedStrings = null;
+        private LocalizedStrings _localizedStrings = null;
 
         private static string _msfsInstallPath;
         private static string _msFsContentRoot;
@@ -789,7 +789,7 @@ namespace Acars.AirportDatabase
                 return;
             }
 
-            _localizedStrings = new BglReader.LocalizedStrings(fsBasePath);
+            _localizedStrings = new LocalizedStrings(fsBasePath);
 
             // Official scenery is read before community scenery. Community files always replace an
             // existing ICAO, so community packages win.

@@ -1,70 +1,95 @@
 using AcarsLib.Models;
+using Flurl.Http;
 using Newtonsoft.Json;
 using NLog;
-using RestSharp;
 using System;
-using RestSharp.Deserializers;
+using System.Threading.Tasks;
 
 namespace AcarsLib.Errors
 {
     public class RequestError : Exception
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
-        private static readonly RestClient DummyClient = new RestClient("http://acars-host.example");
 
-        public readonly IRestRequest Request;
-        public readonly IRestResponse Response;
+        public readonly IFlurlRequest Request;
+        public readonly IFlurlResponse Response;
         public readonly string Uri;
         public readonly string Body;
         public readonly Models.Error Error;
+        public readonly int StatusCode;
 
         public override string Message { get; }
 
-        public RequestError(IRestRequest request, IRestResponse response)
+        /// <summary>
+        /// The server's error text: the response body, or the failure's message when no response
+        /// arrived.
+        /// </summary>
+        public string Content => string.IsNullOrEmpty(Body) ? Message : Body;
+
+        private RequestError(IFlurlRequest request, IFlurlResponse response, string uri, int statusCode,
+            string body, Exception inner) : base(inner?.Message, inner)
         {
             Request = request;
             Response = response;
-            Uri = DummyClient.BuildUri(request).ToString();
-            Body = response.Content;
+            Uri = uri;
+            StatusCode = statusCode;
+            Body = body;
 
-            if (response.ResponseStatus == ResponseStatus.TimedOut)
+            if (inner is FlurlHttpTimeoutException)
             {
                 Message = "Connection timed out";
                 return;
             }
             
-            LogDetails();
+            LogDetails(inner);
 
-            if (string.IsNullOrEmpty(response.Content) ||
-                string.IsNullOrWhiteSpace(response.Content))
+            if (string.IsNullOrEmpty(body) ||
+                string.IsNullOrWhiteSpace(body))
             {
                 Log.Error("Unexpected empty response body");
-                Message = response.ErrorMessage;
+                Message = inner?.Message;
                 return;
             }
 
             try
             {
-                Error = JsonConvert.DeserializeObject<Models.Error>(response.Content);
-                Message = Error.Details;
+                Error = JsonConvert.DeserializeObject<Models.Error>(body);
+                Message = Error?.Details ?? Error?.InnerError?.Message ?? Error?.Title ?? inner?.Message;
             }
             catch (Exception e)
             {
-                Message = response.ErrorMessage;
+                Message = inner?.Message;
                 Log.Error("Error parsing error message: " + e.Message);
             }
         }
 
-        public void LogDetails()
+        public static async Task<RequestError> Create(FlurlHttpException e)
+        {
+            var body = e.Call?.Response == null ? null : await e.GetResponseStringAsync();
+            return new RequestError(e.Call?.Request, e.Call?.Response, e.Call?.Request?.Url?.ToString(),
+                e.StatusCode ?? 0, body, e);
+        }
+
+        public static Task<RequestError> Create(string url, int status, Exception e)
+        {
+            return Task.FromResult(new RequestError(null, null, url, status, null, e));
+        }
+
+        public static async Task<RequestError> Create(IFlurlRequest request, IFlurlResponse response, Exception e)
+        {
+            var body = response == null ? null : await response.GetStringAsync();
+            return new RequestError(request, response, request?.Url?.ToString(), response?.StatusCode ?? 0, body, e);
+        }
+
+        public void LogDetails(Exception inner)
         {
             Log.Error("uri=" + Uri);
-            Log.Error("error=" + Response.ErrorMessage);
-            Log.Error($"req={Response.ResponseUri}");
-            Log.Error($"code={(int)Response.StatusCode}-{Response.StatusCode}");
+            Log.Error("error=" + inner?.Message);
+            Log.Error($"code={StatusCode}");
 
-            if (!string.IsNullOrEmpty(Response.Content))
+            if (!string.IsNullOrEmpty(Body))
             {
-                Log.Error("response body=" + Response.Content);
+                Log.Error("response body=" + Body);
             }
         }
     }

@@ -4,7 +4,6 @@ using AcarsLib.Errors;
 using AcarsLib.Models;
 using Flurl.Http;
 using Newtonsoft.Json;
-using AcarsLib.ApiClient;
 using NLog;
 // ReSharper disable InconsistentNaming
 

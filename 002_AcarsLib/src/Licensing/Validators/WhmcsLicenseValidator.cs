@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Xml;
-using AcarsLib.ApiClient;
 using AcarsLib.Errors;
 using AcarsLib.Models;
 using AcarsLib.Utils;

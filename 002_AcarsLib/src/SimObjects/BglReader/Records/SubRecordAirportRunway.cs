@@ -143,7 +143,7 @@ namespace AcarsLib.SimObjects.BglReader.Records
             SecondaryNumber = (int)fileReader.ReadByte();
             SecondaryDesignator = (FSRunwayDesignator)fileReader.ReadByte();
 
-            var designPriamry = string.Empty;
+            var designPriamry = PrimaryDesignator.Description();
 
             // D2 pads single-digit runway numbers, so 9 formats as "09".
             _subRecordName = $"Runway {PrimaryNumber:D2}{PrimaryDesignator.Description()} - {SecondaryNumber:D2}{SecondaryDesignator.Description()}";
