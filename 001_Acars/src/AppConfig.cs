@@ -1,3 +1,4 @@
+using Acars.Config;
 using Acars.Config.Profiles;
 using Acars.Models;
 using Acars.Utils;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using AcarsLib.Enums;
-using Acars.Properties;
 using NLog;
 
 namespace Acars.Config

@@ -9,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Acars.ApiClient.Models;
 using Acars.Events;
 using Acars.Models;
 using Acars.Models.Dto;
@@ -539,7 +540,9 @@ namespace Acars.ApiClient.Flurl
             }
 
             // Errors here propagate to the caller.
-            await Post<DataContainer<RemotePirep>>("/pireps/" + pirep.RemoteId + "/update", data);
+            // GetChanged builds a Newtonsoft object; its JSON text is what goes out.
+            await Post<DataContainer<RemotePirep>>("/pireps/" + pirep.RemoteId + "/update",
+                JsonDocument.Parse(data.ToString()).RootElement);
         }
 
         public async Task PirepFlightPlan(Pirep pirep)

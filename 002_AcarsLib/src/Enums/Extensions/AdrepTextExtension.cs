@@ -2,37 +2,37 @@ namespace AcarsLib.Enums.Extensions
 {
     public static class AdrepTextExtension
     {
-        public static string ADREPText(this States me)
+        public static string ADREPText(this PirepState me)
         {
             switch (me)
             {
-                case States.Initialized:
+                case PirepState.Initialized:
                     return "INI";
-                case States.Boarding:
+                case PirepState.Boarding:
                     return "BST";
-                case States.Pushback:
+                case PirepState.Pushback:
                     return "PBT";
-                case States.TaxiOut:
+                case PirepState.TaxiOut:
                     return "TXI";
-                case States.Takeoff:
+                case PirepState.Takeoff:
                     return "TOF";
-                case States.Enroute:
+                case PirepState.Enroute:
                     return "ENR";
-                case States.Approach:
+                case PirepState.Approach:
                     return "APR";
-                case States.Final:
+                case PirepState.Final:
                     return "FIN";
-                case States.Landed:
+                case PirepState.Landed:
                     return "LAN";
-                case States.TaxiIn:
+                case PirepState.TaxiIn:
                     return "TXI";
-                case States.Arrived:
+                case PirepState.Arrived:
                     return "ONB";
-                case States.NotRunning:
+                case PirepState.NotRunning:
                     return "NR";
-                case States.Cancelled:
+                case PirepState.Cancelled:
                     return "CNL";
-                case States.Filed:
+                case PirepState.Filed:
                     return "FIL";
                 default:
                     return "INI";

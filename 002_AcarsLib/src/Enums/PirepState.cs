@@ -3,7 +3,7 @@ using System.ComponentModel;
 
 namespace AcarsLib.Enums
 {
-    public enum States
+    public enum PirepState
     {
         [Description("Not Running")] NotRunning,
 
@@ -23,14 +23,24 @@ namespace AcarsLib.Enums
 
         [Description("Final")] Final,
 
+        FinalApproach = Final,
+
         [Description("Landed")] Landed,
 
         [Description("Taxi In")] TaxiIn,
 
         [Description("Arrived")] Arrived,
 
+        Ended = Arrived,
+
         [Description("Cancelled")] Cancelled,
         
-        [Description("Filed")] Filed
+        [Description("Filed")] Filed,
+
+        [Description("Paused")] Paused,
+
+        [Description("Resuming")] Resuming,
+
+        [Description("Awaiting Resume")] AwaitingResume
     }
 }

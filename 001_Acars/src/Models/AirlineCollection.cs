@@ -1,0 +1,5 @@
+namespace Acars.Models;
+
+public class AirlineCollection : List<Airline>
+{
+}

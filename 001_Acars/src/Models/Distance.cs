@@ -1,0 +1,8 @@
+namespace Acars.Models;
+
+/// <summary>
+/// A distance as the server gives it (an object in its JSON); nothing reads its values yet.
+/// </summary>
+public class Distance
+{
+}
