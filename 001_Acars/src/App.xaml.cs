@@ -35,7 +35,7 @@ using Prism.Modularity;
 using Prism.Mvvm;
 using DataWindow = Acars.Views.DataWindow;
 using Application = System.Windows.Application;
-using Configuration = Acars.Utils.Configuration;
+using Configuration = Acars.Configuration;
 using AcarsLib.Utils;
 
 namespace Acars

@@ -38,9 +38,7 @@ namespace Acars
                 if (File.Exists(remote))
                     config.AddJsonFile(remote);
 
-                // This check uses the working directory, but the write below goes to RootPath. The
-                // two paths are only the same when the app runs from its root.
-                if (File.Exists("config.local.json"))
+                if (File.Exists(Files.RootPath / "config.local.json"))
                 {
                     config.AddJsonFile("config.local.json");
                 }

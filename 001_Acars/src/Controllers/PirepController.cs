@@ -18,7 +18,6 @@ using AcarsLib.Lib;
 using AcarsLib.SimObjects;
 using AcarsLib.Utils;
 using Acars.Utils;
-using Configuration;
 using ModernWpf;
 using NLog;
 using Prism.Events;

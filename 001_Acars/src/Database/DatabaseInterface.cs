@@ -1,4 +1,4 @@
-using Acars.Configuration;
+using static Acars.Configuration;
 using AcarsLib.Interfaces;
 using AcarsLib.Models;
 using LiteDB;
@@ -138,11 +138,11 @@ namespace Acars.Database
                 {
                     if (item == null)
                     {
-                        collection.Insert(obj);
+                        collection.Insert(id, obj);
                     }
                     else
                     {
-                        collection.Update(obj);
+                        collection.Update(id, obj);
                     }
 
                     _connection.Checkpoint();

@@ -131,11 +131,9 @@ namespace Acars.Services
                 // lock.
                 _database.LoadDatabaseFile(_appConfig.SettingsDatabasePath);
             } catch(IOException ex) {
-                System.Windows.MessageBox.Show("Could not start: " + ex.Message);
-                Environment.Exit(-1);
+                ExitWithMessage(ex);
             } catch(UnauthorizedAccessException ex) {
-                System.Windows.MessageBox.Show("Could not start: " + ex.Message);
-                Environment.Exit(-1);
+                ExitWithMessage(ex);
             }
             
             lock (Lock)
@@ -167,6 +165,15 @@ namespace Acars.Services
             return _appStateManager.Settings;
         }
         
+        /// <summary>
+        /// Kept apart from LoadSettings so that only a failure loads the window library.
+        /// </summary>
+        private static void ExitWithMessage(Exception ex)
+        {
+            System.Windows.MessageBox.Show("Could not start: " + ex.Message);
+            Environment.Exit(-1);
+        }
+
         public void SaveSettings(Settings settings)
         {
             lock (Lock)

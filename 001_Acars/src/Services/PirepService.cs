@@ -353,7 +353,7 @@ namespace Acars.Services
                 return;
             }
             Log.Info($"Removing PIREP from local db, id={pirep.Id}, remoteId={pirep.RemoteId}");
-            _database.Delete(_tableName, pirep.Id);
+            _database.Delete<Pirep>(_tableName, pirep.Id);
         }
     }
 }

@@ -28,4 +28,8 @@ public class SubfleetService : ISubfleetService {
 
         return result;
     }
+
+    public void Save(SubfleetCollection subfleets) {
+        _database.SaveCollection<Subfleet>(_tableName, subfleets);
+    }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Timers;
 using Acars.ARINC.Messages;
 using Acars.ConfigMap;
-using Acars.Configuration.Values;
 using Acars.Events;
 using Acars.SimClient.Clients;
 using Acars.SimClient.Clients.FsuipcClient;

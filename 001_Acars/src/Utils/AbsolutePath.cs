@@ -3,18 +3,26 @@ using System.IO;
 namespace Acars.Utils;
 
 /// <summary>
-/// A full file-system path; <c>/</c> appends a part.
+/// A file-system path; <c>/</c> appends a part, and it converts to and from a string.
 /// </summary>
 public class AbsolutePath
 {
-    private readonly string _path;
+    private string _path;
 
     public AbsolutePath(string path)
     {
-        _path = Path.GetFullPath(path);
+        _path = path;
     }
 
     public bool Exists => File.Exists(_path) || Directory.Exists(_path);
+
+    /// <summary>
+    /// Replaces text in the path itself, such as a {LocalAppData} placeholder.
+    /// </summary>
+    public void Replace(string oldValue, string newValue)
+    {
+        _path = _path.Replace(oldValue, newValue);
+    }
 
     public static AbsolutePath operator /(AbsolutePath left, string right) => new(Path.Combine(left._path, right));
 

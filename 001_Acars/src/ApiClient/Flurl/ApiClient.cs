@@ -336,10 +336,13 @@ namespace Acars.ApiClient.Flurl
 
         public async Task<AirlineCollection> Airlines()
         {
-            // GetAllPages never returns null, so this branch doesn't run; a failed page throws
-            // instead.
-            var airlines = await GetAllPages<Airline>("/airlines");
-            if (airlines == null)
+            // A failed page gives null, so the caller can fall back to its cached airlines.
+            List<Airline> airlines;
+            try
+            {
+                airlines = await GetAllPages<Airline>("/airlines");
+            }
+            catch (RequestError)
             {
                 return null;
             }

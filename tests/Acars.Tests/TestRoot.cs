@@ -1,0 +1,20 @@
+using System.Runtime.CompilerServices;
+using Acars.Database;
+using Acars.Utils;
+
+namespace Acars.Tests;
+
+/// <summary>
+/// Gives the test run a root folder of its own before any test starts: every file the program
+/// writes (settings, database, config) lands there.
+/// </summary>
+internal static class TestRoot
+{
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Files.RootPath = Path.Combine(Path.GetTempPath(), $"acars-tests-{Guid.NewGuid():N}");
+        Files.CreateDirectories();
+        DatabaseConfig.ConfigureDatabase();
+    }
+}
