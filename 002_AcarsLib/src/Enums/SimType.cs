@@ -4,8 +4,9 @@ namespace AcarsLib.Enums
 {
     /// <summary>
     /// The simulator flown. The files spell one simulator several ways; those spellings are
-    /// aliases of one value. FSX, FS9 and the P3D versions stay apart because the client and
-    /// feature switches tell them apart.
+    /// aliases of one value. The settings list picks MSFS, X-Plane, FSX, FS9 or Prepar3D; the
+    /// client switch (FSX, P3Dv4, P3Dv5) and the feature switch (P3DSP2PRO, P3DV4, P3DV5) name
+    /// the FSUIPC simulators three ways, so those names share the three FSUIPC values.
     /// </summary>
     public enum SimType
     {
