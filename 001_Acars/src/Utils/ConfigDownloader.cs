@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.Http;
 using System.Formats.Tar;
 using System.IO.Compression;
 using NLog;
@@ -12,7 +11,6 @@ namespace Acars.Utils;
 public static class ConfigDownloader
 {
     private static readonly Logger Log = LogManager.GetCurrentClassLogger();
-    private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>
     /// Downloads the archive at url ({env} is the release type) and unpacks it into ConfigPath,
@@ -23,7 +21,7 @@ public static class ConfigDownloader
         url = url.Replace("{env}", Configuration.Values.App.Environment);
         try
         {
-            await using var archive = new MemoryStream(await Client.GetByteArrayAsync(url));
+            await using var archive = new MemoryStream(await HttpRequests.Client.GetByteArrayAsync(url));
             await using var tar = new GZipStream(archive, System.IO.Compression.CompressionMode.Decompress);
             Directory.CreateDirectory(Files.ConfigPath);
             await TarFile.ExtractToDirectoryAsync(tar, Files.ConfigPath, true);
