@@ -13,19 +13,16 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Acars.Services.Interface;
-using Acars.Enums;
 using AcarsLib.Enums;
 using AcarsLib.Enums.Extensions;
 using AcarsLib.Errors;
 using AcarsLib.Lib;
 using AcarsLib.SimObjects;
-using AcarsLib.SimObjects.Serializers;
 using FSUIPC;
 using AcarsLib.SimObjects.BglReader;
 using AcarsLib.AirportDatabase;
 using AcarsLib.SimObjects.BglReader.Records;
 using AcarsLib.Enums.Helpers;
-using AcarsLib.Lib.Models;
 using AcarsLib.Utils;
 using Acars.Utils;
 using Sentry;
@@ -60,7 +57,7 @@ namespace Acars.AirportDatabase
 
         public FsAirportCollection Airports { get; set; } = new FsAirportCollection();
 
-        private Dictionary<string, AirportDelete> AddonAirports { get; set; } = new Dictionary<string, AirportDelete>();
+        private Dictionary<string, SubRecordAirportDelete> AddonAirports { get; set; } = new Dictionary<string, SubRecordAirportDelete>();
 
         public AirportDatabase(AppStateManager appStateManager, IAppService appService)
         {
@@ -81,14 +78,13 @@ namespace Acars.AirportDatabase
             lock (Lock)
             {
                 var key = GetSceneryChecksumKey(type);
-                var lastChecksum = _appStateManager.Settings.GetKvp(key);
+                var lastChecksum = _appStateManager.Settings.GetKvp(key, null);
                 return lastChecksum != null;
             }
         }
 
         /// <summary>
-        /// The checksum comparison is the change test. For MSFS, GetChecksumForScenery returns "",
-        /// so the scenery counts as modified only when the saved value differs from "".
+        /// The checksum comparison is the change test.
         /// </summary>
         public bool IsSceneryModified(SimType type)
         {
@@ -194,13 +190,23 @@ namespace Acars.AirportDatabase
         }
 
         /// <summary>
-        /// MSFS has no single scenery file to hash, so an empty string stands in as its checksum.
+        /// MSFS has no single scenery file to hash, so the checksum is taken over the BGL files the
+        /// Community packages name, with their write times; "" when the folder cannot be found.
         /// </summary>
         private string GetChecksumForScenery(SimType type)
         {
             if (type == SimType.FlightSimulator)
             {
-                return "";
+                try
+                {
+                    var files = GetCommunitySceneryPaths().Select(p => $"{p}|{File.GetLastWriteTimeUtc(p).Ticks}");
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(string.Join("\n", files));
+                    return Convert.ToHexString(System.Security.Cryptography.MD5.HashData(bytes));
+                }
+                catch (IOException)
+                {
+                    return "";
+                }
             }
 
             lock (Lock)
@@ -542,7 +548,7 @@ namespace Acars.AirportDatabase
         /// magnetic variation.
         /// </summary>
         public void SetReferenceLocation(FsLatLonPoint location, double headingTrue, double magVar,
-            bool isPlayerOnGround)
+            bool isPlayerOnGround = true)
         {
             const double radiusKm = 3.2;
             Parallel.ForEach(Airports, ap =>
@@ -898,28 +904,13 @@ namespace Acars.AirportDatabase
             }
         }
 
-        public static FSRunwayDesignator MapRunwayDesignator(AirportRunway.RunwayDesignator designator)
-        {
-            return designator switch
-            {
-                AirportRunway.RunwayDesignator.NONE => FSRunwayDesignator.NONE,
-                AirportRunway.RunwayDesignator.R => FSRunwayDesignator.RIGHT,
-                AirportRunway.RunwayDesignator.RC => FSRunwayDesignator.RIGHT_CENTRE,
-                AirportRunway.RunwayDesignator.L => FSRunwayDesignator.LEFT,
-                AirportRunway.RunwayDesignator.LC => FSRunwayDesignator.LEFT_CENTRE,
-                AirportRunway.RunwayDesignator.C => FSRunwayDesignator.CENTRE,
-                AirportRunway.RunwayDesignator.B => FSRunwayDesignator.LEFT_RIGHT,
-                _ => FSRunwayDesignator.NONE
-            };
-        }
-        
         /// <summary>
         /// This converts one BGL runway, which is measured from its centre point in metres, into
         /// two FsRunway ends. Each end starts half a length from the centre and points along its
         /// own heading. An end is returned only if the airport does not already hold that runway
         /// ID.
         /// </summary>
-        private static FsRunwayCollection MsFsGetRunways(FsAirport airport, AirportRunway bglRwy)
+        private static FsRunwayCollection MsFsGetRunways(FsAirport airport, SubRecordAirportRunway bglRwy)
         {
             FsRunwayCollection returnRunwayList = new FsRunwayCollection();
 
@@ -958,7 +949,7 @@ namespace Acars.AirportDatabase
             // The BGL runway number is cast to byte, so values above 255 wrap.
             var num1 = new FsRunwayID()
             {
-                Number = (byte)bglRwy.PrimaryNumber, Designator = MapRunwayDesignator(bglRwy.PrimaryDesignator)
+                Number = (byte)bglRwy.PrimaryNumber, Designator = bglRwy.PrimaryDesignator
             };
 
             // The primary end starts behind the centre, along the reciprocal heading. threshold1,
@@ -1001,7 +992,7 @@ namespace Acars.AirportDatabase
             var num2 = new FsRunwayID
             {
                 Number = (byte)bglRwy.SecondaryNumber,
-                Designator = MapRunwayDesignator(bglRwy.SecondaryDesignator)
+                Designator = bglRwy.SecondaryDesignator
             };
 
             var polygon2 =
@@ -1046,34 +1037,33 @@ namespace Acars.AirportDatabase
         }
 
         /// <summary>
-        /// Any parking type not listed throws ArgumentOutOfRangeException. In ReadMsFsBglFile, this
-        /// falls to the outer catch and abandons the rest of that file.
+        /// Any parking type not listed (RAMP_GA, or a raw value with no name) is kept as it is.
         /// </summary>
-        public static FsGateType MapGateType(AirportParkingSpot.TaxiParkingTypeEnum type)
+        public static FsGateType MapGateType(FsGateType type)
         {
             return type switch
             {
-                AirportParkingSpot.TaxiParkingTypeEnum.NONE => FsGateType.NONE,
-                AirportParkingSpot.TaxiParkingTypeEnum.RAMP_GA_SMALL => FsGateType.RAMP_GA_SMALL,
-                AirportParkingSpot.TaxiParkingTypeEnum.RAMP_GA_MEDIUM => FsGateType.RAMP_GA_MEDIUM,
-                AirportParkingSpot.TaxiParkingTypeEnum.RAMP_GA_LARGE => FsGateType.RAMP_GA_LARGE,
-                AirportParkingSpot.TaxiParkingTypeEnum.RAMP_CARGO => FsGateType.RAMP_CARGO,
-                AirportParkingSpot.TaxiParkingTypeEnum.RAMP_MIL_CARGO => FsGateType.RAMP_MIL_CARGO,
-                AirportParkingSpot.TaxiParkingTypeEnum.RAMP_MIL_COMBAT => FsGateType.RAMP_MIL_COMBAT,
-                AirportParkingSpot.TaxiParkingTypeEnum.GATE_SMALL => FsGateType.GATE_SMALL,
-                AirportParkingSpot.TaxiParkingTypeEnum.GATE_MEDIUM => FsGateType.GATE_MEDIUM,
-                AirportParkingSpot.TaxiParkingTypeEnum.GATE_LARGE => FsGateType.GATE_LARGE,
-                AirportParkingSpot.TaxiParkingTypeEnum.DOCK_GA => FsGateType.DOCK_GA,
-                AirportParkingSpot.TaxiParkingTypeEnum.FUEL => FsGateType.FUEL,
-                AirportParkingSpot.TaxiParkingTypeEnum.VEHICLES => FsGateType.VEHICLES,
-                AirportParkingSpot.TaxiParkingTypeEnum.COUNTER => FsGateType.COUNTER,
-                AirportParkingSpot.TaxiParkingTypeEnum.HANGAR => FsGateType.HANGAR,
-                AirportParkingSpot.TaxiParkingTypeEnum.WATER => FsGateType.WATER,
-                _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
+                FsGateType.NONE => FsGateType.NONE,
+                FsGateType.RAMP_GA_SMALL => FsGateType.RAMP_GA_SMALL,
+                FsGateType.RAMP_GA_MEDIUM => FsGateType.RAMP_GA_MEDIUM,
+                FsGateType.RAMP_GA_LARGE => FsGateType.RAMP_GA_LARGE,
+                FsGateType.RAMP_CARGO => FsGateType.RAMP_CARGO,
+                FsGateType.RAMP_MIL_CARGO => FsGateType.RAMP_MIL_CARGO,
+                FsGateType.RAMP_MIL_COMBAT => FsGateType.RAMP_MIL_COMBAT,
+                FsGateType.GATE_SMALL => FsGateType.GATE_SMALL,
+                FsGateType.GATE_MEDIUM => FsGateType.GATE_MEDIUM,
+                FsGateType.GATE_LARGE => FsGateType.GATE_LARGE,
+                FsGateType.DOCK_GA => FsGateType.DOCK_GA,
+                FsGateType.FUEL => FsGateType.FUEL,
+                FsGateType.VEHICLES => FsGateType.VEHICLES,
+                FsGateType.COUNTER => FsGateType.COUNTER,
+                FsGateType.HANGAR => FsGateType.HANGAR,
+                FsGateType.WATER => FsGateType.WATER,
+                _ => type
             };
         }
         
-        private static FsGatesCollection MsFsGetGates(FsAirport airport, AirportTaxiWayParkings bglGates)
+        private static FsGatesCollection MsFsGetGates(FsAirport airport, SubRecordAirportTaxiwayParking bglGates)
         {
             FsGatesCollection returnGates = new FsGatesCollection();
 
@@ -1086,7 +1076,7 @@ namespace Acars.AirportDatabase
             {
                 // The direct cast assumes every child of a parking group is a parking spot. Any
                 // other node type throws.
-                var bglGate = (AirportParkingSpot)ch;
+                var bglGate = (AirportTaxiWayParking)ch;
                 var fsGate = new FsGate()
                 {
                     ICAO = airport.ICAO,
@@ -1102,27 +1092,6 @@ namespace Acars.AirportDatabase
             return returnGates;
         }
         
-        private static FsGate MsFsGetJetways(FsAirport airport, AirportJetway jetway)
-        {
-            if (jetway == null)
-            {
-                return null;
-            }
-
-            // Jetways have no radius in the record, so a fixed 30 m circle is used for their
-            // bounds.
-            var gate = new FsGate()
-            {
-                ICAO = airport.ICAO,
-                ID = jetway.DisplayLabel,
-                Location = new FsLatLonPoint(jetway.Latitude, jetway.Longitude),
-                RadiusMetres = 30, Type = FsGateType.RAMP_JETWAY
-            };
-            
-            gate.Bounds = new FsLatLonCircle(gate.Location, gate.RadiusMetres);
-            return gate;
-        }
-
         public void ReadMsFsBglFile(string bglFile, bool inCommunityFolder = false)
         {
             if (string.IsNullOrEmpty(bglFile) || !File.Exists(bglFile))
@@ -1130,14 +1099,15 @@ namespace Acars.AirportDatabase
                 return;
             }
 
-            BglFile bgl;
+            BglReader bgl;
 
             // Open failures of any kind are logged as warnings, and the file is skipped. One
             // unreadable BGL does not stop the scan.
             try
             {
-                bgl = new BglFile(bglFile);
-                bgl.Open();
+                // The reader reads the whole file when made; disposing it releases the file.
+                bgl = new BglReader(bglFile);
+                bgl.Dispose();
             }
             catch (UnauthorizedAccessException e)
             {
@@ -1191,14 +1161,14 @@ namespace Acars.AirportDatabase
                                 continue;
                             }
 
-                            var runways = new List<AirportRunway>();
-                            var runwayStarts = new List<AirportRwyStart>();
+                            var runways = new List<SubRecordAirportRunway>();
+                            var runwayStarts = new List<SubRecordAirportStart>();
                             var addonAirport = false;
                             var fsAirport = new FsAirport()
                             {
                                 ICAO = record.Icao,
                                 Location = new FsLatLonPoint(record.Latitude, record.Longitude),
-                                AltitudeFeet = record.Altitude,
+                                AltitudeFeet = record.Altitude * 3.2808399,
                                 Runways = new FsRunwayCollection(),
                                 Gates = new FsGatesCollection(),
                                 SceneryFilePath = bglFile
@@ -1227,38 +1197,28 @@ namespace Acars.AirportDatabase
                                 }
 
                                 var childType = child.GetType();
-                                if (childType == typeof(AirportName))
+                                if (childType == typeof(SubRecordAirportName))
                                 {
-                                    var namer = (AirportName)child;
+                                    var namer = (SubRecordAirportName)child;
                                     fsAirport.Name = namer.Name;
                                 }
-                                else if (childType == typeof(AirportRunway))
+                                else if (childType == typeof(SubRecordAirportRunway))
                                 {
-                                    runways.Add((AirportRunway)child);
+                                    runways.Add((SubRecordAirportRunway)child);
                                 }
-                                else if (childType == typeof(AirportRwyStart))
+                                else if (childType == typeof(SubRecordAirportStart))
                                 {
-                                    runwayStarts.Add((AirportRwyStart)child);
+                                    runwayStarts.Add((SubRecordAirportStart)child);
                                 }
-                                else if (childType == typeof(AirportTaxiWayParkings))
+                                else if (childType == typeof(SubRecordAirportTaxiwayParking))
                                 {
                                     //gates
-                                    var gates = MsFsGetGates(fsAirport, (AirportTaxiWayParkings)child);
+                                    var gates = MsFsGetGates(fsAirport, (SubRecordAirportTaxiwayParking)child);
                                     if (gates != null && gates.Count != 0)
                                     {
                                         fsAirport.Gates.AddRange(gates);
                                     }
-                                }
-                                else if (childType == typeof(AirportJetway))
-                                {
-                                    //jetways
-                                    var jetways = (AirportJetway)child;
-                                    var jetway = MsFsGetJetways(fsAirport, jetways);
-                                    if (jetway != null)
-                                    {
-                                        fsAirport.Gates.Add(jetway);
-                                    }
-                                } else if (childType == typeof(AirportDelete))
+                                } else if (childType == typeof(SubRecordAirportDelete))
                                 {
                                     fsAirport.IsAddonAirport = true;
                                 }
@@ -1267,7 +1227,7 @@ namespace Acars.AirportDatabase
                             // In the MSFS scenery, names beginning "TT:" are keys into the
                             // localized string table. They are only resolved when LocalizedStrings
                             // was created, which happens in the BGL scan path.
-                            if (fsAirport.Name.StartsWith("TT:", StringComparison.InvariantCulture) && _localizedStrings != null)
+                            if (fsAirport.Name?.StartsWith("TT:", StringComparison.InvariantCulture) == true && _localizedStrings != null)
                             {
                                 var airportStringName = fsAirport.Name.Replace("TT:", "");
                                 fsAirport.Name = _localizedStrings.GetStringValue(airportStringName);
@@ -1348,11 +1308,11 @@ namespace Acars.AirportDatabase
         
         public void LoadFromMakeRwys(string folder)
         {
-            // A trailing backslash is added so that the file names can be concatenated directly
-            // onto the folder.
-            if (!folder.EndsWith("\\"))
+            // A trailing separator (a backslash on Windows) is added so that the file names can be
+            // concatenated directly onto the folder.
+            if (!folder.EndsWith(Path.DirectorySeparatorChar))
             {
-                folder += "\\";
+                folder += Path.DirectorySeparatorChar;
             }
 
             var runwaysFile = folder + "Runways.xml";
@@ -1593,7 +1553,7 @@ namespace Acars.AirportDatabase
 
                             // Latitude and Longitude arrive as separate tags, so the combined
                             // point can only be built once the airport element is complete.
-                            airport.Location = new FsLatLonPoint(airport.Latitude, airport.Longitude);
+                            airport.Location = new FsLatLonPoint(airport.Latitude.GetValueOrDefault(), airport.Longitude.GetValueOrDefault());
                             foreach (var rwy in airport.Runways)
                             {
                                 var designatorLetter = "";

@@ -26,6 +26,12 @@ namespace AcarsLib.SimObjects
         [BsonIgnore]
         public string SceneryName { get; set; }
 
+        /// <summary>
+        /// Set by the BGL scan when the airport carries a delete record (it replaces a default one).
+        /// </summary>
+        [BsonIgnore]
+        public bool IsAddonAirport { get; set; }
+
         public FsLatLonPoint Location { get; set; }
 
         public double AltitudeFeet { get; set; }

@@ -19,9 +19,9 @@ namespace AcarsLib.SimObjects.BglReader
         /// </summary>
         public LocalizedStrings(string fsBaseFolder)
         {
-            // With no folder the object is built with json left null, so GetStringValue will throw
-            // on it.
-            if (string.IsNullOrEmpty(fsBaseFolder))
+            // With no folder or no string table the object is built with json left null, and
+            // GetStringValue returns "".
+            if (string.IsNullOrEmpty(fsBaseFolder) || !File.Exists(Path.Combine(fsBaseFolder, "en-US.locPak")))
             {
                 return;
             }
@@ -39,8 +39,8 @@ namespace AcarsLib.SimObjects.BglReader
         /// </summary>
         public string GetStringValue(string key)
         {
-            // Missing package, strings table or key returns an empty string instead of null.
-            return (string) json["LocalisationPackage"]?["Strings"]?[key] ?? "";
+            // Missing file, package, strings table or key returns an empty string instead of null.
+            return (string) json?["LocalisationPackage"]?["Strings"]?[key] ?? "";
         }
     }
 }

@@ -45,6 +45,8 @@ namespace AcarsLib.SimObjects.BglReader
         /// </summary>
         public List<SubSection> SubSections { get; private set; }
 
+        public override IReadOnlyList<NodeData> ChildNodes => SubSections;
+
         /// <summary>
         /// Initializes a new instance of the <see cref="Section"/> class.
         /// </summary>

@@ -64,6 +64,8 @@ namespace AcarsLib.SimObjects.BglReader
         
         public List<Record> Records { get; set; }
 
+        public override IReadOnlyList<NodeData> ChildNodes => Records;
+
         /// <summary>
         /// Creates a new instance of this class
         /// </summary>

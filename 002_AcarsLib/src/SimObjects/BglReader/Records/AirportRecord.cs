@@ -21,6 +21,7 @@ namespace AcarsLib.SimObjects.BglReader.Records
         #region Fields
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private bool _isEx1;
+        private readonly List<NodeData> _childNodes = new List<NodeData>();
         
         #endregion
 
@@ -54,6 +55,11 @@ namespace AcarsLib.SimObjects.BglReader.Records
         /// </summary>
         public List<AirportTaxiWayParking> Parking { get; private set; }
         public Dictionary<string, FuelAvailabilityEnum> FuelAvailability { get; private set; }
+
+        /// <summary>
+        /// Every sub-record read, in file order: name, runways, starts, parking groups, delete.
+        /// </summary>
+        public override IReadOnlyList<NodeData> ChildNodes => _childNodes;
         #endregion
 
         #region Constructor
@@ -137,16 +143,19 @@ namespace AcarsLib.SimObjects.BglReader.Records
                         var RunwaySubRecord = new SubRecordAirportRunway(this, subRecordId, subRecordSize, subRecordOffset);
                         RunwaySubRecord.Read(fileReader, subRecordSize - 6);
                         Runways.Add(RunwaySubRecord);
+                        _childNodes.Add(RunwaySubRecord);
                         break;
                     case 17:
                         var AirportSubRecord = new SubRecordAirportStart(this, subRecordId, subRecordSize, subRecordOffset);
                         AirportSubRecord.Read(fileReader, subRecordSize - 6);
                         SubRecords.Add(AirportSubRecord);
+                        _childNodes.Add(AirportSubRecord);
                         break;
                     case 25:
                         var AirportName = new SubRecordAirportName(this, subRecordId, subRecordSize, subRecordOffset);
                         AirportName.Read(fileReader, subRecordSize - 6);
                         this.Name = AirportName.Name;
+                        _childNodes.Add(AirportName);
                         break;
 
                     case 61:
@@ -154,6 +163,11 @@ namespace AcarsLib.SimObjects.BglReader.Records
                         var TaxiwayParkingSubRecord = new SubRecordAirportTaxiwayParking(this, subRecordId, subRecordSize, subRecordOffset);
                         TaxiwayParkingSubRecord.Read(fileReader, subRecordSize - 6);
                         Parking = TaxiwayParkingSubRecord.TaxiwayParkings;
+                        _childNodes.Add(TaxiwayParkingSubRecord);
+                        break;
+                    case 51:
+                        // A delete record: the airport replaces the default one.
+                        _childNodes.Add(new SubRecordAirportDelete(this, subRecordId, subRecordSize, subRecordOffset));
                         break;
                 }
                 // Realigns on every sub-record, so unknown ids are skipped and a reader that stops

@@ -1,10 +1,12 @@
+using AcarsLib.SimObjects.BglReader.Utils;
+
 namespace AcarsLib.SimObjects.BglReader.Records
 {
     /// <summary>
     /// Base for airport sub-records. Size includes the 6-byte header, and SubRecordFileOffset is
     /// where that header starts.
     /// </summary>
-    public class AirportSubRecord
+    public class AirportSubRecord : NodeData
     {
         #region Fields
         protected AirportRecord _parent;

@@ -10,7 +10,7 @@ namespace AcarsLib.SimObjects.BglReader.Records
 	/// One parking spot entry. It has no size field, so the byte counts read below must match the
 	/// layout exactly.
 	/// </summary>
-	public class AirportTaxiWayParking
+	public class AirportTaxiWayParking : NodeData
 	{
 		#region Fields
 		private SubRecordAirportTaxiwayParking _parent;

@@ -27,6 +27,11 @@ namespace AcarsLib.SimObjects.BglReader.Records
         public double StartAltitude { get; private set; }
         public double StartHeading { get; private set; }
         public RunwayStartType StartType { get; private set; }
+
+        /// <summary>
+        /// The runway end the start is on, named like SubRecordAirportRunway.PrimaryName ("09L").
+        /// </summary>
+        public string DisplayLabel => $"{RunwayNumber:D2}{StartDesignator.Description()}";
         #endregion
 
         #region Constructor

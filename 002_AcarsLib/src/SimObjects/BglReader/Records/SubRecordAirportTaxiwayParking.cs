@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using AcarsLib.SimObjects.BglReader.Utils;
 
 namespace AcarsLib.SimObjects.BglReader.Records
 {
@@ -11,6 +12,7 @@ namespace AcarsLib.SimObjects.BglReader.Records
         #region Properties
         public int NbTaxiwayParking { get; private set; }
         public List<AirportTaxiWayParking> TaxiwayParkings { get; private set; }
+        public override IReadOnlyList<NodeData> ChildNodes => TaxiwayParkings;
         #endregion
 
         #region Constructor

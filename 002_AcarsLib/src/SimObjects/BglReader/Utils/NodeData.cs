@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace AcarsLib.SimObjects.BglReader.Utils
 {
@@ -13,6 +14,11 @@ namespace AcarsLib.SimObjects.BglReader.Utils
         public PageData Data { get; set; }
 
         public bool CannotHaveChildren { get; set; }
+
+        /// <summary>
+        /// The nodes below this one in the file (subsections, records, sub-records); null for none.
+        /// </summary>
+        public virtual IReadOnlyList<NodeData> ChildNodes => null;
 
         #endregion
 
