@@ -17,9 +17,9 @@ public class BglReaderTests
     /// One airport section with one airport: its name, runway 09L/27R, a start on 09L and one
     /// parking spot (Gate B 12, a medium gate).
     /// </summary>
-    private static string WriteBgl()
+    internal static string WriteBgl(string path = null)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"bgl-{Guid.NewGuid():N}.bgl");
+        path ??= Path.Combine(Path.GetTempPath(), $"bgl-{Guid.NewGuid():N}.bgl");
         using var w = new BinaryWriter(File.Create(path));
 
         // Header, 0x38 bytes.
