@@ -47,10 +47,14 @@ public static class AirlineApiServer
             Page(req, Items(data, "flights").Where(f =>
                 (dep_icao == null || string.Equals((string)f["dpt_airport_id"], dep_icao, StringComparison.OrdinalIgnoreCase)) &&
                 (arr_icao == null || string.Equals((string)f["arr_airport_id"], arr_icao, StringComparison.OrdinalIgnoreCase)))));
-        api.MapGet("/flights/{id}", (string id) =>
+        api.MapGet("/flights/{id}", (HttpRequest req, string id) =>
             Items(data, "flights").FirstOrDefault(f => (string)f["id"] == id) is { } flight
-                ? Data(flight)
+                ? Data(WithBriefingUrl(req, flight))
                 : Error(404, $"Flight {id} not found"));
+        api.MapGet("/flights/{id}/briefing", (string id) =>
+            Items(data, "flights").FirstOrDefault(f => (string)f["id"] == id)?["simbrief"]?["ofp"] is { } ofp
+                ? Results.Text((string)ofp, "application/xml")
+                : Error(404, $"No briefing for flight {id}"));
         api.MapGet("/user/bids", (HttpRequest req) => Page(req, Items(data, "bids").Select(b => Bid(data, b))));
         api.MapGet("/bids/{id}", (int id) =>
             Items(data, "bids").FirstOrDefault(b => (int)b["id"] == id) is { } bid
@@ -179,6 +183,20 @@ public static class AirlineApiServer
             },
             ["meta"] = new JsonObject { ["current_page"] = page, ["last_page"] = lastPage, ["total"] = all.Count }
         });
+    }
+
+    /// <summary>
+    /// The flight as sent: its SimBrief OFP is replaced by the URL that serves it.
+    /// </summary>
+    private static JsonNode WithBriefingUrl(HttpRequest req, JsonNode flight)
+    {
+        var copy = flight.DeepClone();
+        if (copy["simbrief"] is JsonObject simbrief && simbrief.Remove("ofp"))
+        {
+            simbrief["url"] = $"{req.Scheme}://{req.Host}/api/flights/{flight["id"]}/briefing";
+        }
+
+        return copy;
     }
 
     private static JsonNode Bid(JsonObject data, JsonNode bid) => new JsonObject

@@ -471,14 +471,14 @@ namespace Acars.Controllers
         }
 
         // subscription for cancelling a PIREP
-        public void CancelPirep(Pirep pirep)
+        public async void CancelPirep(Pirep pirep)
         {
             // The sim is stopped before the server cancel, so tracking stays stopped even when the
             // cancel fails and the local report is kept.
             _simManager.Stop();
             try
             {
-                _apiClient.PirepCancel(pirep);
+                await _apiClient.PirepCancel(pirep);
             }
             catch (Exception ex)
             {
@@ -496,7 +496,7 @@ namespace Acars.Controllers
         }
 
         // subscription for when the flight is completed
-        public void FlightComplete(Pirep pirep)
+        public async void FlightComplete(Pirep pirep)
         {
             // An Arrived report may have no live data, and the state check short-circuits before
             // AcarsData is read.
@@ -511,7 +511,7 @@ namespace Acars.Controllers
             {
                 // The server is updated before the sim stops, so a failed update leaves tracking
                 // running for a retry.
-                _apiClient.PirepUpdate(pirep);
+                await _apiClient.PirepUpdate(pirep);
             }
             catch (Exception ex)
             {
@@ -577,7 +577,7 @@ namespace Acars.Controllers
         {
             // get latest report
             var remotePirep = await _pirepService.GetPirepFromApi(pirep.RemoteId);
-            if (pirep.State == PirepState.Filed || remotePirep.PirepStatus != PirepStatus.Scheduled)
+            if (pirep.State == PirepState.Filed || remotePirep != null && remotePirep.PirepStatus != PirepStatus.Scheduled)
             {
                 _appStateManager.MessageBox("PIREP Status", $"PIREP with ID {pirep.RemoteId} has already been filed");
                 return;

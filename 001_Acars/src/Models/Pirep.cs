@@ -118,12 +118,16 @@ public class Pirep : Model
     public double LandingRate { get; set; }
 
     /// <summary>
-    /// Rebuilds what is not stored, before a flight starts or resumes.
+    /// Rebuilds what is not stored, before a flight starts or resumes; a new PIREP starts boarding.
     /// </summary>
     public void Init()
     {
         DataBuffer = new AcarsDataBuffer();
         DataBuffer.SetSimType(SimType);
+        if (State == PirepState.Initialized)
+        {
+            State = PirepState.Boarding;
+        }
     }
 
     /// <summary>

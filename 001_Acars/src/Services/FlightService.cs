@@ -48,7 +48,7 @@ namespace Acars.Services
                 Log.Error("Copying errant flightplan file to logs/" + fileNameOnly + ", ex=" + ex.Message);
                 // A copy of the failing file is kept in logs for diagnosis, overwriting an earlier
                 // copy with the same name; the method then returns null.
-                File.Copy(fileName, "logs/" + fileNameOnly, true);
+                File.Copy(fileName, Files.LogsPath / fileNameOnly, true);
             }
 
             return null;

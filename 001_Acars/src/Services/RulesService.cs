@@ -30,7 +30,7 @@ namespace Acars.Services
         /// </summary>
         public RuleCollection Load()
         {
-            var rules = _database.LoadAsList<Rule>(_tableName);
+            var rules = _database.LoadAsList<Models.Rule>(_tableName);
             var rc = new RuleCollection();
             rc.AddRange(rules);
 

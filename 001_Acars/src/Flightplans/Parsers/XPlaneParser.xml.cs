@@ -1,5 +1,4 @@
 using AcarsLib.Utils.Extensions;
-using HtmlAgilityPack;
 using NLog;
 using System;
 using System.IO;

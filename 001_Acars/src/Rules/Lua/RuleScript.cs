@@ -26,6 +26,8 @@ namespace Acars.Rules.Lua
             // Registers the MoonSharpUserData types of this assembly. This must happen before
             // AcarsHelpers is assigned as a global.
             MoonSharp.Interpreter.UserData.RegisterAssembly();
+            MoonSharp.Interpreter.UserData.RegisterType<SimClient.AcarsDataRequest>();
+            MoonSharp.Interpreter.UserData.RegisterType<SimClient.Features.AircraftFeatures>();
 
             _script.Globals["Acars"] = acarsHelpers;
             // Runs outside the try, so load or syntax errors escape unlogged. The file has to
@@ -67,8 +69,8 @@ namespace Acars.Rules.Lua
                 _script.Globals["Features"] = Features;
                 _script.Globals["State"] = State;
 
-                var result = _script.Call(_script.Globals["Evaluate"]).Boolean;
-                if (result)
+                Violated = _script.Call(_script.Globals["Evaluate"]).Boolean;
+                if (Violated)
                 {
                     Log.Info($"Rule \"{Name}\" violated!");
                 }
