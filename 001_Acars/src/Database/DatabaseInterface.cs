@@ -115,10 +115,13 @@ namespace Acars.Database
         /// <returns></returns>
         public List<T> LoadAsList<T>(string tableName) where T : Model
         {
-            // The collection query runs inside GetCollection's lock only while the collection is
-            // fetched. Enumeration by ToList happens outside the lock.
-            var databaseItems = GetCollection<T>(tableName).FindAll();
-            return databaseItems == null ? new List<T>() : databaseItems.ToList();
+            // Enumerated inside the lock: LiteDB builds a type's mapper on first use, and a save
+            // on another thread must not see it half built.
+            lock (Lock)
+            {
+                var databaseItems = GetCollection<T>(tableName).FindAll();
+                return databaseItems == null ? new List<T>() : databaseItems.ToList();
+            }
         }
 
         public void Save<T>(string tableName, int id, T obj) where T : Model
