@@ -133,9 +133,9 @@ namespace Acars.Views.ViewModels
             { MsFsScanMode.MakeRwys.Description(), MsFsScanMode.MakeRwys },
         };
 
-        private Settings _settings;
+        private Models.Settings _settings;
 
-        public Settings Settings
+        public Models.Settings Settings
         {
             get => _settings;
             set => SetProperty(ref _settings, value);
