@@ -1,3 +1,4 @@
+using Acars.Events;
 using LiteDB;
 using NLog;
 using Prism.Events;
@@ -5,17 +6,18 @@ using Prism.Events;
 namespace Acars.Views.ViewModels;
 
 /// <summary>
-/// Holds briefing text for binding; it does not derive from ViewModelBase, so setting Briefing
-/// raises no change notification.
+/// Holds the briefing of the flight plan that was loaded last.
 /// </summary>
-public class BriefingViewModel
+public class BriefingViewModel : ViewModelBase
 {
   private readonly IEventAggregator _events;
   private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-  public string Briefing { get; set; }
+  private string _briefing;
+  public string Briefing { get => _briefing; set => SetProperty(ref _briefing, value); }
 
   public BriefingViewModel(IEventAggregator events)
   {
     _events = events;
+    _events.GetEvent<FlightPlanLoaded>().Subscribe(plan => Briefing = plan?.Briefing);
   }
 }
