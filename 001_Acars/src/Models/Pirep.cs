@@ -1,4 +1,5 @@
 using Acars.SimClient;
+using Acars.SimClient.Features;
 using AcarsLib.Enums;
 using AcarsLib.Enums.Extensions;
 using AcarsLib.Models;
@@ -100,6 +101,11 @@ public class Pirep : Model
     [BsonIgnore] public AcarsDataBuffer DataBuffer { get; private set; } = new();
 
     public AcarsStartRequest Features { get; set; }
+
+    /// <summary>
+    /// The aircraft's lights and flaps as the config map reads them; made anew at each start.
+    /// </summary>
+    [BsonIgnore] public AircraftFeatures AircraftFeatures { get; set; }
     public AcarsDataRequest AcarsData { get; set; }
 
     [BsonIgnore] public double ActualDistance => RouteTracker.DistanceNm;

@@ -38,4 +38,6 @@ public interface ISimManager
 public enum SimEvent
 {
     PauseOn,
+    PAUSE_TOGGLE,
+    ParkingBrakeToggle,
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Timers;
-using Acars.ARINC.Messages;
 using Acars.ConfigMap;
 using Acars.Events;
 using Acars.SimClient.Clients;
@@ -13,6 +12,7 @@ using AcarsLib.Enums;
 using AcarsLib.Enums.Helpers;
 using NLog;
 using Prism.Events;
+using Timer = System.Timers.Timer;
 
 namespace Acars.SimClient
 {
@@ -154,7 +154,7 @@ namespace Acars.SimClient
 
         /// <summary>
         /// With throwError the SimClientError is rethrown after the reconnect state is set;
-        /// otherwise failure with retry enabled returns false and leaves the timer running.
+        /// otherwise a failure returns false and leaves the reconnect timer running.
         /// </summary>
         public bool Connect(string address = "", bool throwError = false)
         {
@@ -200,6 +200,8 @@ namespace Acars.SimClient
                     {
                         throw;
                     }
+
+                    return false;
                 }
             }
 

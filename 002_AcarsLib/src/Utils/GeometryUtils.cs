@@ -12,7 +12,7 @@ namespace AcarsLib.Utils
         /// <summary>
         /// The cast truncates toward zero, so 359.9 becomes 359.
         /// </summary>
-        public static int NormalizeHeading(double heading)
+        public static int NormalizeHeading(this double heading)
         {
             return NormalizeHeading((int)heading);
         }

@@ -53,6 +53,6 @@ public abstract class AbstractSimClient: IDisposable {
     public abstract void ReceiveSimConnectMessage();
     public abstract void SendEventToSim(SimEvent ev);
 
-    public void Dispose() {
+    public virtual void Dispose() {
     }
 }

@@ -1,5 +1,6 @@
 using AcarsLib.Enums;
 using AcarsLib.Enums.Extensions;
+using AcarsLib.Enums.Helpers;
 using AcarsLib.Utils;
 using FSUIPC;
 using Microsoft.FlightSimulator.SimConnect;
@@ -236,6 +237,7 @@ namespace Acars.SimClient.Features
                         return returnValue;
                     case FeatureValueType.DoubleValue:
                     case FeatureValueType.DoubleArray:
+                    case FeatureValueType.LVar:
                         switch (ValueMatchType)
                         {
                             case FeatureValueMatchType.Exact:
@@ -352,10 +354,10 @@ namespace Acars.SimClient.Features
 
                         return returnValue;
                     case FeatureValueType.PositiveIntegerArray:
-                        // Valid when the value sets no bits outside the mask. With mask 0x0F, 5
-                        // passes (5 & 15 = 5) and 20 fails (20 & 15 = 4); 0 always passes.
+                        // Valid when the value sets every bit of the mask. With mask 0x01, 1 and 3
+                        // pass and 0 and 2 fail, so other bits set beside it do not matter.
                         var value1 = Convert.ToInt32(value);
-                        return (value1 & _validMaskValue) == value1;
+                        return (value1 & _validMaskValue) == _validMaskValue;
                     case FeatureValueType.Boolean:
                         // A Boolean feature is valid only when the reading is true; no registered
                         // values are consulted.

@@ -36,6 +36,8 @@ namespace AcarsLib.Enums.Helpers
                     return FeatureValueType.IntArray;
                 case "STRING":
                     return FeatureValueType.String;
+                case "LVAR":
+                    return FeatureValueType.LVar;
             }
 
             Log.Error($"Unknown argument type \"{typeStr}\"");

@@ -36,7 +36,7 @@ namespace AcarsLib.Enums.Helpers
             return key;
         }
 
-        public static bool IsP3dFamily(SimType type)
+        public static bool IsP3dFamily(this SimType type)
         {
             return type switch
             {

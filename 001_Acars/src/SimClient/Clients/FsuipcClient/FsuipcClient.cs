@@ -1,11 +1,7 @@
 using System;
 using Acars;
 using Acars.Events;
-using Acars.LiteDb.Config;
 using Acars.Models;
-using Acars.SimClient.Clients.Base;
-using Acars.SimClient.Utils;
-using AcarsLib.Config;
 using AcarsLib.Enums;
 using AcarsLib.Enums.Extensions;
 using AcarsLib.Utils;
@@ -13,7 +9,6 @@ using Force.DeepCloner;
 using FSUIPC;
 using NLog;
 using Prism.Events;
-using SimClientError = Acars.SimClient.Errors.SimClientError;
 
 namespace Acars.SimClient.Clients.FsuipcClient;
 
@@ -188,6 +183,7 @@ public class FsuipcClient : AbstractSimClient, IDisposable
             data.AirspeedIndicated = Math.Round((double)_adIas.Value / 128, 2);
             data.GForceDbl = (double)_adGForce.Value / 624;
             data.GForceTouchDown = (double)_adGForceTouchdown.Value / 624;
+            data.VerticalSpeedDbl = Math.Round(_adVertSpeed.Value * 60 * 3.2808 / 256, 2);
             data.VerticalSpeedTouchdown =
                 Math.Round(_adVertSpeedTouchdown.Value * 60 * 3.2808 / 256, 2);
 
@@ -339,6 +335,7 @@ public class FsuipcClient : AbstractSimClient, IDisposable
                 case SimType.XPlane:
                     FSUIPCConnection.Open(FlightSim.FS2K4);
                     break;
+                case SimType.FS9:
                 case SimType.P3Dv5:
                     FSUIPCConnection.Open();
                     break;

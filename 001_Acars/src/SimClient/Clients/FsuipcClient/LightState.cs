@@ -1,11 +1,8 @@
 #region
 
-using Acars.SimClient.Clients.FsuipcClient.Offsets;
 using Acars.Utils;
 using AcarsLib.Enums;
 using FSUIPC;
-using Prism.Ioc;
-using Unity.Resolution;
 
 #endregion
 

@@ -1,14 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
-using Acars.Enums;
 using Acars.Events;
-using Acars.Features.Msfs.Msfs2020;
 using Acars.SimClient.Features;
-using Acars.SimClient.Features.Msfs2020;
-using Acars.SimClient.VariableServices;
 using AcarsLib.Enums;
 using AcarsLib.Enums.Extensions;
-using AcarsLib.ErrorManagement;
 using AcarsLib.Utils;
 using Force.DeepCloner;
 using FSUIPC;
@@ -306,7 +301,7 @@ public class MsFsClient : AbstractSimClient
         }
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         if (MSFSVariableServices.IsRunning)
         {

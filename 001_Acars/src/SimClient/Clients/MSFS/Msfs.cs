@@ -7,7 +7,6 @@ using Acars.Models;
 using Acars.Rules;
 using Acars.Services.Interface;
 using AcarsLib.Enums;
-using AcarsLib.Exceptions;
 using Microsoft.FlightSimulator.SimConnect;
 using Acars.Models;
 using Acars.SimClient.Features;
@@ -16,7 +15,6 @@ using Acars.ConfigMap;
 using Acars.Utils;
 using Microsoft.FlightSimulator.SimConnect;
 using NLog;
-using Acars.Constants;
 using Acars.Messages;
 
 namespace Acars.SimClient.Clients.MSFS;

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Acars.SimClient.Features;
 using AcarsLib.Enums;
+using AcarsLib.Enums.Helpers;
 
-namespace Acars.SimClient.ConfigMapper.Mappers
+namespace Acars.ConfigMap.Mappers
 {
     /// <summary>
     /// Base for readers that fill a shared feature map, passed in by reference, per simulator.
@@ -11,7 +13,7 @@ namespace Acars.SimClient.ConfigMapper.Mappers
     public abstract class AbstractConfigMapReader
     {
         protected AbstractConfigMapReader(string filePath, SimType simType, 
-            ref Dictionary<AircraftFeature, FeatureSet> featureSets)
+            ref Dictionary<AircraftFeature, FeatureValue> featureSets)
         {
             FilePath = filePath;
             FeatureSets = featureSets;
@@ -23,40 +25,56 @@ namespace Acars.SimClient.ConfigMapper.Mappers
         public abstract void ReadConfigMapForAircraft(string aircraftName);
 
         /// <summary>
-        /// Picks the generic type that fits the raw size of the value; Mask reads a short and Long
-        /// reads an int.
+        /// Picks the generic type that fits the raw size of the value; Mask reads a short, Long
+        /// reads an int and an LVar is a double.
         /// </summary>
-        protected static FeatureValueWrapper GetFeatureValueWrapper(FeatureValueType valueType)
+        protected static FeatureValueData GetFeatureValueData(FeatureValueType valueType)
         {
-            FeatureValueWrapper featureValueWrapper;
+            FeatureValueData featureValueWrapper;
             switch (valueType)
             {
                 case FeatureValueType.Flag:
-                    featureValueWrapper = new FeatureValueWrapper<int>();
+                    featureValueWrapper = new FeatureValueData<int>();
                     break;
 
                 case FeatureValueType.Byte:
-                    featureValueWrapper = new FeatureValueWrapper<byte>();
+                    featureValueWrapper = new FeatureValueData<byte>();
                     break;
                 
                 case FeatureValueType.Double:
-                    featureValueWrapper = new FeatureValueWrapper<double>();
+                    featureValueWrapper = new FeatureValueData<double>();
                     break;
                 
                 case FeatureValueType.Long:
-                    featureValueWrapper = new FeatureValueWrapper<int>();
+                    featureValueWrapper = new FeatureValueData<int>();
                     break;
                 
                 case FeatureValueType.Short:
-                    featureValueWrapper = new FeatureValueWrapper<short>();
+                    featureValueWrapper = new FeatureValueData<short>();
                     break;
 
                 case FeatureValueType.Mask:
-                    featureValueWrapper = new FeatureValueWrapper<short>();
+                    featureValueWrapper = new FeatureValueData<short>();
+                    break;
+
+                case FeatureValueType.String:
+                    featureValueWrapper = new FeatureValueData<string>();
+                    break;
+
+                case FeatureValueType.FloatArray:
+                    featureValueWrapper = new FeatureValueData<float[]>();
+                    break;
+
+                case FeatureValueType.IntArray:
+                    featureValueWrapper = new FeatureValueData<int[]>();
+                    break;
+
+                case FeatureValueType.LVar:
+                    featureValueWrapper = new FeatureValueData<double>();
                     break;
 
                 default:
-                    featureValueWrapper = new FeatureValueWrapper<int>();
+                    featureValueWrapper = new FeatureValueData<int>();
                     break; 
             }
 
@@ -90,7 +108,7 @@ namespace Acars.SimClient.ConfigMapper.Mappers
         }
 
         protected string FilePath;
-        protected Dictionary<AircraftFeature, FeatureSet> FeatureSets;
+        protected Dictionary<AircraftFeature, FeatureValue> FeatureSets;
         protected SimType SimType;
     }
 }

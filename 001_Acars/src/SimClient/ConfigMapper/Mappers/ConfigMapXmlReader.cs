@@ -5,11 +5,13 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
+using Acars.SimClient.Features;
 using AcarsLib.Enums;
+using AcarsLib.Enums.Helpers;
 using AcarsLib.Enums.Extensions;
 using NLog;
 
-namespace Acars.SimClient.ConfigMapper.Mappers
+namespace Acars.ConfigMap.Mappers
 {
     /// <summary>
     /// Reads ConfigMap.xml for the simulator-wide rules and every other XML file in the same folder
@@ -20,7 +22,7 @@ namespace Acars.SimClient.ConfigMapper.Mappers
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         private readonly XDocument _xmlDocumentRoot;
 
-        public ConfigMapXmlReader(string filePath, SimType simType, ref Dictionary<AircraftFeature, FeatureSet> featureSets) : 
+        public ConfigMapXmlReader(string filePath, SimType simType, ref Dictionary<AircraftFeature, FeatureValue> featureSets) : 
             base(filePath, simType, ref featureSets)
         {
             // A missing or malformed ConfigMap.xml throws here, in the constructor.
@@ -114,17 +116,7 @@ namespace Acars.SimClient.ConfigMapper.Mappers
                         continue;
                     }
 
-                    // The title is split on non-word characters, so "Boeing 737-800" requires
-                    // "boeing", "737" and "800" each to appear somewhere in the aircraft name.
-                    var titles = Regex.Split(titleAttribute.Value.ToLower(), @"\W+");
-                    if (titles.Length == 0)
-                    {
-                        Log.Debug($"{configMapFile.Name}: Rule TitleContains is empty or missing, skipping");
-                        continue;
-                    }
-
-                    // This checks substrings, not words: "737" also matches "7379".
-                    if (!titles.All(aircraftName.ToLower().Contains))
+                    if (!AircraftNameMatchesTitleContains(aircraftName, titleAttribute.Value))
                     {
                         Log.Debug($"{configMapFile.Name}: Aircraft title did not match, skipping");
                         continue;
@@ -137,6 +129,22 @@ namespace Acars.SimClient.ConfigMapper.Mappers
                     return;
                 }
             }
+        }
+
+        /// <summary>
+        /// The title is split on non-word characters, so "Boeing 737-800" requires "boeing", "737"
+        /// and "800" each to appear somewhere in the aircraft name. This checks substrings, not
+        /// words: "737" also matches "7379". An empty TitleContains throws ArgumentException.
+        /// </summary>
+        public static bool AircraftNameMatchesTitleContains(string aircraftName, string titleContains)
+        {
+            if (string.IsNullOrWhiteSpace(titleContains))
+            {
+                throw new ArgumentException("TitleContains is empty or missing");
+            }
+
+            var titles = Regex.Split(titleContains.ToLower(), @"\W+");
+            return titles.All(aircraftName.ToLower().Contains);
         }
 
         private void ReadFeatures(IEnumerable<XElement> features)
@@ -161,7 +169,7 @@ namespace Acars.SimClient.ConfigMapper.Mappers
 
                 if (!FeatureSets.ContainsKey(aircraftFeature))
                 {
-                    FeatureSets[aircraftFeature] = new FeatureSet();
+                    FeatureSets[aircraftFeature] = new FeatureValue { FeatureType = aircraftFeature, Present = true };
                 }
 
                 var rules = feature.Elements("Key");
@@ -214,7 +222,7 @@ namespace Acars.SimClient.ConfigMapper.Mappers
             var key = keyAttribute.Value;
             var valueType = FeatureValueTypeMapper.GetFeatureValueType(typeAttribute.Value);
             
-            FeatureValueWrapper featureValueWrapper = GetFeatureValueWrapper(valueType);
+            FeatureValueData featureValueWrapper = GetFeatureValueData(valueType);
             featureValueWrapper.Type = valueType;
             featureValueWrapper.SimType = SimType;
 
@@ -229,6 +237,7 @@ namespace Acars.SimClient.ConfigMapper.Mappers
                     break;
                 }
                 case SimType.XPlane:
+                case SimType.Msfs:
                 {
                     featureValueWrapper.LookupKey = key;
                     break;
@@ -281,11 +290,18 @@ namespace Acars.SimClient.ConfigMapper.Mappers
                         break;
                     
                     case FeatureValueType.Double:
+                    case FeatureValueType.FloatArray:
+                    case FeatureValueType.LVar:
                         featureValueWrapper.AddDoubleValue(double.Parse(val));
                         break;
                     
                     case FeatureValueType.Long:
+                    case FeatureValueType.IntArray:
                         featureValueWrapper.AddIntValue(int.Parse(val));
+                        break;
+
+                    case FeatureValueType.String:
+                        featureValueWrapper.AddStringValue(val);
                         break;
                     
                     case FeatureValueType.Mask:
