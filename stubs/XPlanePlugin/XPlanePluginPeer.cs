@@ -22,7 +22,7 @@ public sealed class XPlanePluginPeer : IDisposable
     private readonly Dictionary<string, JsonElement> _current = new();
     private int _next;
     private UdpClient _socket;
-    private Task _loop;
+    private Thread _loop;
 
     public XPlanePluginPeer(string scenarioPath, string version)
     {
@@ -40,27 +40,35 @@ public sealed class XPlanePluginPeer : IDisposable
     public void Start(string address, int port)
     {
         _socket = new UdpClient(new IPEndPoint(IPAddress.Parse(address), port));
-        _loop = Task.Run(Serve);
+        // Its own thread, so a busy thread pool never delays an answer past the client's timeout.
+        _loop = new Thread(Serve) { IsBackground = true, Name = "X-Plane plugin stand-in" };
+        _loop.Start();
     }
 
-    private async Task Serve()
+    private void Serve()
     {
         while (true)
         {
-            UdpReceiveResult request;
             try
             {
-                request = await _socket.ReceiveAsync();
+                var remote = new IPEndPoint(IPAddress.Any, 0);
+                var reply = Answer(_socket.Receive(ref remote));
+                if (reply != null)
+                {
+                    _socket.Send(reply, reply.Length, remote);
+                }
             }
-            catch (Exception e) when (e is ObjectDisposedException or SocketException)
+            catch (ObjectDisposedException)
             {
                 return;
             }
-
-            var reply = Answer(request.Buffer);
-            if (reply != null)
+            catch (SocketException)
             {
-                await _socket.SendAsync(reply, reply.Length, request.RemoteEndPoint);
+                // A client that went away (port unreachable) does not stop the plugin.
+                if (_socket.Client == null)
+                {
+                    return;
+                }
             }
         }
     }
@@ -192,6 +200,6 @@ public sealed class XPlanePluginPeer : IDisposable
     public void Dispose()
     {
         _socket?.Dispose();
-        _loop?.Wait(1000);
+        _loop?.Join(1000);
     }
 }
