@@ -23,6 +23,7 @@ public class SimManagerTests : IDisposable
     private readonly List<AcarsStartRequest> _starts = new();
     private readonly List<AcarsDataRequest> _samples = new();
     private readonly SimManager _sim;
+    private AircraftFeatures _features;
 
     public SimManagerTests()
     {
@@ -51,7 +52,7 @@ public class SimManagerTests : IDisposable
     /// </summary>
     private AcarsStartRequest Start(SimType simType, string address, Action pump = null)
     {
-        var features = new AircraftFeatures();
+        var features = _features = new AircraftFeatures();
         var configMap = new ConfigMap.ConfigMap(simType, features);
         _sim.SetConfigMapper(configMap);
         _sim.SetRetry(false);
@@ -64,6 +65,7 @@ public class SimManagerTests : IDisposable
 
         _sim.SetConfigMapper(configMap);
         features.Title = start.Title;
+        features.LoadFlapsConfigurations("B738", start.Title, "");
         _sim.ConfigureDataRequest(start);
         _sim.StartDataRequests();
         return start;
@@ -100,6 +102,7 @@ public class SimManagerTests : IDisposable
         Assert.Equal(51.4775, start.Latitude.DecimalDegrees, 4);
         Assert.True(start.OnGround);
         Assert.True(start.ParkBrake);
+        Assert.Equal("5", _features.GetFlapsString(3));
 
         var parked = WaitForSample(d => d.OnGround);
         Assert.Equal(-0.4614, parked.Longitude, 4);
