@@ -27,11 +27,6 @@ public class SimManagerTests : IDisposable
 
     public SimManagerTests()
     {
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "config", "aircraft")))
-        {
-            File.Copy(file, Files.AircraftConfigs / Path.GetFileName(file), true);
-        }
-
         _events.GetEvent<StartRequest>().Subscribe(s => { lock (_starts) _starts.Add(s); });
         _events.GetEvent<AcarsDataUpdate>().Subscribe(d => { lock (_samples) _samples.Add(d); });
         _sim = new SimManager(_events);

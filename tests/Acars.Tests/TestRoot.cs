@@ -15,6 +15,12 @@ internal static class TestRoot
     {
         Files.RootPath = Path.Combine(Path.GetTempPath(), $"acars-tests-{Guid.NewGuid():N}");
         Files.CreateDirectories();
+        // The aircraft configs that ship with the program, as the output folder holds them.
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "config", "aircraft")))
+        {
+            File.Copy(file, Files.AircraftConfigs / Path.GetFileName(file), true);
+        }
+
         DatabaseConfig.ConfigureDatabase();
     }
 }

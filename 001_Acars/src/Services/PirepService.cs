@@ -7,7 +7,7 @@ using Acars.Database;
 using Acars.Events;
 using Acars.Models;
 using Acars.SimClient;
-using AcarsLib.ApiClient;
+using AcarsLib.Errors;
 using AcarsLib.Enums;
 using AcarsLib.Models;
 using AcarsLib.Utils;

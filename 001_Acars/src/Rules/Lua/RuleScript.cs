@@ -23,9 +23,10 @@ namespace Acars.Rules.Lua
                 }
             };
 
-            // Registers the MoonSharpUserData types of this assembly. This must happen before
-            // AcarsHelpers is assigned as a global.
-            MoonSharp.Interpreter.UserData.RegisterAssembly();
+            // Registers the types a script sees: AcarsHelpers (the only MoonSharpUserData type),
+            // the data and the features. This must happen before AcarsHelpers is assigned as a
+            // global.
+            MoonSharp.Interpreter.UserData.RegisterType<AcarsHelpers>();
             MoonSharp.Interpreter.UserData.RegisterType<SimClient.AcarsDataRequest>();
             MoonSharp.Interpreter.UserData.RegisterType<SimClient.Features.AircraftFeatures>();
 
