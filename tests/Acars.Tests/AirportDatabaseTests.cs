@@ -18,13 +18,6 @@ namespace Acars.Tests;
 [Collection("settings database")]
 public class AirportDatabaseTests
 {
-    static AirportDatabaseTests()
-    {
-        // Read once, by the first Load of the run.
-        File.WriteAllText(Files.AircraftConfigs / "AirportExclusions.xml",
-            "<Exclusions><Airport ICAO=\"ZZ*\"/></Exclusions>");
-    }
-
     private static string TempFolder()
     {
         var path = Path.Combine(Path.GetTempPath(), $"scenery-{Guid.NewGuid():N}");

@@ -16,7 +16,7 @@ namespace Acars.Tests;
 /// simulator stand-ins fed from the scenarios in Sim/. The stand-ins are process-wide, so these
 /// tests run one at a time.
 /// </summary>
-[Collection("simulator")]
+[Collection("settings database")]
 public class SimManagerTests : IDisposable
 {
     private readonly EventAggregator _events = new();

@@ -21,6 +21,9 @@ internal static class TestRoot
             File.Copy(file, Files.AircraftConfigs / Path.GetFileName(file), true);
         }
 
+        // Read once, by the first airport database Load of the run.
+        File.WriteAllText(Files.AircraftConfigs / "AirportExclusions.xml", "<Exclusions><Airport ICAO=\"ZZ*\"/></Exclusions>");
+
         DatabaseConfig.ConfigureDatabase();
     }
 }

@@ -24,6 +24,8 @@ using Prism.Events;
 using Prism.Mvvm;
 using Acars.ApiClient;
 using AcarsLib.Enums.Extensions;
+using static Acars.Configuration;
+using Version = System.Version;
 
 namespace Acars.Controllers
 {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using AcarsLib.Enums;
+using AcarsLib.Enums.Extensions;
 using Acars.Events;
 using Acars.Models;
 using Acars.Rules;
