@@ -22,16 +22,13 @@ using Acars.StateMachine;
 using Acars.Views;
 using Acars.Views.Controls;
 using Acars.Views.ViewModels;
-using AcarsLib.Database;
 using AcarsLib.Interfaces;
 using AcarsLib.Licensing;
 using AcarsLib.Lib;
-using AcarsLib.Model;
 using NLog;
 using Sentry;
 using Prism.Events;
 using Prism.Ioc;
-using Prism.Modularity;
 using Prism.Mvvm;
 using DataWindow = Acars.Views.DataWindow;
 using Application = System.Windows.Application;
@@ -257,13 +254,6 @@ namespace Acars
             
             registerTypes?.Finish();
         }
-
-        private void LoadModuleCompleted(object sender, LoadModuleCompletedEventArgs e)
-        {
-            LoadModuleCompleted(e.ModuleInfo, e.Error, e.IsErrorHandled);
-        }
-
-        protected virtual void LoadModuleCompleted(IModuleInfo moduleInfo, Exception error, bool isHandled) { }
 
         protected override Window CreateShell()
         {

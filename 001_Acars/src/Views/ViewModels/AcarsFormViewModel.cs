@@ -6,6 +6,7 @@ using Acars.Services;
 using Acars.Utils;
 using Acars.Views.ViewModels.Validations;
 using AcarsLib.Enums;
+using AcarsLib.Enums.Extensions;
 using AcarsLib.Lib;
 using AcarsLib.SimObjects;
 using NLog;
