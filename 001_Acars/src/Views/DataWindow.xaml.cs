@@ -23,6 +23,7 @@ namespace Acars.Views
         {
             InitializeComponent();
             _events = events;
+            DataContext = new ViewModels.DataWindowViewModel(events);
 
             RegisterListeners();
         }
