@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using Acars.Events;
 using Acars.Utils;
 using NLog;
@@ -34,17 +35,13 @@ namespace Acars.Views
                 {
                     return;
                 }
-                System.Drawing.Bitmap bitmap;
-                // A copy, so the file is not held open.
-                using (System.Drawing.Bitmap bitmap2 = new System.Drawing.Bitmap((string)filePath))
-                {
-                    bitmap = new System.Drawing.Bitmap(bitmap2);
-                }
-                System.Drawing.Size size = Images.ResizeKeepAspect(bitmap.Size, 600, 150, false);
-                DashboardBanner.Width = size.Width;
-                DashboardBanner.Height = size.Height;
-                DashboardBanner.Source = Images.CreateBitmapSourceFromGdiBitmap(bitmap);
-                bitmap.Dispose();
+                // Loaded whole, so the file is not held open; the view sizes it.
+                var image = new BitmapImage();
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.UriSource = new Uri(filePath);
+                image.EndInit();
+                DashboardBanner.Source = image;
             }
             catch (Exception ex)
             {
