@@ -34,6 +34,7 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
     private readonly AirportDb _airports;
     private readonly SimManager _sim;
     private readonly PirepController _controller;
+    private readonly FlightStateMachine _machine;
     private readonly SummaryViewModel _summary;
     private readonly List<PirepState> _phases = new();
     private readonly List<string> _errors = new();
@@ -65,8 +66,8 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
         _airports.CreateAndGenerateDatabase(SimType.XPlane);
         _airports.Load();
         _sim = new SimManager(_events);
-        var machine = new FlightStateMachine(_state, _events, _pirepService, new RulesService(_state, database, rules));
-        _controller = new PirepController(_airports, _state, _events, _sim, machine, _pirepService, client);
+        _machine = new FlightStateMachine(_state, _events, _pirepService, new RulesService(_state, database, rules));
+        _controller = new PirepController(_airports, _state, _events, _sim, _machine, _pirepService, client);
         _summary = new SummaryViewModel(_events, _state);
 
         _events.GetEvent<StateChanged>().Subscribe(s => { lock (_phases) if (_phases.LastOrDefault() != s) _phases.Add(s); });
@@ -223,5 +224,20 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
 
         Assert.Equal(1, (int)(await RemotePirep(pirep.RemoteId))["state"]);
         Assert.Null(_pirepService.Load());
+    }
+
+    [Fact]
+    public void ATriggerTheStateDoesNotPermitIsIgnoredAndAPausedFlightResumesItsPhase()
+    {
+        _state.Pirep = NewPirep();
+        _state.Pirep.State = PirepState.Enroute;
+        _machine.Initialize(null, PirepState.Enroute, false);
+
+        _events.GetEvent<StateMachineFire>().Publish(Triggers.Filing);
+        _events.GetEvent<AcarsDataUpdate>().Publish(new AcarsDataRequest { Paused = true, PlaneAltitude = 30000 });
+        _events.GetEvent<AcarsDataUpdate>().Publish(new AcarsDataRequest { PlaneAltitude = 30000, Latitude = 51.3 });
+
+        Assert.Equal(new[] { PirepState.Paused, PirepState.Enroute }, _phases);
+        Assert.Equal(PirepState.Paused, _state.Pirep.PreviousState);
     }
 }

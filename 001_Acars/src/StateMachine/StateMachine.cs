@@ -206,7 +206,8 @@ public class StateMachine : IStateMachine
 
     private void NextPhase(Pirep pirep, AcarsDataRequest data)
     {
-        var paused = data.Paused || pirep.DataBuffer.IsInActivePause();
+        // Standing still on the ground is no active pause.
+        var paused = data.Paused || !data.OnGround && pirep.DataBuffer.IsInActivePause();
         if (_machine.IsInState(PirepState.Paused))
         {
             if (!paused)
