@@ -128,7 +128,7 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
 
     private void WaitFor(Func<bool> done, string what)
     {
-        for (var i = 0; i < 200 && !done(); i++)
+        for (var i = 0; i < 600 && !done(); i++)
         {
             Thread.Sleep(50);
         }

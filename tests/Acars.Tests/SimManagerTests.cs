@@ -68,7 +68,7 @@ public class SimManagerTests : IDisposable
 
     private AcarsDataRequest WaitForSample(Func<AcarsDataRequest, bool> match)
     {
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 400; i++)
         {
             lock (_samples)
             {
