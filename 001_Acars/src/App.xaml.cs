@@ -20,7 +20,6 @@ using Acars.SimClient;
 using Acars.Utils;
 using Acars.StateMachine;
 using Acars.Views;
-using Acars.Views.Controls;
 using Acars.Views.ViewModels;
 using AcarsLib.Interfaces;
 using AcarsLib.Licensing;

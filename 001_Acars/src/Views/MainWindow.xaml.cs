@@ -17,7 +17,6 @@ using Acars.Services;
 using Acars.Services.Interface;
 using Acars.Utils;
 using Acars.Views.Components;
-using Acars.Views.Controls;
 using Acars.Views.Dialogs;
 using AcarsLib.Enums;
 using AcarsLib.Enums.Extensions;

@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Acars.Views.Controls
+namespace Acars.Views
 {
     /// <summary>
     /// The place of the live map; the map controls are not part of the build.
