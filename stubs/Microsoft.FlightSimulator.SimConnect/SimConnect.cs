@@ -68,8 +68,6 @@ namespace Microsoft.FlightSimulator.SimConnect
 
     public class SIMCONNECT_RECV
     {
-        public uint dwSize;
-        public uint dwVersion;
         public uint dwID;
     }
 
@@ -81,13 +79,10 @@ namespace Microsoft.FlightSimulator.SimConnect
     public class SIMCONNECT_RECV_EXCEPTION : SIMCONNECT_RECV
     {
         public uint dwException;
-        public uint dwSendID;
-        public uint dwIndex;
     }
 
     public class SIMCONNECT_RECV_EVENT : SIMCONNECT_RECV
     {
-        public uint uGroupID;
         public uint uEventID;
         public uint dwData;
     }

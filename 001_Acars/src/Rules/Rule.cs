@@ -25,7 +25,6 @@ namespace Acars.Rules
         public AircraftFeatures Features { get; protected set; }
         public PirepState State { get; protected set; }
         public bool Violated { get; protected set; }
-        public int Count { get; private set; }
 
         protected abstract bool IsViolated();
 
@@ -54,7 +53,6 @@ namespace Acars.Rules
             }
 
             _lastViolation = now;
-            Count++;
             return true;
         }
     }

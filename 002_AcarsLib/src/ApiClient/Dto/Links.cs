@@ -7,12 +7,6 @@ namespace AcarsLib.ApiClient.Dto
     /// </summary>
     public class Links
     {
-        [JsonPropertyName("first")]
-        public string First { get; set; }
-        [JsonPropertyName("last")]
-        public string Last { get; set; }
-        [JsonPropertyName("prev")]
-        public string Prev { get; set; }
         [JsonPropertyName("next")]
         public string Next { get; set; }
     }
