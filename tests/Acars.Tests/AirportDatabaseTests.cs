@@ -54,9 +54,11 @@ public class AirportDatabaseTests
         File.WriteAllText(Path.Combine(package, "layout.json"),
             "{\"content\":[{\"path\":\"scenery/airport.bgl\"},{\"path\":\"textures/a.dds\"}]}");
         BglReaderTests.WriteBgl(Path.Combine(package, "scenery", "airport.bgl"));
+        // Every installation has fs-base, shorter than the excluded "fs-base-aircraft*". It holds
+        // no en-US.locPak here: a plain airport name needs none.
+        Directory.CreateDirectory(Path.Combine(root, "Official", "OneStore", "fs-base"));
         var settings = new Settings { SimType = SimType.Msfs, FlightSimulatorPath = "some path" };
 
-        // No fs-base/en-US.locPak here: a plain airport name needs none.
         var airport = ScanAndLoad(settings, "EGXX");
         var db = Database(settings);
         db.Load();

@@ -47,7 +47,30 @@ public class FlightPlanTests : IClassFixture<AirlineApiFixture>
         Assert.Equal("KBOS", plan.ArrivalAirportICAO);
         Assert.Equal(new[] { "MERIT", "PVD" }, plan.Points.Select(p => p.Name));
         Assert.Equal(24000, plan.CruiseAlt);
+        Assert.Equal("MERIT PVD", plan.Route);
+        Assert.Equal(175.4, plan.Distance, 2);
         Assert.True(plan.LoadedFromFile);
+    }
+
+    [Fact]
+    public void LegacyXPlaneFmsFileWithDecimalAltitudesIsRead()
+    {
+        var path = WritePlan("legacy.fms", """
+            I
+            3 version
+            1
+            3
+            1 KJFK 13.000000 40.639751 -73.778925
+            11 MERIT 12000.000000 41.381919 -73.137436
+            1 KBOS 20.000000 42.362972 -71.006417
+            0 ---- 0 0.000000 0.000000
+            """);
+
+        var plan = new FlightService(null, null).LoadFlightPlanFromFile(path);
+
+        Assert.Equal(("KJFK", "KBOS"), (plan.DepartureAirportICAO, plan.ArrivalAirportICAO));
+        Assert.Equal("MERIT", plan.Route);
+        Assert.Equal(12000, plan.CruiseAlt);
     }
 
     [Fact]

@@ -40,7 +40,7 @@ namespace AcarsLib.Utils
             }
 
             // Without a '*', a match must be exactly as long as the text, so a length difference
-            // fails at once.
+            // fails at once. With one, a text shorter than the pattern's other characters fails.
             if (wildcardCode == 0 || wildcardCode == 1) //if 0 == no wild cards found, if 1 = only '?' wild cards found
             {
                 if (t.Length != w.Length)
@@ -48,6 +48,7 @@ namespace AcarsLib.Utils
                     return false;
                 }
             }
+            else if (t.Length < w.Count(x => x != '*')) return false;
 
             switch (wildcardCode)
             {
@@ -66,8 +67,7 @@ namespace AcarsLib.Utils
                     break;
 
                 case (2): //'*' wild cards only
-                    // Compares the characters before the first '*' one by one. If the text is
-                    // shorter than this fixed start, t[i] throws IndexOutOfRangeException.
+                    // Compares the characters before the first '*' one by one.
                     for (int i = 0; i < w.Length; i++)
                     {//checks front of strings for static expressions up until wild cards found
                         if (w[i] != '*')

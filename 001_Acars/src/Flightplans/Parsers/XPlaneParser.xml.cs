@@ -1,7 +1,10 @@
 using AcarsLib.Utils.Extensions;
+using FSUIPC;
+using GeoCoordinatePortable;
 using NLog;
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Acars.Flightplans.Parsers
@@ -75,6 +78,12 @@ namespace Acars.Flightplans.Parsers
                         break;
                 }
             }
+
+            // The route is the waypoints in order; the distance runs along departure, waypoints and arrival.
+            _plan.Route = string.Join(" ", _plan.Points.Select(p => p.Name));
+            var path = new[] { _plan.DepartureCoords }.Concat(_plan.Points.Select(p => new GeoCoordinate(p.Latitude, p.Longitude)))
+                .Append(_plan.ArrivalCoords).Where(c => c != null).Select(c => new FsLatLonPoint(c.Latitude, c.Longitude)).ToList();
+            _plan.Distance = Math.Round(path.Zip(path.Skip(1), (a, b) => a.DistanceFromInNauticalMiles(b)).Sum(), 2);
         }
 
         // Reader that max handle legacy x-plane flightplan verison
@@ -131,12 +140,12 @@ namespace Acars.Flightplans.Parsers
                     };
 
                     // Find Max alt in waypoint list
-                    var alt = int.Parse(match.Groups["alt"].Value);
+                    var alt = double.Parse(match.Groups["alt"].Value);
                     // Only non-airport waypoints count toward cruise level. With none, or only
                     // negative altitudes, it stays 0.
                     if (alt > cruisingAlt)
                     {
-                        cruisingAlt = alt;
+                        cruisingAlt = checked((int)alt);
                     }
 
                     _plan.AddPoint(point);
