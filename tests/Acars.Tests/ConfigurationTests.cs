@@ -1,8 +1,7 @@
-using System.Formats.Tar;
-using System.IO.Compression;
+using Acars.Models;
+using Acars.Rules;
 using Acars.Utils;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
+using UpdateHost;
 using Xunit;
 
 namespace Acars.Tests;
@@ -32,33 +31,24 @@ public class ConfigurationTests
     }
 
     [Fact]
-    public async Task DownloadedConfigIsUnpackedIntoTheConfigFolder()
+    public async Task DownloadedConfigIsUnpackedIntoTheConfigFolderAndItsRuleLoads()
     {
-        var archive = new MemoryStream();
-        await using (var gzip = new GZipStream(archive, CompressionLevel.Fastest, true))
-        await using (var tar = new TarWriter(gzip))
-        {
-            var entry = new PaxTarEntry(TarEntryType.RegularFile, "aircraft/B738.xml")
-            {
-                DataStream = new MemoryStream("<Rules />"u8.ToArray())
-            };
-            await tar.WriteEntryAsync(entry);
-        }
-
-        var server = WebApplication.CreateSlimBuilder().Build();
-        server.Urls.Add("http://127.0.0.1:0");
-        server.MapGet("/release/config.tar.gz", () => Results.Bytes(archive.ToArray(), "application/gzip"));
-        await server.StartAsync();
+        var host = UpdateHostServer.Build(Path.Combine(AppContext.BaseDirectory, "host"), "http://127.0.0.1:0");
+        await host.StartAsync();
         try
         {
-            await ConfigDownloader.DownloadConfig(server.Urls.First() + "/{env}/config.tar.gz");
+            await ConfigDownloader.DownloadConfig(host.Urls.First() + "/{env}/config.tar.gz");
 
-            Assert.Equal("<Rules />", File.ReadAllText(Files.AircraftConfigs / "B738.xml"));
+            Assert.True(File.Exists(Files.ConfigPath / "config.remote.json"));
+            var rules = new RulesCollection(null);
+            rules.LoadRules(new RuleCollection { new() { RemoteId = "LIGHTS_BEACON" } });
+            Assert.Equal(1, rules.Count);
         }
         finally
         {
-            await server.DisposeAsync();
-            File.Delete(Files.AircraftConfigs / "B738.xml");
+            await host.DisposeAsync();
+            File.Delete(Files.ConfigPath / "config.remote.json");
+            File.Delete(Files.ConfigPath / "rules" / "LIGHTS_BEACON.lua");
         }
     }
 }

@@ -7,6 +7,7 @@ using Acars.Models;
 using Acars.Rules;
 using Acars.Services;
 using Acars.Services.Interface;
+using Acars.Views.Components;
 using Acars.Views.ViewModels;
 using Acars.Views.ViewModels.Validations;
 using AcarsLib.Enums;
@@ -100,12 +101,16 @@ public class ViewModelTests : IClassFixture<AirlineApiFixture>
         events.GetEvent<PromptForSceneryUpdate>().Subscribe(_ => prompted.TrySetResult());
         events.GetEvent<ProgressShow>().Subscribe(p => { if (!p.Open) scanned.TrySetResult(); });
         events.GetEvent<ChangeTab>().Subscribe(_ => Interlocked.Increment(ref reloads));
+        var themes = new List<UserTheme>();
+        events.GetEvent<ChangeApplicationTheme>().Subscribe(themes.Add);
 
         settings.Settings.SimType = SimType.P3D;
         settings.Settings.Prepar3dPath = folder;
+        settings.Settings.UserTheme = UserTheme.Dark;
         events.GetEvent<SaveSettings>().Publish(true);
         await prompted.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(folder, app.LoadSettings().Prepar3dPath);
+        Assert.Equal(UserTheme.Dark, Assert.Single(themes));
 
         events.GetEvent<ResyncScenery>().Publish(true);
         await scanned.Task.WaitAsync(TimeSpan.FromSeconds(10));
@@ -114,6 +119,11 @@ public class ViewModelTests : IClassFixture<AirlineApiFixture>
 
         // Each save reloads the airline's data (the licence refuses it, back to the settings tab).
         await Until(() => reloads == 2);
+
+        // Saved once, the settings on screen are the app state's: a changed theme still applies.
+        settings.Settings.UserTheme = UserTheme.Light;
+        events.GetEvent<SaveSettings>().Publish(true);
+        await Until(() => themes.Last() == UserTheme.Light);
     }
 
     [Fact]

@@ -18,10 +18,16 @@ public class ThemeManagerProxy
     public ApplicationTheme ActualApplicationTheme => ThemeManager.Current.ActualApplicationTheme;
 
     /// <summary>
+    /// The theme in use: the one last handed to the theme manager.
+    /// </summary>
+    public UserTheme Theme { get; private set; }
+
+    /// <summary>
     /// Default follows the Windows theme.
     /// </summary>
     public void UpdateApplicationTheme(UserTheme theme)
     {
+        Theme = theme;
         ThemeManager.Current.ApplicationTheme = theme switch
         {
             UserTheme.Light => ApplicationTheme.Light,

@@ -474,13 +474,11 @@ namespace Acars.Views.ViewModels
 
             _appConfig.Save();
 
-            _appService.SaveSettings(Settings);
+            // Compared with the theme in use: after the first save the app state's settings are
+            // Settings itself, so their theme always matches.
+            var doChangeTheme = ThemeManagerProxy.Current.Theme != Settings.UserTheme;
 
-            // The old theme must be read before _appStateManager.Settings is replaced, or the
-            // comparison would always match.
-            var doChangeTheme = false;
-            if (_appStateManager.Settings != null && (_appStateManager.Settings.UserTheme != Settings.UserTheme))
-                doChangeTheme = true;
+            _appService.SaveSettings(Settings);
 
             _appStateManager.Settings = Settings;
 
