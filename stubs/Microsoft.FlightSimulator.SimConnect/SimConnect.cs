@@ -102,7 +102,8 @@ namespace Microsoft.FlightSimulator.SimConnect
     /// <summary>
     /// The simulator side: a JSON file {"frames": [{"PLANE LATITUDE": 51.47, "TITLE": "...", ...}]}
     /// of simulation variables by name, in the units the client asks for (a frame lists only what
-    /// changes). Each ReceiveMessage takes the next frame; the last one stays. Without a loaded feed
+    /// changes), and the system events the frame raises ("events": ["Pause"]). Each ReceiveMessage
+    /// takes the next frame; the last one stays, its events raised once. Without a loaded feed
     /// the file named by the SIMCONNECT_SCENARIO environment variable is used, and with neither the
     /// simulator counts as not running.
     /// </summary>
@@ -112,6 +113,8 @@ namespace Microsoft.FlightSimulator.SimConnect
         private static int _next;
 
         internal static Dictionary<string, JsonElement> Current { get; } = new();
+
+        internal static List<string> Events { get; } = new();
 
         public static bool Loaded => _frames != null;
 
@@ -127,6 +130,7 @@ namespace Microsoft.FlightSimulator.SimConnect
 
         internal static void NextFrame()
         {
+            Events.Clear();
             if (_frames == null || _next >= _frames.Count)
             {
                 return;
@@ -134,6 +138,12 @@ namespace Microsoft.FlightSimulator.SimConnect
 
             foreach (var entry in _frames[_next++].EnumerateObject())
             {
+                if (entry.Name == "events")
+                {
+                    Events.AddRange(entry.Value.EnumerateArray().Select(e => e.GetString()));
+                    continue;
+                }
+
                 Current[entry.Name] = entry.Value;
             }
         }
@@ -166,6 +176,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         private readonly Dictionary<uint, Type> _structs = new();
         private readonly List<(uint Request, uint Define)> _onceRequests = new();
         private readonly Dictionary<uint, (uint Define, bool ChangedOnly, byte[] Last)> _periodicRequests = new();
+        private readonly Dictionary<string, uint> _systemEvents = new();
         private bool _opened;
         private bool _closed;
 
@@ -232,6 +243,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         public void SubscribeToSystemEvent(Enum EventID, string SystemEventName)
         {
             CheckOpen();
+            _systemEvents[SystemEventName] = Convert.ToUInt32(EventID);
         }
 
         public void TransmitClientEvent(uint ObjectID, Enum EventID, uint dwData, Enum GroupID, SIMCONNECT_EVENT_FLAG Flags)
@@ -241,8 +253,9 @@ namespace Microsoft.FlightSimulator.SimConnect
         }
 
         /// <summary>
-        /// Takes the next frame of the feed and raises the open event (first call), the one-off
-        /// requests (by type) and the per-frame requests (only on change when asked so).
+        /// Takes the next frame of the feed and raises the open event (first call), the subscribed
+        /// system events it names, the one-off requests (by type) and the per-frame requests (only
+        /// on change when asked so).
         /// </summary>
         public void ReceiveMessage()
         {
@@ -252,6 +265,11 @@ namespace Microsoft.FlightSimulator.SimConnect
             {
                 _opened = true;
                 OnRecvOpen?.Invoke(this, new SIMCONNECT_RECV_OPEN { szApplicationName = "SimConnect feed (" + _name + ")" });
+            }
+
+            foreach (var name in SimConnectFeed.Events.Where(_systemEvents.ContainsKey))
+            {
+                OnRecvEvent?.Invoke(this, new SIMCONNECT_RECV_EVENT { uEventID = _systemEvents[name] });
             }
 
             foreach (var (request, define) in _onceRequests.ToList())

@@ -176,6 +176,16 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
     }
 
     [Fact]
+    public void StartIsRefusedWithTheReasonWhenTheSimulatorIsNotRunning()
+    {
+        _controller.StartPirep(NewPirep());
+        WaitFor(() => _errors.Count > 0, "the refusal");
+
+        Assert.Equal("Connection to simulator failed: (Could not connect to AcarsConnect, make sure it's installed and up to date)", _errors[0]);
+        Assert.Empty(_phases);
+    }
+
+    [Fact]
     public void StartIsRefusedAwayFromTheDepartureAirport()
     {
         StartPlugin();
@@ -190,14 +200,18 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
     }
 
     [Fact]
-    public async Task AFlightCancelledOnTheWayIsCancelledOnTheServerAndDroppedLocally()
+    public async Task AFlightCancelledWhilePausedAtTopOfDescentIsCancelledOnTheServerAndDroppedLocally()
     {
         StartPlugin();
         var cleared = false;
         _events.GetEvent<ResetAndClearFlight>().Subscribe(_ => cleared = true);
         var pirep = NewPirep();
+        pirep.PauseAtTod = true;
+        pirep.PauseTodDistance = 30;
         _controller.StartPirep(pirep);
-        WaitFor(() => _phases.Contains(PirepState.Takeoff), "the takeoff");
+        // Enroute within 30 nm of the arrival: the plugin is told to pause, and the flight pauses.
+        WaitFor(() => _phases.Contains(PirepState.Paused), "the pause at top of descent");
+        Assert.Contains("PAUS", _plugin.Commands);
 
         _events.GetEvent<ControllerCancelFlight>().Publish(pirep);
         WaitFor(() => cleared, "the cancel");

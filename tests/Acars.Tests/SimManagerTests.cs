@@ -138,6 +138,10 @@ public class SimManagerTests : IDisposable
         Assert.Equal(1500.0, airborne.VerticalSpeedDbl);
         Assert.True(airborne.LandingLights && airborne.StrobeLights);
         Assert.False(airborne.TaxiLights);
+
+        // The simulator pauses; it sends no data while paused.
+        _sim.ReceiveSimConnectMessage();
+        Assert.Equal(2500.0, WaitForSample(d => d.Paused).PlaneAltitude);
     }
 
     [Fact]

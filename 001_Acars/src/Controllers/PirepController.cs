@@ -218,7 +218,7 @@ namespace Acars.Controllers
             bool connected;
             try
             {
-                connected = _simManager.Connect(connectionString);
+                connected = _simManager.Connect(connectionString, true);
             }
             catch (SimClientError ex)
             {

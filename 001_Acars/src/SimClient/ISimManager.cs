@@ -38,6 +38,6 @@ public interface ISimManager
 public enum SimEvent
 {
     PauseOn,
-    PAUSE_TOGGLE,
+    PAUSE_TOGGLE = PauseOn,
     ParkingBrakeToggle,
 }

@@ -563,6 +563,14 @@ namespace Acars.Views.ViewModels
                 }
                 , ThreadOption.UIThread);
 
+            // The running flight's time, as "2h 15m", on each tick of the app timer.
+            _events.GetEvent<EmitTimerTick>().Subscribe(_ =>
+                {
+                    if (_appStateManager.Pirep != null)
+                        TimeElapsed = $"{_appStateManager.Pirep.FlightTime / 60}h {_appStateManager.Pirep.FlightTime % 60}m";
+                }
+                , ThreadOption.UIThread);
+
             PropertyChanged += AcarsFormViewModel_PropertyChanged;
         }
 

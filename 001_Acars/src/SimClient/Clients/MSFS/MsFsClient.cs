@@ -689,8 +689,12 @@ public class MsFsClient : AbstractSimClient
         }
     }
 
+    /// <summary>
+    /// The simulator sends no data while paused, so the latest sample takes the pause at once.
+    /// </summary>
     protected void HandlePause(bool paused)
     {
+        _latestData.Paused = _isPaused = paused;
     }
 
     public override void CreateStartRequest()
