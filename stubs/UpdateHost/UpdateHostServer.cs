@@ -16,9 +16,9 @@ public static class UpdateHostServer
         var app = builder.Build();
         app.Urls.Add(url);
 
-        app.MapGet("/{env}/appcast.xml", (string env) =>
+        app.MapGet("/{env}/appcast.xml", () =>
             Results.Text(File.ReadAllText(Path.Combine(root, "appcast.xml")), "application/xml"));
-        app.MapGet("/{env}/config.tar.gz", async (string env) =>
+        app.MapGet("/{env}/config.tar.gz", async () =>
         {
             var archive = new MemoryStream();
             await using (var gzip = new GZipStream(archive, CompressionLevel.Optimal, true))
