@@ -47,9 +47,9 @@ namespace Acars
         public App()
         {
             // Logging comes first so every later start-up step, including a failed configuration
-            // load, can write to the log.
+            // load, can write to the log. The logger is set up again and error reporting is set up
+            // once the configuration has loaded, so both take its values.
             InitializeLogger();
-            InitializeErrorHandlers();
             InitializeCultures();
 
             Log.Info("===================================================");
@@ -68,6 +68,9 @@ namespace Acars
                 // on without it.
                 Environment.Exit(-1);
             }
+
+            InitializeLogger();
+            InitializeErrorHandlers();
 
             // Runs after configuration is loaded and before the startup transaction, so it is not
             // timed.

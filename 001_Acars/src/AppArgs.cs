@@ -36,14 +36,13 @@ namespace Acars
                     {
                         case "BID":
                         case "BIDS":
-                            // Assumes an id segment follows; "vmsacars:bid" with nothing after
-                            // throws IndexOutOfRangeException.
-                            result.BidId = argPart[1];
+                            // "vmsacars:bid" with no id segment after it leaves the id null.
+                            result.BidId = argPart.Length > 1 ? argPart[1] : null;
                             result.IsFilled = true;
                             return result;
                         case "FLIGHT":
                         case "FLIGHTS":
-                            result.FlightId = argPart[1];
+                            result.FlightId = argPart.Length > 1 ? argPart[1] : null;
                             result.IsFilled = true;
                             return result;
                     }

@@ -347,18 +347,23 @@ namespace Acars
                     return;
                 }
 
-                await semaphoreSlim.WaitAsync();
-
-                progressDialog = new ProgressBarDialog
+                // Set before waiting on the gate, so a close request that arrives meanwhile clears
+                // it and the dialog is then not shown.
+                var dialog = progressDialog = new ProgressBarDialog
                 {
                     Title = prop.Title,
                     Content = prop.Message,
                     Owner = Application.Current.MainWindow
                 };
 
+                await semaphoreSlim.WaitAsync();
+
                 try
                 {
-                    await progressDialog.ShowAsync();
+                    if (progressDialog == dialog)
+                    {
+                        await dialog.ShowAsync();
+                    }
                 }
                 finally
                 {
@@ -385,15 +390,14 @@ namespace Acars
             }
             catch { }
 
-            // Shutdown ends the process outright when no WinForms loop runs, with exit code 1 even
-            // on a normal close.
+            // Shutdown ends the process outright when no WinForms loop runs.
             if (System.Windows.Forms.Application.MessageLoop)
             {
                 System.Windows.Forms.Application.Exit();
             }
             else
             {
-                System.Environment.Exit(1);
+                System.Environment.Exit(0);
             }
         }
 

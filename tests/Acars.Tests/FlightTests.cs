@@ -222,7 +222,7 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
     }
 
     [Fact]
-    public async Task ASavedArrivedPirepIsResumedToItsSummaryAndFiled()
+    public async Task ASavedArrivedPirepIsResumedToItsSummaryAndFiledOnceItsFaresAreEntered()
     {
         var pirep = NewPirep();
         await _pirepService.StartPirep(pirep);
@@ -233,6 +233,13 @@ public class FlightTests : IClassFixture<AirlineApiFixture>, IDisposable
 
         _events.GetEvent<ControllerResumeFlight>().Publish(_pirepService.Load());
         WaitFor(() => _summary.PirepSummary.Contains("XDEP to XARR"), "the summary");
+        // A fare not yet entered stops the filing; once it is entered the report files.
+        var fare = new Fare { RemoteId = 1, Name = "Economy" };
+        _state.Pirep.Fares.Add(fare);
+        await _controller.FileReport(_state.Pirep);
+        Assert.Equal("All fares must be entered", Assert.Single(_errors));
+        Assert.False(filed);
+        fare.Value = "120";
         _events.GetEvent<ControllerFileReport>().Publish(_state.Pirep);
         WaitFor(() => filed, "the filing");
 

@@ -26,13 +26,13 @@ namespace Acars.Config
                     {
                         case "BID":
                         case "BIDS":
-                            appArgs.BidId = appArgsLogo[1];
+                            appArgs.BidId = appArgsLogo.Length > 1 ? appArgsLogo[1] : null;
                             appArgs.IsFilled = true;
                             return appArgs;
 
                         case "FLIGHT":
                         case "FLIGHTS":
-                            appArgs.FlightId = appArgsLogo[1];
+                            appArgs.FlightId = appArgsLogo.Length > 1 ? appArgsLogo[1] : null;
                             appArgs.IsFilled = true;
                             return appArgs;
                     }

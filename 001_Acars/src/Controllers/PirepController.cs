@@ -587,7 +587,12 @@ namespace Acars.Controllers
 
             try
             {
-                ValidateFares(pirep);
+                if (!ValidateFares(pirep))
+                {
+                    _appStateManager.ErrorMessage("All fares must be entered");
+                    return;
+                }
+
                 ValidatePirepFields(pirep);
             }
             catch (ValidationError ex)

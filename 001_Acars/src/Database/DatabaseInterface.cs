@@ -158,6 +158,7 @@ namespace Acars.Database
                 catch (Exception ex)
                 {
                     Log.Error(ex);
+                    throw;
                 }
             }
         }

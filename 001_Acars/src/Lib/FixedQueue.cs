@@ -5,8 +5,8 @@ using AcarsLib.Errors;
 namespace Acars.Lib
 {
     /// <summary>
-    /// Keeps at most Size items; when full, adding drops the oldest from the head. Add is locked,
-    /// but the read methods do not take the lock.
+    /// Keeps at most Size items; when full, adding drops the oldest from the head. Add and the
+    /// read methods take the same lock.
     /// </summary>
     public class FixedQueue<T>
     {
@@ -44,8 +44,11 @@ namespace Acars.Lib
 
         public (T first, T last) GetFirstLast()
         {
-            if (Queue.Count == 0) throw new NoItemsInQueue();
-            return (Queue.First.Value, Queue.Last.Value);
+            lock (_lock)
+            {
+                if (Queue.Count == 0) throw new NoItemsInQueue();
+                return (Queue.First.Value, Queue.Last.Value);
+            }
         }
 
         /// <summary>
@@ -55,10 +58,13 @@ namespace Acars.Lib
         /// </summary>
         public (T first, T last) GetFromIndex(int size)
         {
-            if (size > Queue.Count) return GetFirstLast();
-            var index = Queue.Count - size;
-            if (index < 0) return GetFirstLast();
-            return (Queue.ElementAt(index), Queue.Last.Value);
+            lock (_lock)
+            {
+                if (size > Queue.Count) return GetFirstLast();
+                var index = Queue.Count - size;
+                if (index < 0) return GetFirstLast();
+                return (Queue.ElementAt(index), Queue.Last.Value);
+            }
         }
     }
 }

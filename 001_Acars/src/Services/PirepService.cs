@@ -138,9 +138,8 @@ namespace Acars.Services
                     }
                     else
                     {
-                        // Order is 1 whenever an earlier differing entry exists and 0 otherwise;
-                        // it does not count positions.
-                        numAcarsData++;
+                        // Order is the position's place in the list, counting from 0.
+                        numAcarsData = pirep.Acars.Count;
                     }
                 }
             }

@@ -205,11 +205,21 @@ namespace Acars.Views
             // sees the loaded views.
             await Task.WhenAll(toWait);
 
-            _appService.CompleteApplicationConfigurationAfterLoad();
-            _events.GetEvent<WindowLoaded>().Publish(true);
+            // Bootstrap is not awaited, so a failure here is reported instead of being lost in
+            // its task.
+            try
+            {
+                _appService.CompleteApplicationConfigurationAfterLoad();
+                _events.GetEvent<WindowLoaded>().Publish(true);
 
-            // After everything is setup, try and load a pirep and attach to it as necessary
-            await CheckForPirepLoadOrResume();
+                // After everything is setup, try and load a pirep and attach to it as necessary
+                await CheckForPirepLoadOrResume();
+            }
+            catch (Exception x)
+            {
+                Log.Error(x, "Error completing start-up");
+                ShowErrorMessage(x.Message);
+            }
         }
 
         /// <summary>
@@ -485,19 +495,25 @@ namespace Acars.Views
                 return;
             }
 
-            // The semaphore is held for as long as the progress dialog is shown, so every other
-            // dialog waits until a close request hides it.
-            await SemaphoreSlim.WaitAsync();
-            _progressDialog = new ProgressBarDialog
+            // Set before waiting, so a close request that arrives meanwhile clears it and the
+            // dialog is then not shown.
+            var dialog = _progressDialog = new ProgressBarDialog
             {
                 Title = prop.Title,
                 Content = prop.Message,
                 Owner = Application.Current.MainWindow
             };
 
+            // The semaphore is held for as long as the progress dialog is shown, so every other
+            // dialog waits until a close request hides it.
+            await SemaphoreSlim.WaitAsync();
+
             try
             {
-                await _progressDialog.ShowAsync();
+                if (_progressDialog == dialog)
+                {
+                    await dialog.ShowAsync();
+                }
             }
             finally
             {
@@ -661,7 +677,7 @@ namespace Acars.Views
             else
             {
                 // Console app
-                Environment.Exit(1);
+                Environment.Exit(0);
             }
         }
 
@@ -778,22 +794,32 @@ namespace Acars.Views
 
         private async Task PromptForSceneryUpdateEvent(bool a)
         {
-            if (!CheckForSceneryUpdate())
+            try
             {
-                return;
+                if (!CheckForSceneryUpdate())
+                {
+                    return;
+                }
+
+                var scanned = await UserRequestReloadScenery();
+
+                if (scanned)
+                {
+                    return;
+                }
+
+                // Declining the rescan still loads the current database.
+                _airportDatabase.Load();
+                _appStateManager.AddLog($"Loaded {_airportDatabase.Airports.Count} airports");
             }
-
-            var scanned = await UserRequestReloadScenery();
-
-            if (scanned)
+            catch (IOException x)
             {
-                return;
+                ShowErrorMessage("Could not load database: " + x.Message);
             }
-
-            // Declining the rescan still loads the current database. Unlike the render path, an
-            // IOException here is not caught.
-            _airportDatabase.Load();
-            _appStateManager.AddLog($"Loaded {_airportDatabase.Airports.Count} airports");
+            catch (UnauthorizedAccessException x)
+            {
+                ShowErrorMessage("Could not load database: " + x.Message);
+            }
         }
 
         private async Task<bool> PromptForResumePirep(Pirep pirep)
@@ -864,6 +890,11 @@ namespace Acars.Views
                     {
                         System.Windows.MessageBox.Show("Could not load database: " + x.Message);
                         // A database that cannot be read ends the process after the message.
+                        Environment.Exit(0);
+                    }
+                    catch (UnauthorizedAccessException x)
+                    {
+                        System.Windows.MessageBox.Show("Could not load database: " + x.Message);
                         Environment.Exit(0);
                     }
 
