@@ -1,3 +1,4 @@
+using System.Globalization;
 using Acars.Models;
 using Acars.Services;
 using Prism.Events;
@@ -25,6 +26,23 @@ public class FlightPlanTests : IClassFixture<AirlineApiFixture>
         return path;
     }
 
+    /// <summary>
+    /// Runs a load on a system whose culture writes decimals with a comma; plans keep their dots.
+    /// </summary>
+    private static T WithDecimalComma<T>(Func<T> load)
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            return load();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     [Fact]
     public void XPlaneFmsFileGivesAirportsRouteAndCruiseLevel()
     {
@@ -41,7 +59,7 @@ public class FlightPlanTests : IClassFixture<AirlineApiFixture>
             1 KBOS ADES 20.000000 42.362972 -71.006417
             """);
 
-        var plan = new FlightService(null, null).LoadFlightPlanFromFile(path);
+        var plan = WithDecimalComma(() => new FlightService(null, null).LoadFlightPlanFromFile(path));
 
         Assert.Equal("KJFK", plan.DepartureAirportICAO);
         Assert.Equal("KBOS", plan.ArrivalAirportICAO);
@@ -66,9 +84,10 @@ public class FlightPlanTests : IClassFixture<AirlineApiFixture>
             0 ---- 0 0.000000 0.000000
             """);
 
-        var plan = new FlightService(null, null).LoadFlightPlanFromFile(path);
+        var plan = WithDecimalComma(() => new FlightService(null, null).LoadFlightPlanFromFile(path));
 
         Assert.Equal(("KJFK", "KBOS"), (plan.DepartureAirportICAO, plan.ArrivalAirportICAO));
+        Assert.Equal((40.639751, -71.006417), (plan.DepartureCoords.Latitude, plan.ArrivalCoords.Longitude));
         Assert.Equal("MERIT", plan.Route);
         Assert.Equal(12000, plan.CruiseAlt);
     }
@@ -89,10 +108,11 @@ public class FlightPlanTests : IClassFixture<AirlineApiFixture>
         client.CreateClient("", AcarsLib.Enums.ApiVersion.Default);
         var flight = await client.GetFlight("f1");
 
-        var plan = await new FlightService(null, client).LoadFromSimbrief(flight.SimBrief);
+        var plan = await WithDecimalComma(() => new FlightService(null, client).LoadFromSimbrief(flight.SimBrief));
 
         Assert.Equal("sb1", plan.SimbriefId);
         Assert.Equal(("KJFK", "KBOS"), (plan.DepartureAirportICAO, plan.ArrivalAirportICAO));
+        Assert.Equal((40.639751, -71.006417), (plan.DepartureCoords.Latitude, plan.ArrivalCoords.Longitude));
         Assert.Equal(new[] { "MERIT", "ORW" }, plan.Points.Select(p => p.Name));
         Assert.Equal(24000, plan.CruiseAlt);
         Assert.Equal(150, plan.PassengersCount);

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
+using System.Globalization;
 using Acars.ApiClient;
 using Acars.Database;
 using Acars.Events;
@@ -9,6 +10,7 @@ using Acars.Services;
 using Acars.Services.Interface;
 using Acars.Views.Components;
 using Acars.Views.ViewModels;
+using Acars.Views.ViewModels.Scriban;
 using Acars.Views.ViewModels.Validations;
 using AcarsLib.Enums;
 using AcarsLib.Interfaces;
@@ -124,6 +126,35 @@ public class ViewModelTests : IClassFixture<AirlineApiFixture>
         settings.Settings.UserTheme = UserTheme.Light;
         events.GetEvent<SaveSettings>().Publish(true);
         await Until(() => themes.Last() == UserTheme.Light);
+
+        // A scan that fails on a malformed runway file still closes the wait dialog.
+        var failed = new TaskCompletionSource();
+        events.GetEvent<ProgressShow>().Subscribe(p => { if (!p.Open) failed.TrySetResult(); });
+        File.WriteAllText(Path.Combine(folder, "Runways.xml"), "<data");
+        events.GetEvent<ResyncScenery>().Publish(true);
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        // MSFS keeps the folder picked for it.
+        settings.Settings.SimType = SimType.Msfs;
+        settings.Settings.FlightSimulatorPath = folder;
+        events.GetEvent<SaveSettings>().Publish(true);
+        await Until(() => app.LoadSettings().SimType == SimType.Msfs);
+        Assert.Equal(folder, app.LoadSettings().FlightSimulatorPath);
+    }
+
+    [Fact]
+    public void TheSummaryWritesItsDatesInEnglishOnAnyCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("05MAR2024", Formatter.FormatDate(new DateTime(2024, 3, 5, 12, 0, 0, DateTimeKind.Utc)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

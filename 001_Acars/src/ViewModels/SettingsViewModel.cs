@@ -520,6 +520,7 @@ namespace Acars.ViewModels
                 }
                 catch (FileNotFoundException e)
                 {
+                    _events.GetEvent<ProgressShow>().Publish(new ProgressProperty { Open = false });
                     if (Settings.SimType == AcarsLib.Enums.SimType.Msfs)
                     {
                         _appStateManager.ErrorMessage(e.Message);
@@ -530,16 +531,17 @@ namespace Acars.ViewModels
                         _appStateManager.ErrorMessage("File not found: " + e.Message);
                     }
 
-                    // On any caught error the progress dialog is never closed by this method.
                     return;
                 }
                 catch (IOException)
                 {
+                    _events.GetEvent<ProgressShow>().Publish(new ProgressProperty { Open = false });
                     _appStateManager.MessageBox("Scenery Sync Error", "Please close the simulator before scanning the scenery");
                     return;
                 }
                 catch (AcarsLib.Errors.SceneryFileMissing e)
                 {
+                    _events.GetEvent<ProgressShow>().Publish(new ProgressProperty { Open = false });
                     _appStateManager.MessageBox("Scenery Sync Error", e.Message);
                     return;
                 }

@@ -1,5 +1,6 @@
 using AcarsLib.Utils.Extensions;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -38,18 +39,18 @@ public class SimbriefParser : AbstractFlightPlanParser
             var units = GetNestedValue(ref root, "params", "units").ToUpper();
             plan.FlightId = GetNestedValue(ref root, "general", "flight_number");
             plan.DepartureAirportICAO = GetNestedValue(ref root, "origin", "icao_code");
-            plan.DepartureCoords = new GeoCoordinate(Convert.ToDouble(GetNestedValue(ref root, "origin", "pos_lat")),
-                Convert.ToDouble(GetNestedValue(ref root, "origin", "pos_long")));
+            plan.DepartureCoords = new GeoCoordinate(Convert.ToDouble(GetNestedValue(ref root, "origin", "pos_lat"), CultureInfo.InvariantCulture),
+                Convert.ToDouble(GetNestedValue(ref root, "origin", "pos_long"), CultureInfo.InvariantCulture));
             plan.ArrivalAirportICAO = GetNestedValue(ref root, "destination", "icao_code");
-            plan.ArrivalCoords = new GeoCoordinate(Convert.ToDouble(GetNestedValue(ref root, "destination", "pos_lat")),
-                Convert.ToDouble(GetNestedValue(ref root, "destination", "pos_long")));
+            plan.ArrivalCoords = new GeoCoordinate(Convert.ToDouble(GetNestedValue(ref root, "destination", "pos_lat"), CultureInfo.InvariantCulture),
+                Convert.ToDouble(GetNestedValue(ref root, "destination", "pos_long"), CultureInfo.InvariantCulture));
             plan.Briefing = GetNestedValue(ref root, "text", "plan_html");
             ParseFlightRoute(ref plan, ref root);
             ParseFlightFields(ref plan, ref root);
             // Only XmlException is caught below. FormatException or ArgumentNullException from
             // int.Parse or double.Parse reaches the caller without being logged here.
             plan.PassengersCount = int.Parse(GetNestedValue(ref root, "general", "passengers"));
-            plan.CargoWeight = double.Parse(GetNestedValue(ref root, "weights", "cargo"));
+            plan.CargoWeight = double.Parse(GetNestedValue(ref root, "weights", "cargo"), CultureInfo.InvariantCulture);
 
             // Cargo is stored in pounds. KGS input is converted, for example 1000 kg becomes
             // 2204.62 lb. Any other unit value is kept as read.

@@ -97,7 +97,7 @@ namespace Acars.Flightplans.Parsers
                 var line = stream.ReadLine();
 
                 //Skip empty lines and comment lines (starting with ##)
-                if (line == null || string.IsNullOrEmpty(line)) continue;
+                if (string.IsNullOrWhiteSpace(line)) continue;
                 // Split into at most two parts: the entry type code, then the rest of the line for
                 // the regex.
                 var substr = line.Split(Delim, 2, StringSplitOptions.RemoveEmptyEntries);
@@ -115,8 +115,8 @@ namespace Acars.Flightplans.Parsers
                     {
                         _plan.DepartureAirportICAO = match.Groups["id"].Value;
                         _plan.DepartureCoords = new GeoCoordinatePortable.GeoCoordinate(
-                            Convert.ToDouble(match.Groups["lat"].Value),
-                            Convert.ToDouble(match.Groups["lon"].Value)
+                            match.Groups["lat"].Value.ToDouble(),
+                            match.Groups["lon"].Value.ToDouble()
                             );
                         first = false;
                     }
@@ -124,8 +124,8 @@ namespace Acars.Flightplans.Parsers
                     {
                         _plan.ArrivalAirportICAO = match.Groups["id"].Value;
                         _plan.ArrivalCoords = new GeoCoordinatePortable.GeoCoordinate(
-                            Convert.ToDouble(match.Groups["lat"].Value),
-                            Convert.ToDouble(match.Groups["lon"].Value)
+                            match.Groups["lat"].Value.ToDouble(),
+                            match.Groups["lon"].Value.ToDouble()
                             );
                     }
                 }
@@ -140,7 +140,7 @@ namespace Acars.Flightplans.Parsers
                     };
 
                     // Find Max alt in waypoint list
-                    var alt = double.Parse(match.Groups["alt"].Value);
+                    var alt = match.Groups["alt"].Value.ToDouble();
                     // Only non-airport waypoints count toward cruise level. With none, or only
                     // negative altitudes, it stays 0.
                     if (alt > cruisingAlt)
@@ -166,7 +166,7 @@ namespace Acars.Flightplans.Parsers
                 var line = stream.ReadLine();
 
                 //Skip empty lines and comment lines (starting with ##)
-                if (line == null || string.IsNullOrEmpty(line)) continue;
+                if (string.IsNullOrWhiteSpace(line)) continue;
                 var substr = line.Split(Delim, 2, StringSplitOptions.RemoveEmptyEntries);
                 if (substr[0] == "##") continue;
 
@@ -195,16 +195,16 @@ namespace Acars.Flightplans.Parsers
                                 string icao = match.Groups["id"].Value;
                                 _plan.DepartureAirportICAO = icao;
                                 _plan.DepartureCoords = new GeoCoordinatePortable.GeoCoordinate(
-                                    Convert.ToDouble(match.Groups["lat"].Value),
-                                    Convert.ToDouble(match.Groups["lon"].Value)
+                                    match.Groups["lat"].Value.ToDouble(),
+                                    match.Groups["lon"].Value.ToDouble()
                                 );
                                 break;
                             case "ADES":
                                 string icaoA = match.Groups["id"].Value;
                                 _plan.ArrivalAirportICAO = icaoA;
                                 _plan.ArrivalCoords = new GeoCoordinatePortable.GeoCoordinate(
-                                    Convert.ToDouble(match.Groups["lat"].Value),
-                                    Convert.ToDouble(match.Groups["lon"].Value)
+                                    match.Groups["lat"].Value.ToDouble(),
+                                    match.Groups["lon"].Value.ToDouble()
                                 );
                                 break;
                         }
@@ -222,7 +222,7 @@ namespace Acars.Flightplans.Parsers
                         _plan.AddPoint(point);
 
                         // Find Max alt in waypoint list
-                        var alt = double.Parse(match.Groups["alt"].Value);
+                        var alt = match.Groups["alt"].Value.ToDouble();
                         if (alt > cruisingAlt)
                         {
                             cruisingAlt = checked((int)alt);

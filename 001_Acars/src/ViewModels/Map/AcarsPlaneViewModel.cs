@@ -68,8 +68,8 @@ namespace Acars.ViewModels.Map
 
             Pirep = pirep;
             Rotation = Pirep.Position.Heading;
-            // Assumes User, Airline and Aircraft are set, unlike the guarded getters above.
-            DescriptionText = Pirep.User.Ident + " " + Pirep.User.Name + "\n" +
+            // A pin without a user leaves its part blank; Airline and Aircraft are assumed set.
+            DescriptionText = Pirep.User?.Ident + " " + Pirep.User?.Name + "\n" +
                               Pirep.Airline.ICAO + Pirep.FlightNumber + " " + Pirep.Aircraft.Name + "\n" +
                               $"{Pirep.Position.Altitude} {Pirep.Position.GroundSpeed}\n" +
                               Pirep.DepartureIcao + " " + Pirep.ArrivalIcao;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Acars.Rules;
 using CommonServiceLocator;
 using Scriban.Runtime;
@@ -13,7 +14,7 @@ namespace Acars.ViewModels.Scriban
         public static string FormatDate(DateTime dt)
         {
             // Converted to UTC first; for example 5 March 2021 gives "05MAR2021".
-            return dt.ToUniversalTime().ToString("ddMMMyyyy").ToUpper();
+            return dt.ToUniversalTime().ToString("ddMMMyyyy", CultureInfo.InvariantCulture).ToUpper();
         }
 
         public static string FormatTime(DateTime dt)

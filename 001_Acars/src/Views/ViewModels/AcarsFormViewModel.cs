@@ -934,8 +934,8 @@ namespace Acars.Views.ViewModels
 
                         // Load factor and variance are percentages; e.g. factor 80, variance 10
                         // draws from 70 up to 90, since the upper bound of Random.Next is
-                        // exclusive and the +1 makes 90 reachable.
-                        var lower_bound = (int)(_flight.LoadFactor - _flight.LoadFactorVariance);
+                        // exclusive and the +1 makes 90 reachable. The draw never goes below 0.
+                        var lower_bound = Math.Max(0, (int)(_flight.LoadFactor - _flight.LoadFactorVariance));
 
                         var upper_bound = (int)(_flight.LoadFactor + _flight.LoadFactorVariance + 1);
                         // A negative variance can invert the bounds, and Random.Next would throw,
@@ -1193,7 +1193,12 @@ namespace Acars.Views.ViewModels
                 Fields = new ObservableCollection<PirepField>();
             }
 
-            // Flight fields are appended to the current list, not replacing it.
+            // Flight fields are appended to the current list, in place of the previous flight's.
+            foreach (var stale in Fields.Where(f => f.FromFlight).ToList())
+            {
+                Fields.Remove(stale);
+            }
+
             if (flight.Fields != null && flight.Fields.Count > 0)
             {
                 foreach(var field in flight.Fields)

@@ -390,7 +390,9 @@ namespace Acars.Views.ViewModels
 
                     break;
                 case SimType.Msfs:
-                    Settings.FlightSimulatorPath = "some path";
+                    // MSFS needs no folder; a placeholder keeps an empty one from reading as unset.
+                    if (string.IsNullOrWhiteSpace(Settings.FlightSimulatorPath))
+                        Settings.FlightSimulatorPath = "some path";
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -621,6 +623,13 @@ namespace Acars.Views.ViewModels
                 {
                     _events.GetEvent<ProgressShow>().Publish(new ProgressProperty { Open = false });
                     Log.Error("SceneryFileMissing: " + e.Message);
+                    _appStateManager.MessageBox("Scenery Sync Error", e.Message);
+                    return;
+                }
+                catch (Exception e)
+                {
+                    _events.GetEvent<ProgressShow>().Publish(new ProgressProperty { Open = false });
+                    Log.Error("Scenery sync failed: " + e.Message);
                     _appStateManager.MessageBox("Scenery Sync Error", e.Message);
                     return;
                 }

@@ -24,8 +24,8 @@ public static class MapUtils
     /// </summary>
     public static IGeometry SplitLineForIdl(List<Point> points)
     {
-        // Crossings are found on lon/lat points, while the pieces are cut from the input list;
-        // both lists share the same indices.
+        // Crossings are found on lon/lat points, and the pieces are cut from the same list, so the
+        // border points are computed in degrees.
         List<Point> normalizedPoints = NormalizePoints(points);
 
         var crossingIndex = CrossingPoints(normalizedPoints);
@@ -38,7 +38,7 @@ public static class MapUtils
         var partialPoints = new List<List<Point>>();
 
         // Fist part of the line
-        var part = points.GetRange(0,crossingIndex[0] + 1);
+        var part = normalizedPoints.GetRange(0,crossingIndex[0] + 1);
         // Each crossing index is the last point before the jump, so every piece ends at a
         // crossing.
         if ( part.Count != 0 ) partialPoints.Add(part);
@@ -46,7 +46,7 @@ public static class MapUtils
         // Case of multiple cross
         for (var i = 1; i < crossingIndex.Count ; i++)
         {
-            part = points.GetRange(crossingIndex[i-1] + 1, crossingIndex[i] - crossingIndex[i-1]);
+            part = normalizedPoints.GetRange(crossingIndex[i-1] + 1, crossingIndex[i] - crossingIndex[i-1]);
             if ( part.Count != 0 ) partialPoints.Add(part);
         }
 
@@ -58,7 +58,7 @@ public static class MapUtils
             var len = points.Count - 1 - lastIndex;
             if ( len > 0)
             {
-                part = points.GetRange(lastIndex + 1, len);
+                part = normalizedPoints.GetRange(lastIndex + 1, len);
                 if ( part.Count != 0 ) partialPoints.Add(part);
             }
         }

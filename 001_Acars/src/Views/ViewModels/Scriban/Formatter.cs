@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Acars.Rules;
 using Scriban.Runtime;
 using Prism.Ioc;
@@ -12,9 +13,8 @@ namespace Acars.Views.ViewModels.Scriban
     {
         public static string FormatDate(DateTime dt)
         {
-            // E.g. 5 Mar 2024 gives "05MAR2024". The month abbreviation follows the current
-            // culture.
-            return dt.ToUniversalTime().ToString("ddMMMyyyy").ToUpper();
+            // E.g. 5 Mar 2024 gives "05MAR2024", in English on every culture.
+            return dt.ToUniversalTime().ToString("ddMMMyyyy", CultureInfo.InvariantCulture).ToUpper();
         }
 
         public static string FormatTime(DateTime dt)
