@@ -1,3 +1,4 @@
+using System.Globalization;
 using Acars.Models;
 using Acars.Utils;
 using AcarsLib.Enums;
@@ -48,7 +49,9 @@ public class AirportDatabaseTests
     {
         var root = TempFolder();
         AirportDb.MsFsInstallPath = root;
-        AirportDb.MsFsContentRoot = root;
+        AirportDb.MsFsContentRoot = null;
+        var userCfg = Path.Combine(root, "UserCfg.opt");
+        File.WriteAllText(userCfg, $"InstalledPackagesPath \"{root}\"\n");
         var package = Path.Combine(root, "Community", "test-airport");
         Directory.CreateDirectory(Path.Combine(package, "scenery"));
         File.WriteAllText(Path.Combine(package, "layout.json"),
@@ -59,7 +62,12 @@ public class AirportDatabaseTests
         Directory.CreateDirectory(Path.Combine(root, "Official", "OneStore", "fs-base"));
         var settings = new Settings { SimType = SimType.Msfs, FlightSimulatorPath = "some path" };
 
-        var airport = ScanAndLoad(settings, "EGXX");
+        // The running simulator holds its config open.
+        FsAirport airport;
+        using (new FileStream(userCfg, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            airport = ScanAndLoad(settings, "EGXX");
+        }
         var db = Database(settings);
         db.Load();
 
@@ -78,6 +86,36 @@ public class AirportDatabaseTests
         Directory.CreateDirectory(other);
         File.WriteAllText(Path.Combine(other, "layout.json"), "{\"content\":[{\"path\":\"b.bgl\"}]}");
         Assert.True(db.IsSceneryModified(SimType.Msfs));
+    }
+
+    [Fact]
+    public void PlayerPositionFindsItsGateAndRunwayDistance()
+    {
+        var gateA = new FsGate { ID = "A", Location = new FsLatLonPoint(51.5, -0.5), RadiusMetres = 20 };
+        var gateB = new FsGate { ID = "B", Location = new FsLatLonPoint(51.5, -0.49), RadiusMetres = 20 };
+        var airport = new FsAirport { Location = new FsLatLonPoint(51.5, -0.5), Gates = { gateA, gateB } };
+
+        // From gate B to 5 m beside gate A, earlier in the list.
+        airport.UpdateLocations(gateB.Location, 0);
+        airport.UpdateLocations(gateA.Location.OffsetByMetres(0, 5), 0);
+        Assert.Same(gateA, airport.Gates.GetPlayerGate());
+
+        var start = new FsLatLonPoint(51.5, -0.5);
+        var runway = new FsRunway { StartLocation = start, LengthFeet = 6000, HeadingMagnetic = 90,
+            Bounds = FsLatLonQuadrilateral.ForRunway(start, 90, 150, 6000) };
+        // 2000 ft north of the centre line, where a 1000 ft crossing line meets no runway.
+        Assert.Equal(2000, runway.GetDistanceFromCenterLineUsingFsLatLon(runway.RunwayCenter.OffsetByFeet(0, 2000)), 0);
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Matches(@"^\[-0\.\d+, 51\.\d+\],", runway.GeoJsonBounds);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -14,8 +14,8 @@ public class BglReaderTests
     private static uint PackLatitude(double lat) => (uint)((90.0 - lat) * 2 * 0x10000000 / 180.0);
 
     /// <summary>
-    /// One airport section with one airport: its name, runway 09L/27R, a start on 09L and one
-    /// parking spot (Gate B 12, a medium gate).
+    /// One airport section with one airport: its name, runway 09L/27R (5 m below sea level), a
+    /// start on 09L and one parking spot (Gate B 12, a medium gate).
     /// </summary>
     internal static string WriteBgl(string path = null)
     {
@@ -75,7 +75,7 @@ public class BglReaderTests
         w.Write(0u);
         w.Write(PackLongitude(-0.5));
         w.Write(PackLatitude(51.5));
-        w.Write(25000u);
+        w.Write(-5000);
         w.Write(2000f);
         w.Write(45f);
         w.Write(90f);
@@ -114,6 +114,8 @@ public class BglReaderTests
         var path = WriteBgl();
         try
         {
+            // The simulator may hold the file open while it is read.
+            using var simulator = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             using var reader = new BglReader(path);
 
             var section = Assert.Single(reader.Sections);
@@ -134,6 +136,7 @@ public class BglReaderTests
             Assert.Equal("09L", runway.PrimaryName);
             Assert.Equal("27R", runway.SecondaryName);
             Assert.Equal(2000.0, runway.Length);
+            Assert.Equal(-5.0, runway.Altitude, 3);
 
             var start = Assert.IsType<SubRecordAirportStart>(Assert.Single(airport.SubRecords));
             Assert.Equal(9, start.RunwayNumber);
@@ -149,5 +152,40 @@ public class BglReaderTests
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public void LocalizedStringsAreReadWhileTheSimulatorHoldsThePack()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), $"fs-base-{Guid.NewGuid():N}");
+        Directory.CreateDirectory(folder);
+        var pack = Path.Combine(folder, "en-US.locPak");
+        File.WriteAllText(pack, "{\"LocalisationPackage\":{\"Strings\":{\"TT:AIRPORT.EGXX\":\"Test Field\"}}}");
+
+        using var simulator = new FileStream(pack, FileMode.Open, FileAccess.Read, FileShare.Read);
+        Assert.Equal("Test Field", new LocalizedStrings(folder).GetStringValue("TT:AIRPORT.EGXX"));
+    }
+
+    [Fact]
+    public void CoordinatesAndPagesAreFormattedAsShown()
+    {
+        BglData.CoordinatesFormattage = BglData.CoordinatesFormat.MinuteDecimal;
+        try
+        {
+            // Between 0 and -1 degree the whole degrees are 0; the hemisphere still follows the sign.
+            Assert.StartsWith("W000 ", BglData.Longitude(-0.5));
+            Assert.StartsWith("S00 ", BglData.Latitude(-0.5));
+        }
+        finally
+        {
+            BglData.CoordinatesFormattage = BglData.CoordinatesFormat.Decimal;
+        }
+        // Seconds that round up to 60 carry into 24 degrees, which stays 24.
+        Assert.Equal(24, BglData.DegToParts(23.999999, out _, out _));
+
+        var page = new PageData();
+        page.AddChild(new PageData());
+        page.AddChildren(new List<PageData> { new(), new() });
+        Assert.Equal(new[] { 0, 1, 2 }, page.ChildrenPages.Select(p => p.ChildIndex));
     }
 }

@@ -620,11 +620,11 @@ namespace Acars.AirportDatabase
                     return _msFsContentRoot;
                 }
                 // The packages path is read from the InstalledPackagesPath line of the config
-                // file. Its quotes are stripped, and the result is cached. The file is opened with
-                // read-write access, so a lock held by another process makes this throw.
+                // file. Its quotes are stripped, and the result is cached. The file is opened for
+                // reading only, so the simulator may hold it open.
                 var genericConfigFile = MsFsInstallPath / Configuration.Values.Sim.MsFs.ConfigFileName;
                 Log.Info($"Found UserOpt file in {genericConfigFile}");
-                using (var f = File.Open(genericConfigFile, FileMode.Open, FileAccess.ReadWrite))
+                using (var f = File.Open(genericConfigFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var streamReader = new StreamReader(f))
                 {
                     if (streamReader == null)

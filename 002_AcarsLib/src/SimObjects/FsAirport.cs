@@ -170,14 +170,10 @@ namespace AcarsLib.SimObjects
                 gate.BearingToTrue = location.BearingTo(gate.Location);
                 gate.BearingToMagnetic = gate.BearingToTrue - magVar;
 
-                // The loop stops at the first gate the player is at, so gates further down the
-                // list keep their old distances and flags.
+                // Every gate is updated, so one the player has left loses its flag; when the
+                // player is at several, GetPlayerGate picks the nearest.
                 gate.IsPlayerAtGate = isPlayerOnGround && gate.DistanceMetres < 1000 &&
                                       gate.DistanceMetres <= gate.RadiusMetres;
-                if (gate.IsPlayerAtGate)
-                {
-                    break;
-                }
             }
             foreach (var helipad in Helipads)
             {

@@ -4,6 +4,7 @@ using GeoCoordinatePortable;
 using LiteDB;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace AcarsLib.SimObjects
@@ -217,11 +218,11 @@ namespace AcarsLib.SimObjects
         /// </summary>
         [BsonIgnore]
         public string GeoJsonBounds =>
-            string.Format("[{0}, {1}],", Bounds.NW.Longitude.DecimalDegrees, Bounds.NW.Latitude.DecimalDegrees) +
-            string.Format("[{0}, {1}],", Bounds.NE.Longitude.DecimalDegrees, Bounds.NE.Latitude.DecimalDegrees) +
-            string.Format("[{0}, {1}],", Bounds.SE.Longitude.DecimalDegrees, Bounds.SE.Latitude.DecimalDegrees) +
-            string.Format("[{0}, {1}],", Bounds.SW.Longitude.DecimalDegrees, Bounds.SW.Latitude.DecimalDegrees) +
-            string.Format("[{0}, {1}]",  Bounds.NW.Longitude.DecimalDegrees, Bounds.NW.Latitude.DecimalDegrees);
+            string.Format(CultureInfo.InvariantCulture, "[{0}, {1}],", Bounds.NW.Longitude.DecimalDegrees, Bounds.NW.Latitude.DecimalDegrees) +
+            string.Format(CultureInfo.InvariantCulture, "[{0}, {1}],", Bounds.NE.Longitude.DecimalDegrees, Bounds.NE.Latitude.DecimalDegrees) +
+            string.Format(CultureInfo.InvariantCulture, "[{0}, {1}],", Bounds.SE.Longitude.DecimalDegrees, Bounds.SE.Latitude.DecimalDegrees) +
+            string.Format(CultureInfo.InvariantCulture, "[{0}, {1}],", Bounds.SW.Longitude.DecimalDegrees, Bounds.SW.Latitude.DecimalDegrees) +
+            string.Format(CultureInfo.InvariantCulture, "[{0}, {1}]",  Bounds.NW.Longitude.DecimalDegrees, Bounds.NW.Latitude.DecimalDegrees);
 
         // You may think this is SO super slow compared to var x^2...
         // Read here: http://www.codeproject.com/Articles/5859/Fastest-Power-Function-for-C
@@ -299,9 +300,9 @@ namespace AcarsLib.SimObjects
 
             var test = playerParallelToRunway.GetIntersection(runwayCenterLineSeg);
 
-            // Reads test.Value without a check, so when there is no intersection this throws
-            // rather than returning a distance.
-            return playerPosition.DistanceFromInFeet(test.Value);
+            // With no intersection (the player beyond a runway end or over 1000 ft off the line),
+            // the distance comes from the triangle method, which measures to the extended line.
+            return test.HasValue ? playerPosition.DistanceFromInFeet(test.Value) : GetDistanceFromCenterLine(playerPosition);
         }
 
         /// <summary>

@@ -57,13 +57,14 @@ namespace AcarsLib.Utils
             else if (minutes <= 600) range = "9-10hr";
             else if (minutes <= 660) range = "10-11hr";
             else if (minutes <= 720) range = "11-12hr";
-            else if (minutes <= 780) range = "13-14hr";
-            else if (minutes <= 840) range = "14-15hr";
-            else if (minutes <= 900) range = "15-16hr";
-            else if (minutes <= 960) range = "16-17hr";
-            else if (minutes <= 1020) range = "17-18hr";
-            else if (minutes <= 1080) range = "18-19hr";
-            else if (minutes <= 1140) range = "19-20hr";
+            else if (minutes <= 780) range = "12-13hr";
+            else if (minutes <= 840) range = "13-14hr";
+            else if (minutes <= 900) range = "14-15hr";
+            else if (minutes <= 960) range = "15-16hr";
+            else if (minutes <= 1020) range = "16-17hr";
+            else if (minutes <= 1080) range = "17-18hr";
+            else if (minutes <= 1140) range = "18-19hr";
+            else if (minutes <= 1200) range = "19-20hr";
             else range = "> 20hr";
 
             return range;
@@ -89,7 +90,7 @@ namespace AcarsLib.Utils
  
             // 4.
             // Don't allow out of range values.
-            if (dayDiff < 0 || dayDiff >= 31)
+            if (dayDiff < 0 || secDiff < 0 || dayDiff >= 31)
             {
                 return null;
             }

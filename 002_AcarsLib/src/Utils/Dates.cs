@@ -7,7 +7,7 @@ namespace AcarsLib.Utils
     {
         public static string ToIso8601(DateTime dt)
         {
-            return dt.ToUniversalTime().ToString(@"yyyy'-'MM'-'dd'T'HH':'mm':'ss.FFFFFFFK", CultureInfo.CurrentCulture);
+            return dt.ToUniversalTime().ToString(@"yyyy'-'MM'-'dd'T'HH':'mm':'ss.FFFFFFFK", CultureInfo.InvariantCulture);
         }
 
         public static string GetPrettyDate(DateTime d)
@@ -26,7 +26,7 @@ namespace AcarsLib.Utils
 
             // 4.
             // Don't allow out of range values.
-            if (dayDiff < 0 || dayDiff >= 31) {
+            if (dayDiff < 0 || secDiff < 0 || dayDiff >= 31) {
                 return null;
             }
 

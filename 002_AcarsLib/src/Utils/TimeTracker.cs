@@ -132,9 +132,9 @@ namespace AcarsLib.Utils
             {
                 span = span.Add(pair.ElapsedTime());
             }
-            // Pauses are taken off only when includePaused is true. For example, 2 h of pairs
+            // Pauses are taken off unless includePaused is true. For example, 2 h of pairs
             // minus 15 min of pauses gives 1 h 45 min.
-            return span - (includePaused ? TotalPauseTime : TimeSpan.Zero);
+            return span - (includePaused ? TimeSpan.Zero : TotalPauseTime);
         }
 
         private void LogPairs()

@@ -4,10 +4,10 @@ namespace AcarsLib.Utils
 {
     public static class WindowsVersion
     {
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct OsVersionInfo
         {
-            private readonly uint OsVersionInfoSize;
+            internal uint OsVersionInfoSize;
             internal readonly uint MajorVersion;
             internal readonly uint MinorVersion;
             private readonly uint BuildNumber;
@@ -25,21 +25,20 @@ namespace AcarsLib.Utils
         /// RtlGetVersion reports the real OS version, whatever the compatibility manifest says.
         /// </summary>
         [DllImport("ntdll.dll", SetLastError = true)]
-        internal static extern uint RtlGetVersion(out OsVersionInfo versionInformation);
+        internal static extern uint RtlGetVersion(ref OsVersionInfo versionInformation);
 
         public static string GetVersion()
         {
-            // The size field is never filled in before the call, so the result depends on how the
-            // API handles that field.
-            OsVersionInfo ver;
-            RtlGetVersion(out ver);
+            // The size field is filled in before the call, as the API requires.
+            var ver = new OsVersionInfo { OsVersionInfoSize = (uint)Marshal.SizeOf<OsVersionInfo>() };
+            RtlGetVersion(ref ver);
             return ver.ToString();
         }
 
         public static bool UnderWindows10()
         {
-            OsVersionInfo ver;
-            RtlGetVersion(out ver);
+            var ver = new OsVersionInfo { OsVersionInfoSize = (uint)Marshal.SizeOf<OsVersionInfo>() };
+            RtlGetVersion(ref ver);
             // True for any major version below 10.
             return ver.MajorVersion < 10;
         }

@@ -35,13 +35,21 @@ namespace AcarsLib.SimObjects.BglReader
         /// </summary>
         public BglReader(string filePath)
         {
-            // FileMode.Open with the default share mode keeps the file locked while the reader
-            // lives; Dispose releases it.
-            _stream = File.Open(filePath, FileMode.Open);
+            // Opened for reading only, letting the simulator keep it open too; Dispose releases it.
+            _stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             _reader = new BinaryReader(_stream);
 
             _header = new BglHeader();
-            _header.Read(_reader);
+            try
+            {
+                _header.Read(_reader);
+            }
+            catch
+            {
+                // A file that is not a BGL leaves no reader to dispose, so it is closed here.
+                Dispose();
+                throw;
+            }
 
             Sections = new List<Section>();
             // First pass reads every section entry in header order, because entries follow one

@@ -26,7 +26,7 @@ namespace AcarsLib.SimObjects.BglReader
                 return;
             }
 
-            using (Stream s = File.Open(Path.Combine(fsBaseFolder, "en-US.locPak"), FileMode.Open))
+            using (Stream s = File.Open(Path.Combine(fsBaseFolder, "en-US.locPak"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (StreamReader sr = new StreamReader(s))
             using (JsonReader reader = new JsonTextReader(sr))
             {

@@ -101,7 +101,7 @@ namespace AcarsLib.SimObjects.BglReader.Records
 
             this.TowerLongitude = Utility.IntToLongitude(fileReader.ReadUInt32());
             this.TowerLatitude = Utility.IntToLatitude(fileReader.ReadUInt32());
-            this.TowerAltitude = fileReader.ReadUInt32() / 1000.0;
+            this.TowerAltitude = fileReader.ReadInt32() / 1000.0;
 
             MagneticVariation = fileReader.ReadSingle();
             // Values above 180 wrap to negative, so 350 becomes -10.

@@ -158,7 +158,7 @@ namespace AcarsLib.SimObjects.BglReader.Records
             Longitude = Utility.IntToLongitude(fileReader.ReadUInt32());
             Latitude = Utility.IntToLatitude(fileReader.ReadUInt32());
             // Millimeters to meters.
-            Altitude = fileReader.ReadUInt32() / 1000.0;
+            Altitude = fileReader.ReadInt32() / 1000.0;
 
             
             Length = fileReader.ReadSingle();

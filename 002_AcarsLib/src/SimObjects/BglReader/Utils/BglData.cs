@@ -71,8 +71,8 @@ namespace AcarsLib.SimObjects.BglReader.Utils
                 {
                     min = 0;
                     whole = whole + 1;
-                    // Degrees wrap to 0 at 24 after a carry.
-                    if (whole == 24)
+                    // Degrees wrap to 0 at 360 after a carry.
+                    if (whole == 360)
                     {
                         whole = 0;
                     }
@@ -167,13 +167,13 @@ namespace AcarsLib.SimObjects.BglReader.Utils
             switch (CoordinatesFormattage)
             {
                 case CoordinatesFormat.MinuteDecimal:
-                    // Hemisphere comes from the sign of the whole degrees, so a value between 0
-                    // and −1 degree prints as E.
+                    // Hemisphere comes from the sign of the value, so a value between 0 and −1
+                    // degree, whose whole degrees are 0, prints as W.
                     return string.Format("{2}{0:D3} {1}", System.Math.Abs(d), Utility.DoubleToString(m + s / 60, 4),
-                        (System.Math.Sign(d) < 0 ? "W" : "E"));
+                        (System.Math.Sign(longValue) < 0 ? "W" : "E"));
                 case CoordinatesFormat.SecondDecimal:
                     return (string.Format("{3}{0:D3} {1:00} {2}", System.Math.Abs(d), m, Utility.DoubleToString(s, 2),
-                        (System.Math.Sign(d) < 0 ? "W" : "E")));
+                        (System.Math.Sign(longValue) < 0 ? "W" : "E")));
                 default:
                     return Utility.DoubleToString(longValue, 7);
             }
@@ -193,13 +193,13 @@ namespace AcarsLib.SimObjects.BglReader.Utils
                 switch (CoordinatesFormattage)
                 {
                     case CoordinatesFormat.MinuteDecimal:
-                        // Hemisphere comes from the whole degrees, so a latitude between 0 and −1
-                        // prints as N.
+                        // Hemisphere comes from the sign of the value, so a latitude between 0 and
+                        // −1 prints as S.
                         return (string.Format("{2}{0:D2} {1}", System.Math.Abs(d), Utility.DoubleToString(m + s / 60, 4),
-                            (System.Math.Sign(d) < 0 ? "S" : "N")));
+                            (System.Math.Sign(latValue) < 0 ? "S" : "N")));
                     case CoordinatesFormat.SecondDecimal:
                         return (string.Format("{3}{0:D2} {1:00} {2}", System.Math.Abs(d), m,
-                            Utility.DoubleToString(s, 2), (System.Math.Sign(d) < 0 ? "S" : "N")));
+                            Utility.DoubleToString(s, 2), (System.Math.Sign(latValue) < 0 ? "S" : "N")));
                 }
             }
             // Decimal format and any unknown format both fall through to seven decimals.

@@ -60,9 +60,9 @@ namespace AcarsLib.SimObjects.BglReader.Utils
             for(int i=0;i<children.Count;i++)
             {            
                 children[i].ParentPage = this;
-                // ChildrenPages grows only after the loop, so every new child gets the old count.
-                // Example: with 3 existing children, all new children get index 3, not 3, 4, 5.
-                children[i].ChildIndex = ChildrenPages.Count;
+                // ChildrenPages grows only after the loop, so each new child adds its place in
+                // the batch to the old count. Example: with 3 existing children, they get 3, 4, 5.
+                children[i].ChildIndex = ChildrenPages.Count + i;
 
                 if (i == 0)
                 {
