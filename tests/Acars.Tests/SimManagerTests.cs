@@ -1,5 +1,9 @@
+using System.Globalization;
+using System.Text;
+using Acars.ConfigMap.Mappers;
 using Acars.Events;
 using Acars.SimClient;
+using Acars.SimClient.Clients.XPlane;
 using Acars.SimClient.Features;
 using Acars.Utils;
 using AcarsLib.Enums;
@@ -95,6 +99,9 @@ public class SimManagerTests : IDisposable
 
         Assert.Equal("Boeing 737-800", start.Title);
         Assert.Equal(51.4775, start.Latitude.DecimalDegrees, 4);
+        // The compass reads magnetic 270; true is that less the variation of -1.5.
+        Assert.Equal(270, start.HeadingMagnetic);
+        Assert.Equal(271, start.Heading);
         Assert.True(start.OnGround);
         Assert.True(start.ParkBrake);
         Assert.Equal("5", _features.GetFlapsString(3));
@@ -111,6 +118,10 @@ public class SimManagerTests : IDisposable
         Assert.True(airborne.LandingLights);
         Assert.False(airborne.TaxiLights);
         Assert.True(airborne.GearUp);
+
+        // Two zones east the local date is a day on, the UTC date is not.
+        var east = WaitForSample(d => d.Longitude == 30.5);
+        Assert.Equal(start.DateTime.Date.AddHours(23), east.DateTime);
     }
 
     [Fact]
@@ -135,6 +146,7 @@ public class SimManagerTests : IDisposable
         _sim.ReceiveSimConnectMessage();
         var airborne = WaitForSample(d => !d.OnGround);
         Assert.Equal(2500.0, airborne.PlaneAltitude);
+        Assert.Equal(432.0, airborne.GroundAltitude);
         Assert.Equal(1500.0, airborne.VerticalSpeedDbl);
         Assert.True(airborne.LandingLights && airborne.StrobeLights);
         Assert.False(airborne.TaxiLights);
@@ -142,6 +154,21 @@ public class SimManagerTests : IDisposable
         // The simulator pauses; it sends no data while paused.
         _sim.ReceiveSimConnectMessage();
         Assert.Equal(2500.0, WaitForSample(d => d.Paused).PlaneAltitude);
+    }
+
+    [Fact]
+    public void AnMsfsStartBeforeTheSimClockIsSetIsDropped()
+    {
+        var scenario = Path.GetTempFileName();
+        File.WriteAllText(scenario, """{ "frames": [{ "ZULU YEAR": 0, "PLANE LATITUDE": 47.45, "TITLE": "A320" }] }""");
+        SimConnectFeed.Load(scenario);
+        _sim.SetRetry(false);
+        _sim.ConfigureSim(SimType.MSFS, new AircraftFeatures());
+        Assert.True(_sim.Connect("", true));
+
+        _sim.StartupRequest();
+        _sim.ReceiveSimConnectMessage();
+        Assert.Empty(_starts);
     }
 
     [Fact]
@@ -153,11 +180,14 @@ public class SimManagerTests : IDisposable
 
         Assert.Equal("Boeing 737-800", start.Title);
         Assert.Equal(270, start.Heading);
+        // The variation 0x02A0 is east-positive (-1.5 here): magnetic is true less it.
+        Assert.Equal(271, start.HeadingMagnetic);
         Assert.Equal(new DateTime(2024, 4, 10, 10, 0, 0, DateTimeKind.Utc), start.DateTime);
 
         // Lights 0x0D0C = nav, beacon and taxi.
         var parked = WaitForSample(d => d.OnGround);
         Assert.Equal(83.0, parked.PlaneAltitude, 0);
+        Assert.Equal(271, parked.HeadingMagnetic);
         Assert.True(parked.NavigationLights && parked.BeaconLights && parked.TaxiLights);
         Assert.False(parked.LandingLights);
         Assert.False(parked.StrobeLights);
@@ -196,6 +226,14 @@ public class SimManagerTests : IDisposable
         _sim.ConfigureSim(SimType.MSFS, new AircraftFeatures());
         Assert.False(_sim.Connect());
         Assert.Throws<SimClientError>(() => _sim.Connect("", true));
+
+        // A stopped link connects anew, so a simulator gone since is refused.
+        FsuipcMemory.Load(Scenario("fsx.json"));
+        _sim.ConfigureSim(SimType.FSX, new AircraftFeatures());
+        Assert.True(_sim.Connect("", true));
+        _sim.Stop();
+        FsuipcMemory.Unload();
+        Assert.Throws<SimClientError>(() => _sim.Connect("", true));
     }
 
     [Fact]
@@ -216,5 +254,59 @@ public class SimManagerTests : IDisposable
         fsx.SetSimType(SimType.FSX);
         fsx.Add(new AcarsDataRequest { VerticalSpeedDbl = 30, VerticalSpeedTouchdown = -150 });
         Assert.Equal(-150, fsx.GetLandingRate());
+    }
+
+    [Fact]
+    public void BeaconTogglingIsAChangeBetweenSamples()
+    {
+        var steady = new AcarsDataBuffer();
+        var toggled = new AcarsDataBuffer();
+        foreach (var on in new[] { true, true, true })
+        {
+            steady.Add(new AcarsDataRequest { BeaconLights = on });
+        }
+
+        foreach (var on in new[] { true, true, false, false })
+        {
+            toggled.Add(new AcarsDataRequest { BeaconLights = on });
+        }
+
+        Assert.False(steady.BeaconLightsToggling());
+        Assert.True(toggled.BeaconLightsToggling());
+    }
+
+    /// <summary>
+    /// Config-map keys with a fractional or negative Value, read where the decimal separator is a
+    /// comma; values sent to X-Plane keep a decimal point there too.
+    /// </summary>
+    [Fact]
+    public void ConfigMapAndDatarefValuesKeepTheirNumbers()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(folder, "ConfigMap.xml"), """
+                <ConfigMap><Simulator Name="X-Plane"><Features>
+                  <NavigationLights><Key Type="Double" Key="test/nav" Value="0.5" /></NavigationLights>
+                  <BeaconLights><Key Type="Int" Key="test/beacon" Value="-1" /></BeaconLights>
+                </Features></Simulator></ConfigMap>
+                """);
+            var sets = new Dictionary<AircraftFeature, FeatureValue>();
+            new ConfigMapXmlReader(folder, SimType.XPlane, ref sets).ReadConfigMapFile();
+
+            var nav = (FeatureValueData<double>)sets[AircraftFeature.NAV].GetFeatureValueWrappers().Single();
+            nav.DRef = new DRef<double>(nav.LookupKey);
+            nav.Value = 0.5;
+            Assert.True(nav.IsValueValid());
+            Assert.Equal(new[] { -1 }, sets[AircraftFeature.BEACON].GetFeatureValueWrappers().Single().GetIntValues());
+
+            Assert.EndsWith("0.5", Encoding.ASCII.GetString(nav.DRef.GetDrefBytes("SETD")));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

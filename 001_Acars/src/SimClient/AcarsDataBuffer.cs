@@ -57,7 +57,7 @@ namespace Acars.SimClient
 
         /// <summary>
         /// Needs at least three samples; returns true as soon as one compared pair of samples has
-        /// the same beacon state.
+        /// different beacon states.
         /// </summary>
         public bool BeaconLightsToggling()
         {
@@ -81,7 +81,7 @@ namespace Acars.SimClient
                     var nodeB = List.First.Next.Next;
                     while (nodeA != null && nodeB != null)
                     {
-                        if (nodeA.Value.BeaconLights == nodeB.Value.BeaconLights)
+                        if (nodeA.Value.BeaconLights != nodeB.Value.BeaconLights)
                         {
                             return true;
                         }

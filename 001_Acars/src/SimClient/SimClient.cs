@@ -102,10 +102,12 @@ namespace Acars.SimClient
                 {
                     throw;
                 }
+
+                return false;
             }
 
-            // With retry disabled a failed connect falls through and publishes true and returns
-            // true.
+            // A failed connect has returned above; a client that answers false is retried while
+            // retry is enabled.
             if (!Connected && EnableRetry)
             {
                 ConnectionTimer.Start();
@@ -163,14 +165,17 @@ namespace Acars.SimClient
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread from the timer, not the UI thread; overlapping ticks can
-        /// call Connect concurrently.
+        /// Runs on a thread-pool thread from the timer, not the UI thread; Lock keeps overlapping
+        /// ticks from calling Connect concurrently.
         /// </summary>
         public void HandleReconnect(object sender, ElapsedEventArgs e)
         {
-            if (!Connected)
+            lock (Lock)
             {
-                Connect();
+                if (!Connected)
+                {
+                    Connect();
+                }
             }
         }
 

@@ -250,6 +250,7 @@ namespace Acars.SimClient
 
             _dataTimer?.Stop();
             _connectionTimer.Stop();
+            Connected = false;
 
             _connectionStatePublisher.Publish(ConnectedState.Disconnected);
         }

@@ -151,7 +151,7 @@ namespace Acars.SimClient.MSFS
                 var data0 = (uint)data.dwRequestID;
                 switch (data0)
                 {
-                    case (uint)REQUEST.FlightData:
+                    case (uint)REQUEST.FlightDataStartup:
                     case (uint)REQUEST.FlightDataCallback:
                         // Both the periodic and the by-type flight data requests map into the same
                         // state, so either feed keeps it current.
@@ -176,7 +176,7 @@ namespace Acars.SimClient.MSFS
                     case (uint)REQUEST.Startup:
                         MapSimConnectStartRequest((StartupRequestStruct)data.dwData[0]);
                         break;
-                    case (uint)REQUEST.FlightData:
+                    case (uint)REQUEST.FlightDataStartup:
                     case (uint)REQUEST.FlightDataCallback:
                         MapStaticDataRequest((DataRequestStruct)data.dwData[0]);
                         break;
@@ -314,9 +314,8 @@ namespace Acars.SimClient.MSFS
             _latestData.Latitude = data.Latitude;
             _latestData.Longitude = data.Longitude;
             _latestData.PlaneAltitude = data.PlaneAltitude;
-            // GroundAltitude here is the sum of the sim's ground elevation and the indicated
-            // altitude, not the terrain height alone.
-            _latestData.GroundAltitude = data.GroundAltitude + data.PlaneAltitude;
+            // GroundAltitude is the terrain elevation the sim reports.
+            _latestData.GroundAltitude = data.GroundAltitude;
             _latestData.Pitch = data.Pitch;
             _latestData.Bank = data.Bank;
             // Headings are truncated, not rounded, so 359.9 becomes 359.
@@ -397,8 +396,13 @@ namespace Acars.SimClient.MSFS
                 data.Longitude = 0;
             }
 
-            // Unlike MapStaticDataRequest, there is no zero check here; a zero year or day from
-            // the sim makes these DateTime calls throw.
+            // As in MapStaticDataRequest, a zero year or day means the sim has not filled the
+            // clock yet; the reply is dropped, since new DateTime(0, 1, 1) would throw.
+            if (data.Year == 0 || data.DayOfYear == 0)
+            {
+                return;
+            }
+
             var dtStart = new DateTime((int)data.Year, 1, 1);
             dtStart = dtStart.AddDays(data.DayOfYear - 1);
             var dt = dtStart.AddSeconds(data.Time);

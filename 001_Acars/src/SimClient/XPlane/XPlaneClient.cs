@@ -83,6 +83,11 @@ namespace Acars.SimClient.XPlane {
 
         private static readonly SemaphoreSlim ThreadLock = new( 1, 1 );
 
+        /// <summary>
+        /// Pairs each request with its reply on the shared socket.
+        /// </summary>
+        private static readonly object SocketLock = new();
+
         private readonly ConfigMapper.ConfigMapper ConfigMapper;
 
         #endregion
@@ -176,9 +181,8 @@ namespace Acars.SimClient.XPlane {
                 var xplaneDateTime = new DateTime( currentYear, 1, 1 );
                 xplaneDateTime = xplaneDateTime.AddDays( ad_localDateDays.Value - 1 );
                 var dt = xplaneDateTime.AddSeconds( ad_localTimeSeconds.Value );
-                // The time zone comes from the start position (as_Lat/as_Lon), not from the live
-                // data position, so it stays fixed after the start request.
-                var destTimeZone = GeoTimeZone.TimeZoneLookup.GetTimeZone(as_Lat.Value,as_Lon.Value).Result;
+                // The time zone comes from the live data position, where the local time applies.
+                var destTimeZone = GeoTimeZone.TimeZoneLookup.GetTimeZone(ad_Lat.Value,ad_Lon.Value).Result;
                 var datetime = TimeZoneInfo.ConvertTimeToUtc( dt, TZConvert.GetTimeZoneInfo( destTimeZone ) );
 
                 // Handles the change of year: a December reading followed by a January reading
@@ -251,7 +255,9 @@ namespace Acars.SimClient.XPlane {
                 // Maps the X-Plane engine type code to the enum. Codes not listed fall back to
                 // Turboprop.
                 switch ( as_EngineType.Value ) {
-                  case 0: // piston
+                    case 0: // piston
+                        request.EngineType = AcarsLib.Enums.EngineType.Piston;
+                        break;
                     case 1: // jet
                         request.EngineType = AcarsLib.Enums.EngineType.Jet;
                         break;
@@ -323,6 +329,8 @@ namespace Acars.SimClient.XPlane {
             if ( string.IsNullOrEmpty( _ipAddress ) ) _ipAddress = "127.0.0.1";
             SocketLogger.Info( $"Connecting to {_ipAddress}:{_xpconnectPort}" );
             _socket = new UdpClient();
+            // Without a receive timeout a plugin that never answers blocks the read forever.
+            _socket.Client.ReceiveTimeout = 500;
             _socket.Connect( _ipAddress, _xpconnectPort );
             return _socket != null;
         }
@@ -361,35 +369,41 @@ namespace Acars.SimClient.XPlane {
          * @param the name of the group, set by `AddToGroup`
          */
         private void GetGroup( string name ) {
-            // Throws if the group was never built or was cleared and not refilled.
-            var buffer = DRefGroup.GroupBytes[name];
-            SendUdp( buffer );
+            lock ( SocketLock ) {
+                // Throws if the group was never built or was cleared and not refilled.
+                var buffer = DRefGroup.GroupBytes[name];
+                SendUdp( buffer );
 
-            try {
-                // Blocks until a reply arrives or a socket error is thrown, and records the sender
-                // in _connectEndpoint.
-                var buf = _socket.Receive( ref _connectEndpoint );
-                ParseResponse( name, buf );
-            }
-            catch ( SocketException ) {
-                /*
-                 * We've seen SocketError.TimedOut and SocketError.ConnectionRefused here.
-                 * Connection refused means XPlane closed our connection. Since the setting it up
-                 * is slow, clearly the user wants us to give up and try again.
-                 * Need to set _connected so the socket gets recreated.
-                 */
-                _connected = false;
+                try {
+                    // Blocks until a reply arrives, the receive times out or a socket error is
+                    // thrown, and records the sender in _connectEndpoint.
+                    var buf = _socket.Receive( ref _connectEndpoint );
+                    ParseResponse( name, buf );
+                }
+                catch ( SocketException ) {
+                    /*
+                     * We've seen SocketError.TimedOut and SocketError.ConnectionRefused here.
+                     * Connection refused means XPlane closed our connection. Since the setting it up
+                     * is slow, clearly the user wants us to give up and try again.
+                     * The socket is dropped so the next SendUdp recreates it, and the caller gets
+                     * the error instead of building a request from the old values.
+                     */
+                    _connected = false;
+                    _socket.Close();
+                    _socket = null;
+                    throw new SimClientError( "Sim client disconnected or in menu" );
+                }
             }
         }
 
         /// <summary>
-        /// async void: callers do not wait for it, so the values may not be filled in yet when
-        /// GetGroup returns. The static semaphore lets only one parse run at a time across all
+        /// Runs to the end before GetGroup returns, so the values are filled in when the caller
+        /// reads them. The static semaphore lets only one parse run at a time across all
         /// instances.
         /// </summary>
-        private static async void ParseResponse( string name, byte[] buffer ) {
+        private static void ParseResponse( string name, byte[] buffer ) {
             try {
-                await ThreadLock.WaitAsync();
+                ThreadLock.Wait();
                 // create fbs DataReply object
                 var response = DataReply.GetRootAsDataReply( new ByteBuffer( buffer ) );
                 var drefsFrom     = DRefGroup.Groups[name];

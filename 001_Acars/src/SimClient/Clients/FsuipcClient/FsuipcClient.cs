@@ -150,7 +150,7 @@ public class FsuipcClient : AbstractSimClient, IDisposable
 
             var planeHeading = GeometryUtils.NormalizeHeading(ValueToDegrees(_adHeading.Value));
             var planeMagVar = ValueToMagneticVariation(_adMagVar.Value);
-            var simMagnetic = GeometryUtils.NormalizeHeading(planeHeading + planeMagVar);
+            var simMagnetic = GeometryUtils.NormalizeHeading(planeHeading - planeMagVar);
 
             var data = new AcarsDataRequest
             {
@@ -272,7 +272,7 @@ public class FsuipcClient : AbstractSimClient, IDisposable
         {
             var planeHeading = GeometryUtils.NormalizeHeading(ValueToDegrees(_asHeading.Value));
             var planeMagVar = ValueToMagneticVariation(_asMagVar.Value);
-            var simMagnetic = GeometryUtils.NormalizeHeading(planeHeading + planeMagVar);
+            var simMagnetic = GeometryUtils.NormalizeHeading(planeHeading - planeMagVar);
 
             features = new AcarsStartRequest
             {

@@ -198,14 +198,14 @@ public class MsFsClient : AbstractSimClient
     {
         try
         {
-            _simconnect.AddToDataDefinition(def, name, unit, stype, 0.0f, SimConnect.SIMCONNECT_UNUSED);
+            _simconnect?.AddToDataDefinition(def, name, unit, stype, 0.0f, SimConnect.SIMCONNECT_UNUSED);
         }
         catch (COMException e)
         {
             Log.Error($"AddDefinition: Error in Simconnect: ${e.Message}");
 
-            // A failed definition stops the whole client. Later AddDefinition calls in the same
-            // registration then hit a null _simconnect.
+            // A failed definition stops the whole client. The rest of the same registration then
+            // finds no session and does nothing.
             Stop();
             connectionStatePublisher.Publish(ConnectedState.Disconnected);
         }
@@ -404,7 +404,7 @@ public class MsFsClient : AbstractSimClient
 
         // Registration has to come after all AddToDataDefinition calls for the FlightData
         // definition.
-        _simconnect.RegisterDataDefineStruct<DataRequestStruct>(Definition.FlightData);
+        _simconnect?.RegisterDataDefineStruct<DataRequestStruct>(Definition.FlightData);
 
 
         // The rule set is keyed by the aircraft title, with the config file name appended after a
@@ -489,10 +489,8 @@ public class MsFsClient : AbstractSimClient
             _latestData.Latitude = Math.Round(data.Latitude, 6);
             _latestData.Longitude = Math.Round(data.Longitude, 6);
             _latestData.PlaneAltitude = Math.Round(data.PlaneAltitude, 2);
-            // GroundAltitude is stored as the sum of the raw ground-altitude value and the
-            // indicated altitude, rounded to 2 places, so it is not the terrain elevation reported
-            // by the sim.
-            _latestData.GroundAltitude = Math.Round(data.GroundAltitude + data.PlaneAltitude, 2);
+            // GroundAltitude is the terrain elevation the sim reports, rounded to 2 places.
+            _latestData.GroundAltitude = Math.Round(data.GroundAltitude, 2);
             // The sim reports pitch with the opposite sign, so it is negated here before rounding
             // to whole degrees; e.g. a raw -5.4 becomes 5.
             _latestData.Pitch = Math.Round(data.Pitch * -1, 0);
@@ -731,9 +729,9 @@ public class MsFsClient : AbstractSimClient
 
         AddDefinition(Definition.Startup, "TITLE", null, SIMCONNECT_DATATYPE.STRING256);
 
-        _simconnect.RegisterDataDefineStruct<StartupRequestStruct>(Definition.Startup);
+        _simconnect?.RegisterDataDefineStruct<StartupRequestStruct>(Definition.Startup);
 
-        _simconnect.RequestDataOnSimObjectType(Request.Startup, Definition.Startup, 0, _simConnectUserType);
+        _simconnect?.RequestDataOnSimObjectType(Request.Startup, Definition.Startup, 0, _simConnectUserType);
     }
 
     private void MapSimConnectStartRequest(StartupRequestStruct data)
@@ -746,10 +744,15 @@ public class MsFsClient : AbstractSimClient
             data.Longitude = 0;
         }
 
+        // A zero year or day of year means the sim has not filled its clock yet; the reply is
+        // dropped, since DateTime needs a year of at least 1.
+        if (data.Year == 0 || data.DayOfYear == 0)
+        {
+            return;
+        }
+
         DateTime tickTime;
 
-        // A zero year from an unready sim makes this constructor throw, because DateTime needs a
-        // year of at least 1.
         var tmpDate = new DateTime((int)data.Year, 1, 1);
         tmpDate = tmpDate.AddDays(data.DayOfYear - 1);
         tickTime = tmpDate.AddSeconds(data.Time);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -109,7 +110,7 @@ namespace Acars.SimClient.Clients.XPlane {
             mem.Write(drefBytes, 0, drefBytes.Length);
 
 
-            var str = Value.ToString();
+            var str = Convert.ToString(Value, CultureInfo.InvariantCulture);
             mem.WriteByte(1);
             if (str != null) {
                 mem.Write(Encoding.ASCII.GetBytes(str));

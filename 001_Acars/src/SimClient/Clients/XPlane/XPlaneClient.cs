@@ -159,10 +159,11 @@ public class XPlaneClient : AbstractSimClient {
     /// m/s to knots, and kg to lb.
     /// </summary>
     public override AcarsDataRequest CreateDataRequest() {
-        // Updates the DRef values before the lock below reads them.
+        // Updates the DRef values before the lock below reads them. GetGroup parses under the
+        // same lock, so an overlapping tick cannot change the values halfway through this read.
         GetGroup("Data");
         AcarsDataRequest adr;
-        lock (this) {
+        lock (Lock) {
             var dt = GetDateTime();
             _previousDateTime = dt;
             var hdg = GeometryUtils.NormalizeHeading(_adHeading.Value);
@@ -271,8 +272,8 @@ public class XPlaneClient : AbstractSimClient {
         var year = new DateTime(currentYear, 1, 1);
         year = year.AddDays(_adLocalDateDays.Value);
         var localDateTime = year.AddSeconds(_adLocalTimeSeconds.Value);
-        // The lookup uses the start-group latitude and longitude, not the live data-group values.
-        var timeZone = TimeZoneLookup.GetTimeZone(_asLat.Value, _asLon.Value).Result;
+        // The zone is looked up at the aircraft's current position, where the local time applies.
+        var timeZone = TimeZoneLookup.GetTimeZone(_adLat.Value, _adLon.Value).Result;
         var utcDateTime = TimeZoneInfo.ConvertTimeToUtc(localDateTime, TZConvert.GetTimeZoneInfo(timeZone));
 
         year = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
@@ -306,8 +307,9 @@ public class XPlaneClient : AbstractSimClient {
         GetGroup("Start");
         AcarsStartRequest asr;
         lock (this) {
-            var cHdg = GeometryUtils.NormalizeHeading(_asHeading.Value);
-            var magHdg = GeometryUtils.NormalizeHeading(cHdg + _asMagVar.Value);
+            // The compass gives the magnetic heading; true is magnetic minus the variation.
+            var magHdg = GeometryUtils.NormalizeHeading(_asHeading.Value);
+            var hdg = GeometryUtils.NormalizeHeading(magHdg - _asMagVar.Value);
 
 
             asr = new AcarsStartRequest {
@@ -316,7 +318,7 @@ public class XPlaneClient : AbstractSimClient {
                                             Title = _asTitle.Value,
                                             Latitude = new FsLatitude(_asLat.Value, true),
                                             Longitude = new FsLongitude(_asLon.Value, true),
-                                            Heading = cHdg,
+                                            Heading = hdg,
                                             HeadingMagnetic = magHdg,
                                             OnGround = _asOnGround.Value,
                                             ParkBrake = _asParkingBrake.Value,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -175,7 +176,8 @@ namespace Acars.ConfigMap.Mappers
                 var rules = feature.Elements("Key");
                 var xElements = rules as XElement[] ?? rules.ToArray();
                 // The aircraft rules replace the general ones only when they bring at least one
-                // Key; a feature element without keys keeps the current set.
+                // Key that reads; a feature element without such keys keeps the current set.
+                var previous = FeatureSets[aircraftFeature].GetFeatureValueWrappers().ToList();
                 if (xElements.Any())
                 {
                     FeatureSets[aircraftFeature].Clear();
@@ -201,6 +203,11 @@ namespace Acars.ConfigMap.Mappers
                     {
                         Log.Error($"Error parsing rule, err=" + e.Message);
                     }
+                }
+
+                if (!FeatureSets[aircraftFeature].GetFeatureValueWrappers().Any())
+                {
+                    previous.ForEach(FeatureSets[aircraftFeature].AddValueWrapper);
                 }
             }
         }
@@ -249,9 +256,9 @@ namespace Acars.ConfigMap.Mappers
             XAttribute valueAttribute = rule.Attribute("Value");
             if (valueAttribute != null)
             {
-                // The Value attribute is split on non-word characters, so a decimal point also
-                // splits doubles, e.g. "0.5" becomes "0" and "5".
-                string[] values = Regex.Split(valueAttribute.Value, @"\W+");
+                // The Value attribute is split on non-word characters other than the decimal point
+                // and the minus sign, so "0.5" and "-1" stay whole values.
+                string[] values = Regex.Split(valueAttribute.Value, @"[^\w.-]+");
                 if (values.Any())
                 {
                     // The HashSet removes duplicate values.
@@ -292,7 +299,7 @@ namespace Acars.ConfigMap.Mappers
                     case FeatureValueType.Double:
                     case FeatureValueType.FloatArray:
                     case FeatureValueType.LVar:
-                        featureValueWrapper.AddDoubleValue(double.Parse(val));
+                        featureValueWrapper.AddDoubleValue(double.Parse(val, CultureInfo.InvariantCulture));
                         break;
                     
                     case FeatureValueType.Long:
