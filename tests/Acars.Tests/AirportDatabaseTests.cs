@@ -1,4 +1,3 @@
-using System.Globalization;
 using Acars.Models;
 using Acars.Utils;
 using AcarsLib.Enums;
@@ -106,16 +105,7 @@ public class AirportDatabaseTests
         // 2000 ft north of the centre line, where a 1000 ft crossing line meets no runway.
         Assert.Equal(2000, runway.GetDistanceFromCenterLineUsingFsLatLon(runway.RunwayCenter.OffsetByFeet(0, 2000)), 0);
 
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try
-        {
-            Assert.Matches(@"^\[-0\.\d+, 51\.\d+\],", runway.GeoJsonBounds);
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+        TestRoot.InCulture("de-DE", () => Assert.Matches(@"^\[-0\.\d+, 51\.\d+\],", runway.GeoJsonBounds));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Acars.Models;
 using Acars.Services;
 using Prism.Events;
@@ -31,16 +30,9 @@ public class FlightPlanTests : IClassFixture<AirlineApiFixture>
     /// </summary>
     private static T WithDecimalComma<T>(Func<T> load)
     {
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try
-        {
-            return load();
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+        T result = default;
+        TestRoot.InCulture("de-DE", () => result = load());
+        return result;
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Globalization;
 using AcarsLib.Utils;
 using Xunit;
 
@@ -32,15 +31,6 @@ public class LibUtilsTests
         Assert.Null(Dates.GetPrettyDate(DateTime.Now.AddHours(1)));
 
         // A culture whose calendar is not the Gregorian one still writes an ISO date.
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
-        try
-        {
-            Assert.Equal("2024-05-01T10:00:00Z", Dates.ToIso8601(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc)));
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+        TestRoot.InCulture("th-TH", () => Assert.Equal("2024-05-01T10:00:00Z", Dates.ToIso8601(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc))));
     }
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using Acars.ConfigMap.Mappers;
 using Acars.Events;
@@ -282,9 +281,7 @@ public class SimManagerTests : IDisposable
     [Fact]
     public void ConfigMapAndDatarefValuesKeepTheirNumbers()
     {
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try
+        TestRoot.InCulture("de-DE", () =>
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(folder, "ConfigMap.xml"), """
@@ -303,10 +300,6 @@ public class SimManagerTests : IDisposable
             Assert.Equal(new[] { -1 }, sets[AircraftFeature.BEACON].GetFeatureValueWrappers().Single().GetIntValues());
 
             Assert.EndsWith("0.5", Encoding.ASCII.GetString(nav.DRef.GetDrefBytes("SETD")));
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+        });
     }
 }

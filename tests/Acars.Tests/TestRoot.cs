@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using Acars.Database;
 using Acars.Utils;
@@ -25,5 +26,23 @@ internal static class TestRoot
         File.WriteAllText(Files.AircraftConfigs / "AirportExclusions.xml", "<Exclusions><Airport ICAO=\"ZZ*\"/></Exclusions>");
 
         DatabaseConfig.ConfigureDatabase();
+    }
+
+    /// <summary>
+    /// Runs a step on a system of another culture (a decimal comma, another calendar), then
+    /// restores the current one.
+    /// </summary>
+    internal static void InCulture(string name, Action step)
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(name);
+        try
+        {
+            step();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
-using System.Globalization;
 using Acars.ApiClient;
 using Acars.Database;
 using Acars.Events;
@@ -145,16 +144,7 @@ public class ViewModelTests : IClassFixture<AirlineApiFixture>
     [Fact]
     public void TheSummaryWritesItsDatesInEnglishOnAnyCulture()
     {
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try
-        {
-            Assert.Equal("05MAR2024", Formatter.FormatDate(new DateTime(2024, 3, 5, 12, 0, 0, DateTimeKind.Utc)));
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+        TestRoot.InCulture("de-DE", () => Assert.Equal("05MAR2024", Formatter.FormatDate(new DateTime(2024, 3, 5, 12, 0, 0, DateTimeKind.Utc))));
     }
 
     [Fact]
