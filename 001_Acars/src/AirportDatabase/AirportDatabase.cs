@@ -512,8 +512,7 @@ namespace Acars.AirportDatabase
 
         public FsAirport FindClosestAirport(FsLatLonPoint location)
         {
-            var closest = FindClosestAirports(location, 1)?.FirstOrDefault();
-            return closest;
+            return FindClosestAirports(location, 1)?.FirstOrDefault();
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ public class AircraftConfig
     {
         // Electric and rocket engines use the jet start amount. None and unknown types need no
         // fuel.
-        var val = type switch
+        return type switch
         {
             EngineType.Piston => PistonEngineFuelToStart,
             EngineType.Jet => JetEngineFuelToStart,
@@ -22,7 +22,6 @@ public class AircraftConfig
             EngineType.TurboProp => TurboPropEngineFuelToStart,
             _ => 0d
         };
-        return val;
     }
 
     public double PistonEngineFuelToStart { get; set; } = 2;
