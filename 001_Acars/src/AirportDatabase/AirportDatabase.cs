@@ -503,11 +503,11 @@ namespace Acars.AirportDatabase
             );
 
             // Take(count) on fewer airports just returns all of them.
-            var closests = Airports.OrderBy(a => a.DistanceKilometres).Take(count);
+            var closestAirports = Airports.OrderBy(a => a.DistanceKilometres).Take(count);
             watch.Stop();
             Log.Info($"Found {count} closest airports in {watch.ElapsedMilliseconds}ms");
 
-            return closests;
+            return closestAirports;
         }
 
         public FsAirport FindClosestAirport(FsLatLonPoint location)
@@ -837,15 +837,15 @@ namespace Acars.AirportDatabase
                 using (StreamReader streamReader = File.OpenText(jsonPath))
                 using (JsonTextReader jTextReader = new JsonTextReader(streamReader))
                 {
-                    JObject jObject2 = (JObject)JToken.ReadFrom(jTextReader);
-                    if (!jObject2.ContainsKey("content"))
+                    JObject layout = (JObject)JToken.ReadFrom(jTextReader);
+                    if (!layout.ContainsKey("content"))
                     {
                         yield break;
                     }
 
                     // A null content value is replaced by an empty object, so the select yields
                     // nothing. Entries without a path are dropped.
-                    pathsInLayoutFile = ((IEnumerable<JToken>)jObject2["content"] ?? new JObject())
+                    pathsInLayoutFile = ((IEnumerable<JToken>)layout["content"] ?? new JObject())
                         .Select((JToken m) => (string)m.SelectToken("path"))
                         .Where((string n) => n != null).ToArray();
                 }
@@ -946,7 +946,7 @@ namespace Acars.AirportDatabase
             }
 
             // The BGL runway number is cast to byte, so values above 255 wrap.
-            var num1 = new FsRunwayID()
+            var primaryId = new FsRunwayID()
             {
                 Number = (byte)bglRwy.PrimaryNumber, Designator = bglRwy.PrimaryDesignator
             };
@@ -963,7 +963,7 @@ namespace Acars.AirportDatabase
 
             var runwayPrimary = new FsRunway()
             {
-                RunwayID = num1,
+                RunwayID = primaryId,
                 ICAO = airport.ICAO,
                 MagVar = airport.MagVar,
                 HeadingMagnetic = bglRwy.Heading,
@@ -988,7 +988,7 @@ namespace Acars.AirportDatabase
                 runwayPrimary.ThresholdOffsetFeet = 0;
             }
 
-            var num2 = new FsRunwayID
+            var secondaryId = new FsRunwayID
             {
                 Number = (byte)bglRwy.SecondaryNumber,
                 Designator = bglRwy.SecondaryDesignator
@@ -999,7 +999,7 @@ namespace Acars.AirportDatabase
 
             var runwaySecondary = new FsRunway
             {
-                RunwayID = num2,
+                RunwayID = secondaryId,
                 ICAO = airport.ICAO,
                 HeadingMagnetic = oppHeading,
                 MagVar = airport.MagVar,
@@ -1198,8 +1198,8 @@ namespace Acars.AirportDatabase
                                 var childType = child.GetType();
                                 if (childType == typeof(SubRecordAirportName))
                                 {
-                                    var namer = (SubRecordAirportName)child;
-                                    fsAirport.Name = namer.Name;
+                                    var nameRecord = (SubRecordAirportName)child;
+                                    fsAirport.Name = nameRecord.Name;
                                 }
                                 else if (childType == typeof(SubRecordAirportRunway))
                                 {
