@@ -23,7 +23,7 @@ namespace Acars.Database
             BsonMapper.Global.EnumAsInteger = true;
             CastTypes();
         }
-        private static void GetMemberMapper<T>(MemberMapper memberMapper) where T : Enum
+        private static void MapEnumAsInteger<T>(MemberMapper memberMapper) where T : Enum
         {
             if (memberMapper.DataType != typeof(T))
                 return;
@@ -43,9 +43,9 @@ namespace Acars.Database
                         {
                             try
                             {
-                                List<byte> jsonSerO = JsonConvert.DeserializeObject<List<byte>>(bson);
-                                if (jsonSerO is not null)
-                                    return new FsRunwayID { Number = jsonSerO[0], Designator = (FSRunwayDesignator)jsonSerO[1] };
+                                List<byte> values = JsonConvert.DeserializeObject<List<byte>>(bson);
+                                if (values is not null)
+                                    return new FsRunwayID { Number = values[0], Designator = (FSRunwayDesignator)values[1] };
                                 return default;
                             }
                             catch (Exception e)
@@ -75,14 +75,14 @@ namespace Acars.Database
                 {
                     try
                     {
-                        List<double> jsonSerO = JsonConvert.DeserializeObject<List<double>>(bson);
-                        if (jsonSerO is not null)
+                        List<double> values = JsonConvert.DeserializeObject<List<double>>(bson);
+                        if (values is not null)
                             return new FsLatLonQuadrilateral
                             (
-                                new FsLatLonPoint(jsonSerO[0], jsonSerO[1]),
-                                new FsLatLonPoint(jsonSerO[2], jsonSerO[3]),
-                                new FsLatLonPoint(jsonSerO[4], jsonSerO[5]),
-                                new FsLatLonPoint(jsonSerO[6], jsonSerO[7])
+                                new FsLatLonPoint(values[0], values[1]),
+                                new FsLatLonPoint(values[2], values[3]),
+                                new FsLatLonPoint(values[4], values[5]),
+                                new FsLatLonPoint(values[6], values[7])
                             );
                         return default;
                     }
@@ -107,9 +107,9 @@ namespace Acars.Database
                 {
                     try
                     {
-                        List<double> jsonSerO = JsonConvert.DeserializeObject<List<double>>(bson);
-                        if (jsonSerO is not null)
-                            return FsLatLonCircle.FromFeet(new FsLatLonPoint(jsonSerO[0], jsonSerO[1]), jsonSerO[2]);
+                        List<double> values = JsonConvert.DeserializeObject<List<double>>(bson);
+                        if (values is not null)
+                            return FsLatLonCircle.FromFeet(new FsLatLonPoint(values[0], values[1]), values[2]);
                         return default;
                     }
                     catch (Exception e)
@@ -133,9 +133,9 @@ namespace Acars.Database
                 {
                     try
                     {
-                        List<double> jsonSerO = JsonConvert.DeserializeObject<List<double>>(bson);
-                        if (jsonSerO is not null)
-                            return new FsLatLonPoint(jsonSerO[0], jsonSerO[1]);
+                        List<double> values = JsonConvert.DeserializeObject<List<double>>(bson);
+                        if (values is not null)
+                            return new FsLatLonPoint(values[0], values[1]);
                         return default;
                     }
                     catch (Exception e)
@@ -154,9 +154,9 @@ namespace Acars.Database
                 {
                     try
                     {
-                        List<double> jsonSerO = JsonConvert.DeserializeObject<List<double>>(bson);
-                        if (jsonSerO is not null)
-                            return new GeoCoordinate(jsonSerO[0], jsonSerO[1], jsonSerO[2]);
+                        List<double> values = JsonConvert.DeserializeObject<List<double>>(bson);
+                        if (values is not null)
+                            return new GeoCoordinate(values[0], values[1], values[2]);
                         return null;
                     }
                     catch (Exception e)
