@@ -44,10 +44,10 @@ namespace Acars.ConfigMap
                 FilePath = Files.AircraftConfigs / "AirportExclusions.xml";
             }
 
-            ReadConfigMap();
+            ReadExclusionsFile();
         }
 
-        private void ReadConfigMap()
+        private void ReadExclusionsFile()
         {
             // A missing or unreadable file leaves the list empty, so no airport is excluded.
             if (!File.Exists(FilePath))
