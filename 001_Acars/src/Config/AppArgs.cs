@@ -21,18 +21,18 @@ namespace Acars.Config
                     if (appArg.StartsWith("/"))
                         appArg = appArg.Substring(1);
 
-                    var appArgsLogo = appArg.Split('/');
-                    switch (appArgsLogo[0].ToUpperInvariant())
+                    var argParts = appArg.Split('/');
+                    switch (argParts[0].ToUpperInvariant())
                     {
                         case "BID":
                         case "BIDS":
-                            appArgs.BidId = appArgsLogo.Length > 1 ? appArgsLogo[1] : null;
+                            appArgs.BidId = argParts.Length > 1 ? argParts[1] : null;
                             appArgs.IsFilled = true;
                             return appArgs;
 
                         case "FLIGHT":
                         case "FLIGHTS":
-                            appArgs.FlightId = appArgsLogo.Length > 1 ? appArgsLogo[1] : null;
+                            appArgs.FlightId = argParts.Length > 1 ? argParts[1] : null;
                             appArgs.IsFilled = true;
                             return appArgs;
                     }
