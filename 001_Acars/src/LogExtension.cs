@@ -7,7 +7,7 @@ namespace Acars
 {
     /// <summary>
     /// Adds a strategy at the Creation stage of every Unity build. Its PreBuildUp body is empty, so
-    /// as shown it logs nothing.
+    /// it logs nothing.
     /// </summary>
     internal class LogExtension : UnityContainerExtension
     {

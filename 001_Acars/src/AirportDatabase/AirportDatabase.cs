@@ -1703,7 +1703,7 @@ namespace Acars.AirportDatabase
                                 }
 
                                 // Lat and Lon feed the start location, while FSStartLat and
-                                // FSStartLon feed the threshold. These are module-level variables,
+                                // FSStartLon feed the threshold. These are declared outside the loop,
                                 // so a runway missing a tag inherits the previous runway's
                                 // coordinate.
                                 runway.StartLocation = new FsLatLonPoint(startLat, startLon);

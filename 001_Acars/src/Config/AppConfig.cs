@@ -5,7 +5,7 @@ namespace Acars.Config;
 public class AppConfig
 {
     /// <summary>
-    /// Environment mirrors ReleaseType and is presumably used for the {env} placeholder in the URLs
+    /// Environment mirrors ReleaseType and fills the {env} placeholder in the URLs
     /// below.
     /// </summary>
     public string Environment => ReleaseType;
