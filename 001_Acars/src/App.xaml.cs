@@ -301,8 +301,8 @@ namespace Acars
             // Covers exceptions on any thread, faulted tasks never observed, and exceptions on the
             // UI dispatcher.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-            TaskScheduler.UnobservedTaskException += CurrentDomain_UnhandledException;
-            DispatcherUnhandledException += CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+            DispatcherUnhandledException += App_DispatcherUnhandledException;
         }
 
         private static void ConfigureErrorReportingService()
@@ -315,12 +315,12 @@ namespace Acars
             HandleExceptionCatch((Exception)e.ExceptionObject);
         }
 
-        private static void CurrentDomain_UnhandledException(object? sender, UnobservedTaskExceptionEventArgs e)
+        private static void TaskScheduler_UnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
         {
             HandleExceptionCatch(e.Exception);
         }
 
-        private static void CurrentDomain_UnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        private static void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             // Handled is not set, so after the report the dispatcher exception still follows WPF's
             // default handling.
