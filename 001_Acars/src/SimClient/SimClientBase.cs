@@ -16,7 +16,7 @@ namespace Acars.SimClient {
 
         #region abstract methods
 
-        public abstract void RegisterDataStreams( AcarsStartRequest features );
+        public abstract void RegisterDataStreams( AcarsStartRequest startRequest );
         public abstract bool Connect( string address = "", bool enable_retry = false );
         public abstract void Start();
         public abstract void Stop();

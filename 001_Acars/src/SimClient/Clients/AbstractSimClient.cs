@@ -36,7 +36,7 @@ public abstract class AbstractSimClient: IDisposable {
         ConfigMap = configMap;
     }
 
-    public abstract void RegisterDataStreams(AcarsStartRequest features);
+    public abstract void RegisterDataStreams(AcarsStartRequest startRequest);
 
     public abstract bool Connect(string address = "", bool enableRetry = false);
 

@@ -229,7 +229,7 @@ namespace Acars.SimClient.MSFS
             DataPublisher.Publish(data);
         }
 
-        public override void RegisterDataStreams(AcarsStartRequest features)
+        public override void RegisterDataStreams(AcarsStartRequest startRequest)
         {
             /// Flight Data
             AddDefinition(DEFINITION.FlightData, "ZULU YEAR", "number", SIMCONNECT_DATATYPE.INT32);

@@ -95,8 +95,8 @@ namespace Acars.SimClient.XPlane {
         /// <summary>
         /// Provide the prerequisites for the data stream
         /// </summary>
-        /// <param name="features"></param>
-        public override void RegisterDataStreams( AcarsStartRequest features ) {
+        /// <param name="startRequest"></param>
+        public override void RegisterDataStreams( AcarsStartRequest startRequest ) {
             // Data entries and feature rules are cleared before re-adding, so calling this again
             // for another aircraft replaces the previous registrations instead of adding to them.
             DRefGroup.ClearAllInGroup( "Data" );
@@ -131,7 +131,7 @@ namespace Acars.SimClient.XPlane {
 
             // Light rules depend on the aircraft title, so they are loaded after the data entries
             // are registered again.
-            ConfigMapper.ReadAndRegisterRules( features.Title );
+            ConfigMapper.ReadAndRegisterRules( startRequest.Title );
         }
 
         /// <summary>

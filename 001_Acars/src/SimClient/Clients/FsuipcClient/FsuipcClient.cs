@@ -84,7 +84,7 @@ public class FsuipcClient : AbstractSimClient, IDisposable
         FSUIPCConnection.GroupsIsolatedToThread = false;
     }
 
-    public override void RegisterDataStreams(AcarsStartRequest features)
+    public override void RegisterDataStreams(AcarsStartRequest startRequest)
     {
         FSUIPCConnection.DeleteGroup("Data");
         ConfigMap.ClearAllFeatures();
@@ -135,8 +135,8 @@ public class FsuipcClient : AbstractSimClient, IDisposable
         _adEng4FuelFlow = new Offset<double>("Data", 0x0AE0);
 
         Log.Info("Loading config map for offset registration");
-        var i = features.Title + " " + features.ConfigFile;
-        ConfigMap.ReadAllRules(i);
+        var title = startRequest.Title + " " + startRequest.ConfigFile;
+        ConfigMap.ReadAllRules(title);
         ConfigMap.RegisterAllFeatures(null);
     }
 
@@ -267,14 +267,14 @@ public class FsuipcClient : AbstractSimClient, IDisposable
             throw new SimClientError(e.Message);
         }
 
-        AcarsStartRequest features;
+        AcarsStartRequest startRequest;
         lock (this)
         {
             var planeHeading = GeometryUtils.NormalizeHeading(ValueToDegrees(_asHeading.Value));
             var planeMagVar = ValueToMagneticVariation(_asMagVar.Value);
             var simMagnetic = GeometryUtils.NormalizeHeading(planeHeading - planeMagVar);
 
-            features = new AcarsStartRequest
+            startRequest = new AcarsStartRequest
             {
                 SimType = _simType,
                 DateTimeClient = DateTime.UtcNow,
@@ -293,19 +293,19 @@ public class FsuipcClient : AbstractSimClient, IDisposable
                 UnlimitedFuel = _asUnlimitedFuel.Value == 1,
                 AircraftType = AircraftType.Plane
             };
-            if (features.EngineType == EngineType.Helo)
-                features.AircraftType = AircraftType.Helicopter;
+            if (startRequest.EngineType == EngineType.Helo)
+                startRequest.AircraftType = AircraftType.Helicopter;
 
             if (_simType == SimType.XPlane)
-                features.SetDateTimeElapsedDays(_asYear.Value, _asDaysFromYear.Value, _asHour.Value,
+                startRequest.SetDateTimeElapsedDays(_asYear.Value, _asDaysFromYear.Value, _asHour.Value,
                     _asMinute.Value, 0);
             else
-                features.SetDateTime(_asYear.Value, _asMonth.Value, _asDay.Value, _asHour.Value,
+                startRequest.SetDateTime(_asYear.Value, _asMonth.Value, _asDay.Value, _asHour.Value,
                     _asMinute.Value, 0);
         }
 
-        //Publish the features so other things can setup
-        Events.GetEvent<StartRequest>().Publish(features);
+        //Publish the start request so other things can setup
+        Events.GetEvent<StartRequest>().Publish(startRequest);
     }
 
     public bool Connected => FSUIPCConnection.IsOpen;

@@ -315,7 +315,7 @@ public class MsFsClient : AbstractSimClient
         }
     }
 
-    public override void RegisterDataStreams(AcarsStartRequest features)
+    public override void RegisterDataStreams(AcarsStartRequest startRequest)
     {
         if (_simconnect == null)
         {
@@ -411,13 +411,13 @@ public class MsFsClient : AbstractSimClient
         // space when one is given.
         if (ConfigMap != null)
         {
-            string type = features.Title;
-            if (!string.IsNullOrEmpty(features.ConfigFile))
+            string title = startRequest.Title;
+            if (!string.IsNullOrEmpty(startRequest.ConfigFile))
             {
-                type += " " + features.ConfigFile;
+                title += " " + startRequest.ConfigFile;
             }
 
-            ConfigMap.ReadAllRules(type);
+            ConfigMap.ReadAllRules(title);
         }
     }
 

@@ -111,7 +111,7 @@ public class XPlaneClient : AbstractSimClient {
     /// Rebuilds the "Data" group from scratch. Clearing it first drops datarefs from an earlier
     /// aircraft, and the cached GETD bytes are rebuilt as entries are added.
     /// </summary>
-    public override void RegisterDataStreams(AcarsStartRequest features) {
+    public override void RegisterDataStreams(AcarsStartRequest startRequest) {
         DRefGroup.ClearAllInGroup("Data");
         ConfigMap.ClearAllFeatures();
         _adLocalDateDays = AddToGroup<int>("Data", "sim/time/local_date_days");
@@ -150,7 +150,7 @@ public class XPlaneClient : AbstractSimClient {
 
         // Aircraft-specific rules are keyed by title and read after the base datarefs are in
         // place.
-        ConfigMap.ReadAllRules(features.Title);
+        ConfigMap.ReadAllRules(startRequest.Title);
         ConfigMap.RegisterAllFeatures();
     }
 
