@@ -312,7 +312,7 @@ public class FsuipcClient : AbstractSimClient, IDisposable
 
     private static double ValueToDegrees(double value)
     {
-        return Math.Round(value * 360.0d / 0x100000000, 2);
+        return Math.Round(value * 360.0d / _degreeDenominator, 2);
     }
 
     private static double ValueToMagneticVariation(double value)
