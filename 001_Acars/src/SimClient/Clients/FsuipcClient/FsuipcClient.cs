@@ -168,10 +168,10 @@ public class FsuipcClient : AbstractSimClient, IDisposable
             data.Replay = _adReplay.Value == 1;
             data.SlewActive = _adSlew.Value == 1;
 
-            var flattened = _adLat.Value;
-            data.Latitude = Math.Round(flattened.DecimalDegrees, 5);
-            var flattenedLon = _adLon.Value;
-            data.Longitude = Math.Round(flattenedLon.DecimalDegrees, 5);
+            var latitude = _adLat.Value;
+            data.Latitude = Math.Round(latitude.DecimalDegrees, 5);
+            var longitude = _adLon.Value;
+            data.Longitude = Math.Round(longitude.DecimalDegrees, 5);
             data.Heading = planeHeading;
             data.HeadingMagnetic = simMagnetic;
             data.MagVar = planeMagVar;
