@@ -791,7 +791,7 @@ public class MsFsClient : AbstractSimClient
     /// </summary>
     private static EngineType MapEngineType(int engineType)
     {
-        var eng = engineType switch
+        return engineType switch
         {
             0 => EngineType.Piston,
             1 => EngineType.Jet,
@@ -800,7 +800,6 @@ public class MsFsClient : AbstractSimClient
             5 => EngineType.Prop,
             _ => EngineType.Jet
         };
-        return eng;
     }
 
     public override void SendEventToSim(SimEvent ev)
