@@ -294,9 +294,9 @@ public class XPlaneClient : AbstractSimClient {
     /// multiplying by detents; for example, 0.5 with 4 detents gives detent 2.
     /// </summary>
     private int GetFlapsDetent() {
-        var flapsIncrement = -1.0;
-        var flapsIncrementInverse = Math.Pow(_adFlapDetents.Value, flapsIncrement);
-        return (int)Math.Round(_adFlapRqst.Value / flapsIncrementInverse);
+        var exponent = -1.0;
+        var flapsIncrement = Math.Pow(_adFlapDetents.Value, exponent);
+        return (int)Math.Round(_adFlapRqst.Value / flapsIncrement);
     }
 
     /// <summary>
