@@ -543,11 +543,11 @@ public class XPlaneClient : AbstractSimClient {
     private async Task ParseResponse(string name, byte[] buffer) {
         try {
             await ThreadLock.WaitAsync();
-            var dref = DataReply.GetRootAsDataReply(new FlatBuffers.ByteBuffer(buffer));
+            var reply = DataReply.GetRootAsDataReply(new FlatBuffers.ByteBuffer(buffer));
             var group = DRefGroup.Groups[name];
             try {
                 // check that there are datarefs left to read
-                if (dref.DatarefsLength == 0) {
+                if (reply.DatarefsLength == 0) {
                     return;
                 }
             } catch (Exception) {
@@ -555,39 +555,39 @@ public class XPlaneClient : AbstractSimClient {
                 return;
             }
 
-            for (var i = 0; i < dref.DatarefsLength; i++) {
-                var col = dref.Datarefs(i).Value;
+            for (var i = 0; i < reply.DatarefsLength; i++) {
+                var dataref = reply.Datarefs(i).Value;
 
                 // Check for existence. We are looping through all aircraft values continuously
-                if (!group.ContainsKey(col.Name)) {
+                if (!group.ContainsKey(dataref.Name)) {
                     // Stops at the first name not in the group, so later entries in the same reply
                     // are ignored.
                     break;
                 }
 
-                var dr = group[col.Name];
-                switch (col.Type) {
+                var dr = group[dataref.Name];
+                switch (dataref.Type) {
                 case ValueType.NONE:
                     break;
                 case ValueType.INT:
-                    dr.SetValue(col.ValInt);
+                    dr.SetValue(dataref.ValInt);
                     break;
                 case ValueType.FLOAT:
-                    dr.SetValue(col.ValFloat);
+                    dr.SetValue(dataref.ValFloat);
                     break;
                 case ValueType.DOUBLE:
                     // Doubles are narrowed to float before storing; DRef<double> reads them back
                     // as widened floats.
-                    dr.SetValue((float)col.ValDouble);
+                    dr.SetValue((float)dataref.ValDouble);
                     break;
                 case ValueType.FLOAT_ARRAY:
-                    dr.SetValue(col.GetValFloatArrayArray());
+                    dr.SetValue(dataref.GetValFloatArrayArray());
                     break;
                 case ValueType.INT_ARRAY:
-                    dr.SetValue(col.GetValIntArrayArray());
+                    dr.SetValue(dataref.GetValIntArrayArray());
                     break;
                 case ValueType.STRING:
-                    dr.SetValue(col.ValString);
+                    dr.SetValue(dataref.ValString);
                     break;
                 }
             }
