@@ -268,8 +268,7 @@ public class XPlaneClient : AbstractSimClient {
      * Get date and time for current aircraft position
      */
     private DateTime GetDateTime() {
-        var currentYear = _currentYear;
-        var year = new DateTime(currentYear, 1, 1);
+        var year = new DateTime(_currentYear, 1, 1);
         year = year.AddDays(_adLocalDateDays.Value);
         var localDateTime = year.AddSeconds(_adLocalTimeSeconds.Value);
         // The zone is looked up at the aircraft's current position, where the local time applies.
