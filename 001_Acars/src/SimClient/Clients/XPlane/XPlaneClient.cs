@@ -268,15 +268,15 @@ public class XPlaneClient : AbstractSimClient {
      * Get date and time for current aircraft position
      */
     private DateTime GetDateTime() {
-        var year = new DateTime(_currentYear, 1, 1);
-        year = year.AddDays(_adLocalDateDays.Value);
-        var localDateTime = year.AddSeconds(_adLocalTimeSeconds.Value);
+        var date = new DateTime(_currentYear, 1, 1);
+        date = date.AddDays(_adLocalDateDays.Value);
+        var localDateTime = date.AddSeconds(_adLocalTimeSeconds.Value);
         // The zone is looked up at the aircraft's current position, where the local time applies.
         var timeZone = TimeZoneLookup.GetTimeZone(_adLat.Value, _adLon.Value).Result;
         var utcDateTime = TimeZoneInfo.ConvertTimeToUtc(localDateTime, TZConvert.GetTimeZoneInfo(timeZone));
 
-        year = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
-        var dt = DateTime.SpecifyKind(year.AddSeconds(_adZuluTimeSeconds.Value), DateTimeKind.Utc);
+        date = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
+        var dt = DateTime.SpecifyKind(date.AddSeconds(_adZuluTimeSeconds.Value), DateTimeKind.Utc);
 
         // A January date right after a December one means the sim crossed New Year, so the year is
         // advanced for this and later calls.
@@ -328,14 +328,14 @@ public class XPlaneClient : AbstractSimClient {
 
             // Uses the same local-to-UTC date derivation as GetDateTime, but with the start-group
             // datarefs and no rollover check.
-            var year = new DateTime(_currentYear, 1, 1);
-            year = year.AddDays(_asLocalDateDays.Value);
-            var localDateTime = year.AddSeconds(_asLocalTimeSeconds.Value);
+            var date = new DateTime(_currentYear, 1, 1);
+            date = date.AddDays(_asLocalDateDays.Value);
+            var localDateTime = date.AddSeconds(_asLocalTimeSeconds.Value);
             var timeZone = TimeZoneLookup.GetTimeZone(_asLat.Value, _asLon.Value).Result;
             var utcDateTime = TimeZoneInfo.ConvertTimeToUtc(localDateTime, TZConvert.GetTimeZoneInfo(timeZone));
 
-            year = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
-            var dateTime = DateTime.SpecifyKind(year.AddSeconds(_asZuluTimeSeconds.Value), DateTimeKind.Utc);
+            date = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
+            var dateTime = DateTime.SpecifyKind(date.AddSeconds(_asZuluTimeSeconds.Value), DateTimeKind.Utc);
 
             asr.DateTime = dateTime;
             _previousDateTime = dateTime;
