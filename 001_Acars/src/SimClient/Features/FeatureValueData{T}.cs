@@ -431,7 +431,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean((Convert.ToByte(value) == byteValue));
+                        return Convert.ToByte(value) == byteValue;
                     case FeatureValueType.DoubleValue:
                         var doubleValue = Convert.ToDouble(Value);
                         if (doubleValue == 0)
@@ -439,7 +439,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToDouble(value) == doubleValue);
+                        return Convert.ToDouble(value) == doubleValue;
                     case FeatureValueType.StringValue:
                         var stringValue = Convert.ToString(Value);
                         if (string.IsNullOrEmpty(stringValue))
@@ -447,7 +447,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToString(value) == stringValue);
+                        return Convert.ToString(value) == stringValue;
                     case FeatureValueType.FloatArray:
                         // For arrays only the element at ArrayIndex is compared; a null array or
                         // an index past its end gives false.
@@ -459,7 +459,7 @@ namespace Acars.SimClient.Features
 
                         // The float element is widened to double for the comparison, so a given
                         // double has to equal the widened float exactly.
-                        return Convert.ToBoolean(Convert.ToDouble(value) == floatArray[ArrayIndex]);
+                        return Convert.ToDouble(value) == floatArray[ArrayIndex];
                     case FeatureValueType.IntegerArray:
                         var intArray = (int[]) (dynamic) Value;
                         if (intArray == null || ArrayIndex >= intArray.Length)
@@ -467,7 +467,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToInt32(value) == intArray[ArrayIndex]);
+                        return Convert.ToInt32(value) == intArray[ArrayIndex];
                     case FeatureValueType.Boolean:
                         var boolValue = Convert.ToBoolean(Value);
                         if (!boolValue)
@@ -475,7 +475,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToBoolean(value) == boolValue);
+                        return Convert.ToBoolean(value) == boolValue;
                     case FeatureValueType.BinaryDecimalInteger:
                         var intValue = Convert.ToInt32(Value);
                         if (intValue == 0)
@@ -483,7 +483,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean((Convert.ToInt32(value) == intValue));
+                        return Convert.ToInt32(value) == intValue;
                     case FeatureValueType.DecimalInteger:
                         // DecimalInteger is compared as a 16-bit value, while BinaryDecimalInteger
                         // above uses 32 bits.
@@ -493,7 +493,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean((Convert.ToInt16(value) == shortValue));
+                        return Convert.ToInt16(value) == shortValue;
                     // Mask features have no single value to compare against, so equality is always
                     // false.
                     case FeatureValueType.PositiveIntegerArray:
