@@ -356,8 +356,8 @@ namespace Acars.SimClient.Features
                     case FeatureValueType.PositiveIntegerArray:
                         // Valid when the value sets every bit of the mask. With mask 0x01, 1 and 3
                         // pass and 0 and 2 fail, so other bits set beside it do not matter.
-                        var value1 = Convert.ToInt32(value);
-                        return (value1 & _validMaskValue) == _validMaskValue;
+                        var intValue = Convert.ToInt32(value);
+                        return (intValue & _validMaskValue) == _validMaskValue;
                     case FeatureValueType.Boolean:
                         // A Boolean feature is valid only when the reading is true; no registered
                         // values are consulted.
