@@ -25,7 +25,7 @@ namespace Acars.SimClient
         /// </summary>
         void HandleReconnect(object sender, System.Timers.ElapsedEventArgs e);
 
-        void SetWindowHandle(nint _hWnd);
+        void SetWindowHandle(nint hWnd);
 
         void ReceiveSimConnectMessage();
     }

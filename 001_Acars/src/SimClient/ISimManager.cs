@@ -28,7 +28,7 @@ public interface ISimManager
     /// <summary>
     /// Window handle given to the sim client, used for receiving sim messages on the window.
     /// </summary>
-    void SetWindowHandle(nint _hWnd);
+    void SetWindowHandle(nint hWnd);
     void SetAircraftFeatures(AircraftFeatures af);
     void SetConfigMapper(ConfigMap.ConfigMap? configMap);
     void SendEventToSim(SimEvent simEvent);

@@ -40,8 +40,8 @@ namespace Acars.SimClient {
         /// <summary>
         /// Stores a window handle for subclasses that need one; nothing in this class reads it.
         /// </summary>
-        public void SetWindowHandle( IntPtr _hWnd ) {
-            m_hWnd = _hWnd;
+        public void SetWindowHandle( IntPtr hWnd ) {
+            m_hWnd = hWnd;
         }
 
         public void Dispose() {
