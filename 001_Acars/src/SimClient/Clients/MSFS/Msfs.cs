@@ -8,12 +8,9 @@ using Acars.Rules;
 using Acars.Services.Interface;
 using AcarsLib.Enums;
 using Microsoft.FlightSimulator.SimConnect;
-using Acars.Models;
 using Acars.SimClient.Features;
 using AcarsLib.ApiClient.Dto;
-using Acars.ConfigMap;
 using Acars.Utils;
-using Microsoft.FlightSimulator.SimConnect;
 using NLog;
 using Acars.Messages;
 
