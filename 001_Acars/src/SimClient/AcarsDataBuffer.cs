@@ -179,14 +179,14 @@ namespace Acars.SimClient
         public double GetLandingRate()
         {
             // List.Last is the newest sample.
-            var first = List.Last?.Value;
-            if (first == null)
+            var latest = List.Last?.Value;
+            if (latest == null)
             {
                 return 0;
             }
 
             // A negative value is a descent and is used as is.
-            var vsRate = GetVsRateForSim(first);
+            var vsRate = GetVsRateForSim(latest);
             if (vsRate < 0)
             {
                 return vsRate;
