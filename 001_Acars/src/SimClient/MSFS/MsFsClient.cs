@@ -148,8 +148,8 @@ namespace Acars.SimClient.MSFS
             // Handlers share _lock with the timer; all writes to _latestData happen under it.
             lock (_lock)
             {
-                var data0 = (uint)data.dwRequestID;
-                switch (data0)
+                var requestId = data.dwRequestID;
+                switch (requestId)
                 {
                     case (uint)REQUEST.FlightDataStartup:
                     case (uint)REQUEST.FlightDataCallback:
@@ -168,8 +168,8 @@ namespace Acars.SimClient.MSFS
         {
             lock (_lock)
             {
-                var data0 = (uint)data.dwRequestID;
-                switch (data0)
+                var requestId = data.dwRequestID;
+                switch (requestId)
                 {
                     // The startup reply is mapped only here, in the by-type handler, because it is
                     // requested with RequestDataOnSimObjectType.
