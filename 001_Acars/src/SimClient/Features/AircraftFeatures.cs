@@ -126,8 +126,8 @@ namespace Acars.SimClient.Features
         }
 
         /// <summary>
-        /// True only when the feature is known, marked present and flagged Ignored. IgnoreIf is not
-        /// consulted here, unlike in IsFeatureIgnored.
+        /// True only when the feature is known, marked present and not flagged Ignored. IgnoreIf is
+        /// not consulted here, unlike in IsFeatureIgnored.
         /// </summary>
         public bool HasFeature(AircraftFeature feature)
         {
