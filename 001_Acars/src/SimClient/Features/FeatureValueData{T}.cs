@@ -324,7 +324,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        var checkIntValue = Convert.ToInt32(intArray[ArrayIndex]);
+                        var checkIntValue = intArray[ArrayIndex];
                         switch (ValueMatchType)
                         {
                             case FeatureValueMatchType.Exact:
