@@ -24,8 +24,7 @@ namespace Acars.SimClient.Clients.XPlane {
 
             var dref = new DRef<T>(dRefStr);
             // The index is the group's size before the add, so indexes follow insertion order.
-            var index = Groups.ContainsKey(groupName) ? Groups[groupName].Count : 0;
-            dref.Index = index;
+            dref.Index = Groups.ContainsKey(groupName) ? Groups[groupName].Count : 0;
             group.Add(dRefStr, dref);
 
             // The whole group's packet is rebuilt on every new entry.
