@@ -325,7 +325,7 @@ namespace Acars.SimClient
                 _connectionTimer.Stop();
             }
 
-            // Random 11-character name with the dot at index 8 removed gives a 11-character Id.
+            // A random 12-character file name with the dot at index 8 removed gives an 11-character Id.
             data.Id = Path.GetRandomFileName().Remove(8, 1);
 
             DataPublisher.Publish(data);
