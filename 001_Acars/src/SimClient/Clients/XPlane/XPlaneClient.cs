@@ -111,7 +111,7 @@ public class XPlaneClient : AbstractSimClient {
     /// Rebuilds the "Data" group from scratch. Clearing it first drops datarefs from an earlier
     /// aircraft, and the cached GETD bytes are rebuilt as entries are added.
     /// </summary>
-    public override void RegisterDataStreams(AcarsStartRequest features) {
+    public override void RegisterDataStreams(AcarsStartRequest startRequest) {
         DRefGroup.ClearAllInGroup("Data");
         ConfigMap.ClearAllFeatures();
         _adLocalDateDays = AddToGroup<int>("Data", "sim/time/local_date_days");
@@ -150,7 +150,7 @@ public class XPlaneClient : AbstractSimClient {
 
         // Aircraft-specific rules are keyed by title and read after the base datarefs are in
         // place.
-        ConfigMap.ReadAllRules(features.Title);
+        ConfigMap.ReadAllRules(startRequest.Title);
         ConfigMap.RegisterAllFeatures();
     }
 
@@ -268,16 +268,15 @@ public class XPlaneClient : AbstractSimClient {
      * Get date and time for current aircraft position
      */
     private DateTime GetDateTime() {
-        var currentYear = _currentYear;
-        var year = new DateTime(currentYear, 1, 1);
-        year = year.AddDays(_adLocalDateDays.Value);
-        var localDateTime = year.AddSeconds(_adLocalTimeSeconds.Value);
+        var date = new DateTime(_currentYear, 1, 1);
+        date = date.AddDays(_adLocalDateDays.Value);
+        var localDateTime = date.AddSeconds(_adLocalTimeSeconds.Value);
         // The zone is looked up at the aircraft's current position, where the local time applies.
         var timeZone = TimeZoneLookup.GetTimeZone(_adLat.Value, _adLon.Value).Result;
         var utcDateTime = TimeZoneInfo.ConvertTimeToUtc(localDateTime, TZConvert.GetTimeZoneInfo(timeZone));
 
-        year = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
-        var dt = DateTime.SpecifyKind(year.AddSeconds(_adZuluTimeSeconds.Value), DateTimeKind.Utc);
+        date = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
+        var dt = DateTime.SpecifyKind(date.AddSeconds(_adZuluTimeSeconds.Value), DateTimeKind.Utc);
 
         // A January date right after a December one means the sim crossed New Year, so the year is
         // advanced for this and later calls.
@@ -294,9 +293,9 @@ public class XPlaneClient : AbstractSimClient {
     /// multiplying by detents; for example, 0.5 with 4 detents gives detent 2.
     /// </summary>
     private int GetFlapsDetent() {
-        var flapsIncrement = -1.0;
-        var flapsIncrementInverse = Math.Pow(_adFlapDetents.Value, flapsIncrement);
-        return (int)Math.Round(_adFlapRqst.Value / flapsIncrementInverse);
+        var exponent = -1.0;
+        var flapsIncrement = Math.Pow(_adFlapDetents.Value, exponent);
+        return (int)Math.Round(_adFlapRqst.Value / flapsIncrement);
     }
 
     /// <summary>
@@ -329,14 +328,14 @@ public class XPlaneClient : AbstractSimClient {
 
             // Uses the same local-to-UTC date derivation as GetDateTime, but with the start-group
             // datarefs and no rollover check.
-            var year = new DateTime(_currentYear, 1, 1);
-            year = year.AddDays(_asLocalDateDays.Value);
-            var localDateTime = year.AddSeconds(_asLocalTimeSeconds.Value);
+            var date = new DateTime(_currentYear, 1, 1);
+            date = date.AddDays(_asLocalDateDays.Value);
+            var localDateTime = date.AddSeconds(_asLocalTimeSeconds.Value);
             var timeZone = TimeZoneLookup.GetTimeZone(_asLat.Value, _asLon.Value).Result;
             var utcDateTime = TimeZoneInfo.ConvertTimeToUtc(localDateTime, TZConvert.GetTimeZoneInfo(timeZone));
 
-            year = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
-            var dateTime = DateTime.SpecifyKind(year.AddSeconds(_asZuluTimeSeconds.Value), DateTimeKind.Utc);
+            date = new DateTime(utcDateTime.Year, utcDateTime.Month, utcDateTime.Day);
+            var dateTime = DateTime.SpecifyKind(date.AddSeconds(_asZuluTimeSeconds.Value), DateTimeKind.Utc);
 
             asr.DateTime = dateTime;
             _previousDateTime = dateTime;
@@ -543,11 +542,11 @@ public class XPlaneClient : AbstractSimClient {
     private async Task ParseResponse(string name, byte[] buffer) {
         try {
             await ThreadLock.WaitAsync();
-            var dref = DataReply.GetRootAsDataReply(new FlatBuffers.ByteBuffer(buffer));
+            var reply = DataReply.GetRootAsDataReply(new FlatBuffers.ByteBuffer(buffer));
             var group = DRefGroup.Groups[name];
             try {
                 // check that there are datarefs left to read
-                if (dref.DatarefsLength == 0) {
+                if (reply.DatarefsLength == 0) {
                     return;
                 }
             } catch (Exception) {
@@ -555,39 +554,39 @@ public class XPlaneClient : AbstractSimClient {
                 return;
             }
 
-            for (var i = 0; i < dref.DatarefsLength; i++) {
-                var col = dref.Datarefs(i).Value;
+            for (var i = 0; i < reply.DatarefsLength; i++) {
+                var dataref = reply.Datarefs(i).Value;
 
                 // Check for existence. We are looping through all aircraft values continuously
-                if (!group.ContainsKey(col.Name)) {
+                if (!group.ContainsKey(dataref.Name)) {
                     // Stops at the first name not in the group, so later entries in the same reply
                     // are ignored.
                     break;
                 }
 
-                var dr = group[col.Name];
-                switch (col.Type) {
+                var dr = group[dataref.Name];
+                switch (dataref.Type) {
                 case ValueType.NONE:
                     break;
                 case ValueType.INT:
-                    dr.SetValue(col.ValInt);
+                    dr.SetValue(dataref.ValInt);
                     break;
                 case ValueType.FLOAT:
-                    dr.SetValue(col.ValFloat);
+                    dr.SetValue(dataref.ValFloat);
                     break;
                 case ValueType.DOUBLE:
                     // Doubles are narrowed to float before storing; DRef<double> reads them back
                     // as widened floats.
-                    dr.SetValue((float)col.ValDouble);
+                    dr.SetValue((float)dataref.ValDouble);
                     break;
                 case ValueType.FLOAT_ARRAY:
-                    dr.SetValue(col.GetValFloatArrayArray());
+                    dr.SetValue(dataref.GetValFloatArrayArray());
                     break;
                 case ValueType.INT_ARRAY:
-                    dr.SetValue(col.GetValIntArrayArray());
+                    dr.SetValue(dataref.GetValIntArrayArray());
                     break;
                 case ValueType.STRING:
-                    dr.SetValue(col.ValString);
+                    dr.SetValue(dataref.ValString);
                     break;
                 }
             }

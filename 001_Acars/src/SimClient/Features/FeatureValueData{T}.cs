@@ -324,7 +324,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        var checkIntValue = Convert.ToInt32(intArray[ArrayIndex]);
+                        var checkIntValue = intArray[ArrayIndex];
                         switch (ValueMatchType)
                         {
                             case FeatureValueMatchType.Exact:
@@ -356,8 +356,8 @@ namespace Acars.SimClient.Features
                     case FeatureValueType.PositiveIntegerArray:
                         // Valid when the value sets every bit of the mask. With mask 0x01, 1 and 3
                         // pass and 0 and 2 fail, so other bits set beside it do not matter.
-                        var value1 = Convert.ToInt32(value);
-                        return (value1 & _validMaskValue) == _validMaskValue;
+                        var intValue = Convert.ToInt32(value);
+                        return (intValue & _validMaskValue) == _validMaskValue;
                     case FeatureValueType.Boolean:
                         // A Boolean feature is valid only when the reading is true; no registered
                         // values are consulted.
@@ -431,7 +431,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean((Convert.ToByte(value) == byteValue));
+                        return Convert.ToByte(value) == byteValue;
                     case FeatureValueType.DoubleValue:
                         var doubleValue = Convert.ToDouble(Value);
                         if (doubleValue == 0)
@@ -439,7 +439,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToDouble(value) == doubleValue);
+                        return Convert.ToDouble(value) == doubleValue;
                     case FeatureValueType.StringValue:
                         var stringValue = Convert.ToString(Value);
                         if (string.IsNullOrEmpty(stringValue))
@@ -447,7 +447,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToString(value) == stringValue);
+                        return Convert.ToString(value) == stringValue;
                     case FeatureValueType.FloatArray:
                         // For arrays only the element at ArrayIndex is compared; a null array or
                         // an index past its end gives false.
@@ -459,7 +459,7 @@ namespace Acars.SimClient.Features
 
                         // The float element is widened to double for the comparison, so a given
                         // double has to equal the widened float exactly.
-                        return Convert.ToBoolean(Convert.ToDouble(value) == floatArray[ArrayIndex]);
+                        return Convert.ToDouble(value) == floatArray[ArrayIndex];
                     case FeatureValueType.IntegerArray:
                         var intArray = (int[]) (dynamic) Value;
                         if (intArray == null || ArrayIndex >= intArray.Length)
@@ -467,7 +467,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToInt32(value) == intArray[ArrayIndex]);
+                        return Convert.ToInt32(value) == intArray[ArrayIndex];
                     case FeatureValueType.Boolean:
                         var boolValue = Convert.ToBoolean(Value);
                         if (!boolValue)
@@ -475,7 +475,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean(Convert.ToBoolean(value) == boolValue);
+                        return Convert.ToBoolean(value) == boolValue;
                     case FeatureValueType.BinaryDecimalInteger:
                         var intValue = Convert.ToInt32(Value);
                         if (intValue == 0)
@@ -483,7 +483,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean((Convert.ToInt32(value) == intValue));
+                        return Convert.ToInt32(value) == intValue;
                     case FeatureValueType.DecimalInteger:
                         // DecimalInteger is compared as a 16-bit value, while BinaryDecimalInteger
                         // above uses 32 bits.
@@ -493,7 +493,7 @@ namespace Acars.SimClient.Features
                             return false;
                         }
 
-                        return Convert.ToBoolean((Convert.ToInt16(value) == shortValue));
+                        return Convert.ToInt16(value) == shortValue;
                     // Mask features have no single value to compare against, so equality is always
                     // false.
                     case FeatureValueType.PositiveIntegerArray:
