@@ -290,12 +290,11 @@ namespace Acars.Views.ViewModels
                 return;
             }
 
-            bool valid;
+            bool invalid;
             string errTitle;
             string errMessage;
-            // Despite its name, "valid" is set to true when a check fails; true means show
-            // errTitle and errMessage and abort.
-            valid = false;
+            // Set to true when a check fails; true means show errTitle and errMessage and abort.
+            invalid = false;
             errTitle = "";
             errMessage = "";
 
@@ -304,7 +303,7 @@ namespace Acars.Views.ViewModels
                 case SimType.P3D:
                     if (string.IsNullOrWhiteSpace(Settings.Prepar3dPath))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "Prepar3d path missing";
                         errMessage = "The path to Prepar3d is missing";
                         break;
@@ -318,7 +317,7 @@ namespace Acars.Views.ViewModels
 
                     if (!File.Exists(checkPath))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "Prepar3d Path Error";
                         errMessage = "No Runways.xml file found - run MakeRwys first";
                     }
@@ -327,7 +326,7 @@ namespace Acars.Views.ViewModels
                 case SimType.FSX:
                     if (string.IsNullOrWhiteSpace(Settings.FsxPath))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "FSX path missing";
                         errMessage = "The path to FSX is missing";
                         break;
@@ -339,7 +338,7 @@ namespace Acars.Views.ViewModels
 
                     if (!File.Exists(fsxCheckPath))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "FSX Path Error";
                         errMessage = "No Runways.xml file found - run MakeRwys first";
                     }
@@ -348,7 +347,7 @@ namespace Acars.Views.ViewModels
                 case SimType.FS9:
                     if (string.IsNullOrWhiteSpace(Settings.Fs9Path))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "FS9 path missing";
                         errMessage = "The path to FS9 is missing";
                         break;
@@ -360,7 +359,7 @@ namespace Acars.Views.ViewModels
 
                     if (!File.Exists(fs9CheckPath))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "FS9 Path Error";
                         errMessage = "No Runways.xml file found - run MakeRwys first";
                     }
@@ -369,7 +368,7 @@ namespace Acars.Views.ViewModels
                 case SimType.XPlane:
                     if (string.IsNullOrEmpty(Settings.XPlanePath) || string.IsNullOrWhiteSpace(Settings.XPlanePath))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "X-Plane missing";
                         errMessage = "The path to X-Plane is missing";
                         break;
@@ -383,7 +382,7 @@ namespace Acars.Views.ViewModels
 
                     if (!Directory.Exists(checkString))
                     {
-                        valid = true;
+                        invalid = true;
                         errTitle = "X-Plane Path Error";
                         errMessage = "Custom Scenery directory not found, correct the X-Plane path";
                     }
@@ -400,7 +399,7 @@ namespace Acars.Views.ViewModels
                     break;
             }
 
-            if (valid)
+            if (invalid)
             {
                 _appStateManager.MessageBox(errTitle, errMessage);
                 return;
