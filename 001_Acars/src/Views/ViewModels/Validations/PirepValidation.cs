@@ -44,14 +44,14 @@ namespace Acars.Views.ViewModels.Validations
 
             // Resolved from the container because static validators cannot take constructor
             // injection.
-            var _airportDatabase = ContainerLocator.Container.Resolve<AirportDatabase.AirportDatabase>();
+            var airportDatabase = ContainerLocator.Container.Resolve<AirportDatabase.AirportDatabase>();
 
-            if (_airportDatabase == null 
-                || _airportDatabase.Airports == null
-                || _airportDatabase.Airports.Count == 0)
+            if (airportDatabase == null 
+                || airportDatabase.Airports == null
+                || airportDatabase.Airports.Count == 0)
                 return new ValidationResult("No airports or airport database loaded");
 
-            if (_airportDatabase.Airports.FindById(icao) == null)
+            if (airportDatabase.Airports.FindById(icao) == null)
                 return new ValidationResult($"ICAO \"{icao}\" not found in scenery database");
 
             return ValidationResult.Success;
@@ -59,16 +59,16 @@ namespace Acars.Views.ViewModels.Validations
 
         public static ValidationResult ValidateFares(object value, ValidationContext validationContext)
         {
-            var outerConfig = ContainerLocator.Container.Resolve<AppStateManager>();
+            var appStateManager = ContainerLocator.Container.Resolve<AppStateManager>();
 
-            if (outerConfig == null || outerConfig.Config == null)
+            if (appStateManager == null || appStateManager.Config == null)
                 return new ValidationResult("Config not properly loaded");
 
             // When fares are not required, blank fares are skipped. Any entered fare must still be
             // a non-negative integer.
             foreach (var fare in (Collection<Fare>)value)
             {
-                if (!outerConfig.Config.RequireFaresEntry)
+                if (!appStateManager.Config.RequireFaresEntry)
                 {
                     if (string.IsNullOrEmpty(fare.Value))
                         continue;
