@@ -706,16 +706,16 @@ namespace Acars.Views.ViewModels
 
             if (HasErrors)
             {
-                var stringa = "";
+                var errorText = "";
                 foreach (var err in GetAllErrors())
                 {
                     // Raising change for each failing property makes the view show its error
                     // marker.
                     RaisePropertyChanged(err.Key);
-                    stringa = stringa + Environment.NewLine + err.Value[0];
+                    errorText = errorText + Environment.NewLine + err.Value[0];
                 }
 
-                _appStateManager.ErrorMessage("Please correct the errors: " + stringa);
+                _appStateManager.ErrorMessage("Please correct the errors: " + errorText);
                 return;
             }
 
