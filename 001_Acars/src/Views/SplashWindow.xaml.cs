@@ -122,9 +122,9 @@ public partial class SplashWindow : Window
             System.Drawing.Bitmap bitmap;
             // Copy the loaded bitmap so the file is no longer held open once the original is
             // disposed.
-            using (System.Drawing.Bitmap bitmap2 = new System.Drawing.Bitmap((string)filePath))
+            using (System.Drawing.Bitmap original = new System.Drawing.Bitmap((string)filePath))
             {
-                bitmap = new System.Drawing.Bitmap(bitmap2);
+                bitmap = new System.Drawing.Bitmap(original);
             }
             System.Drawing.Size size = Images.ResizeKeepAspect(bitmap.Size, 500, 375, false);
             VaSplashBanner.Width = size.Width;
@@ -151,9 +151,9 @@ public partial class SplashWindow : Window
             if (File.Exists((string)filePath))
             {
                 System.Drawing.Bitmap bitmap;
-                using (System.Drawing.Bitmap bitmap2 = new System.Drawing.Bitmap((string)filePath))
+                using (System.Drawing.Bitmap original = new System.Drawing.Bitmap((string)filePath))
                 {
-                    bitmap = new System.Drawing.Bitmap(bitmap2);
+                    bitmap = new System.Drawing.Bitmap(original);
                 }
                 System.Drawing.Size size = Images.ResizeKeepAspect(bitmap.Size, 150, 150, false);
                 VaSplashLogo.Width = size.Width;
