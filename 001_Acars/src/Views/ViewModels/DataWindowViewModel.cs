@@ -62,13 +62,13 @@ namespace Acars.Views.ViewModels
       dispatcher?.Invoke(() =>
       {
         // load the whole datapackage
-        foreach (var field in typeof(AcarsDataRequest).GetProperties(BindingFlags.Public | BindingFlags.Instance| BindingFlags.NonPublic))
+        foreach (var property in typeof(AcarsDataRequest).GetProperties(BindingFlags.Public | BindingFlags.Instance| BindingFlags.NonPublic))
         {
-          var obsoleteAttributes = new List<Attribute>(field.GetCustomAttributes(typeof(ObsoleteAttribute)));
+          var obsoleteAttributes = new List<Attribute>(property.GetCustomAttributes(typeof(ObsoleteAttribute)));
           // check the variable is not obsolete
-          if (obsoleteAttributes.Count > 0 || field.Name == "ValuesSet")
+          if (obsoleteAttributes.Count > 0 || property.Name == "ValuesSet")
             continue;
-          var value = field.GetValue(acarsData);
+          var value = property.GetValue(acarsData);
           if (value is null)
             continue;
           var valueType = value.GetType();
@@ -84,11 +84,11 @@ namespace Acars.Views.ViewModels
 
           // Rows are matched by property name, so an existing row is updated in place instead of
           // being duplicated on every data update.
-          var kvp = AcarsDataGrid.FirstOrDefault(k => k.Name! == field.Name);
+          var kvp = AcarsDataGrid.FirstOrDefault(k => k.Name! == property.Name);
           if (kvp == null)
           {
-            kvp = new Kvp(field.Name, value.ToString());
-            AcarsDataGrid.Add(new Kvp(field.Name, value.ToString()));
+            kvp = new Kvp(property.Name, value.ToString());
+            AcarsDataGrid.Add(new Kvp(property.Name, value.ToString()));
           }
           else
           {
