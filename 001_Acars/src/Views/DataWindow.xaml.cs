@@ -35,7 +35,7 @@ namespace Acars.Views
             _events.GetEvent<AcarsDataUpdate>().Subscribe((data) => acarsData = data);
         }
 
-        private void BtnCopyToKeyboard_Click(object sender, RoutedEventArgs e)
+        private void BtnCopyToClipboard_Click(object sender, RoutedEventArgs e)
         {
             if (acarsData == null) return;
 
