@@ -627,14 +627,12 @@ namespace Acars
         /// </summary>
         private void NavigationViewItem_ActionButton_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var val = (string)btnActionLowerGrid.Content;
-            _events.GetEvent<BtnTriggerAction>().Publish(val);
+            _events.GetEvent<BtnTriggerAction>().Publish((string)btnActionLowerGrid.Content);
         }
 
         private void btnActionLowerGrid_Click(object sender, RoutedEventArgs e)
         {
-            var val = (string)btnActionLowerGrid.Content;
-            _events.GetEvent<BtnTriggerAction>().Publish(val);
+            _events.GetEvent<BtnTriggerAction>().Publish((string)btnActionLowerGrid.Content);
         }
     }
 }

@@ -932,14 +932,12 @@ namespace Acars.Views
         {
             // Both action controls publish the lower button's Content, so that Content must be a
             // string or null.
-            var tag = (string)btnActionLowerGrid.Content;
-            _events.GetEvent<BtnTriggerAction>().Publish(tag);
+            _events.GetEvent<BtnTriggerAction>().Publish((string)btnActionLowerGrid.Content);
         }
 
         private void btnActionLowerGrid_Click(object sender, RoutedEventArgs e)
         {
-            var tag = ((string)btnActionLowerGrid.Content);
-            _events.GetEvent<BtnTriggerAction>().Publish(tag);
+            _events.GetEvent<BtnTriggerAction>().Publish((string)btnActionLowerGrid.Content);
         }
 
         private void btnActionLowerGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
