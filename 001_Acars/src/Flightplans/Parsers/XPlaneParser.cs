@@ -192,16 +192,14 @@ namespace Acars.Flightplans.Parsers
                         {
                             //Airport
                             case "ADEP":
-                                string icao = match.Groups["id"].Value;
-                                _plan.DepartureAirportICAO = icao;
+                                _plan.DepartureAirportICAO = match.Groups["id"].Value;
                                 _plan.DepartureCoords = new GeoCoordinatePortable.GeoCoordinate(
                                     match.Groups["lat"].Value.ToDouble(),
                                     match.Groups["lon"].Value.ToDouble()
                                 );
                                 break;
                             case "ADES":
-                                string icaoA = match.Groups["id"].Value;
-                                _plan.ArrivalAirportICAO = icaoA;
+                                _plan.ArrivalAirportICAO = match.Groups["id"].Value;
                                 _plan.ArrivalCoords = new GeoCoordinatePortable.GeoCoordinate(
                                     match.Groups["lat"].Value.ToDouble(),
                                     match.Groups["lon"].Value.ToDouble()
