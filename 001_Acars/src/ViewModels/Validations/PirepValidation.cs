@@ -71,18 +71,18 @@ namespace Acars.ViewModels.Validations
             foreach (var fare in fares)
             {
                 // Check if fare is an actual number
-                if (!int.TryParse(fare.Value, out var value2))
+                if (!int.TryParse(fare.Value, out var fareCount))
                 {
                     return new ValidationResult("Must be a number");
                 }
 
-                if (value2 < 0)
+                if (fareCount < 0)
                 {
                     return new ValidationResult("Fare cannot be a negative number");
                 }
 
                 // Zero is allowed unless the remote config requires fares to be entered.
-                if (state.Config.RequireFaresEntry && value2 == 0)
+                if (state.Config.RequireFaresEntry && fareCount == 0)
                 {
                     return new ValidationResult("Fares must be entered");
                 }
