@@ -194,23 +194,23 @@ namespace Acars.ViewModels
                 var dialog = new System.Windows.Forms.FolderBrowserDialog();
                 // Cancelling leaves the stored path unchanged.
                 if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-                var s = dialog.SelectedPath;
+                var path = dialog.SelectedPath;
                 switch (simType)
                 {
                     case AcarsLib.Enums.SimType.Prepar3D:
-                        Settings.Prepar3dPath = s;
+                        Settings.Prepar3dPath = path;
                         break;
                     case AcarsLib.Enums.SimType.XPlane11:
-                        Settings.XPlanePath = s;
+                        Settings.XPlanePath = path;
                         break;
                     case AcarsLib.Enums.SimType.Msfs:
-                        Settings.FlightSimulatorPath = s;
+                        Settings.FlightSimulatorPath = path;
                         break;
                     case AcarsLib.Enums.SimType.FSX:
-                        Settings.FsxPath = s;
+                        Settings.FsxPath = path;
                         break;
                     case AcarsLib.Enums.SimType.FS9:
-                        Settings.Fs9Path = s;
+                        Settings.Fs9Path = path;
                         break;
                     default:
                         // Unknown has no path field, so it falls here and throws inside the
@@ -311,9 +311,9 @@ namespace Acars.ViewModels
                     {
                         // The simulator path must already contain Runways.xml produced by
                         // MakeRwys, since the scenery import reads that file.
-                        var str = Settings.Prepar3dPath + "/Runways.xml";
-                        Logger.Info("Saving P3D path, validating " + str);
-                        if (!File.Exists(str))
+                        var runwaysFile = Settings.Prepar3dPath + "/Runways.xml";
+                        Logger.Info("Saving P3D path, validating " + runwaysFile);
+                        if (!File.Exists(runwaysFile))
                         {
                             error = true;
                             errorTitle = "Prepar3d Path Error";
@@ -331,9 +331,9 @@ namespace Acars.ViewModels
                     }
                     else
                     {
-                        var str = Settings.FsxPath + "/Runways.xml";
-                        Logger.Info("Saving FSX path, validating " + str);
-                        if (!File.Exists(str))
+                        var runwaysFile = Settings.FsxPath + "/Runways.xml";
+                        Logger.Info("Saving FSX path, validating " + runwaysFile);
+                        if (!File.Exists(runwaysFile))
                         {
                             error = true;
                             errorTitle = "FSX Path Error";
@@ -351,9 +351,9 @@ namespace Acars.ViewModels
                     }
                     else
                     {
-                        var str = Settings.Fs9Path + "/Runways.xml";
-                        Logger.Info("Saving FS9 path, validating " + str);
-                        if (!File.Exists(str))
+                        var runwaysFile = Settings.Fs9Path + "/Runways.xml";
+                        Logger.Info("Saving FS9 path, validating " + runwaysFile);
+                        if (!File.Exists(runwaysFile))
                         {
                             error = true;
                             errorTitle = "FS9 Path Error";
@@ -477,15 +477,15 @@ namespace Acars.ViewModels
                     _appStateManager.MessageBox("Scenery Sync Error", @"Please run MakeRwys before resyncing the scenery");
                     return;
                 case AcarsLib.Enums.SimType.XPlane11:
-                    var cache = Settings.XPlanePath + @"/Custom Scenery/";
-                    Logger.Info($"Attempting to sync xplane, looking for {cache}");
-                    if (!Directory.Exists(cache))
+                    var customScenery = Settings.XPlanePath + @"/Custom Scenery/";
+                    Logger.Info($"Attempting to sync xplane, looking for {customScenery}");
+                    if (!Directory.Exists(customScenery))
                     {
                         _appStateManager.MessageBox("Scenery Sync Error", "Could not find the X-Plane 'Custom Scenery' folder");
                         return;
                     }
 
-                    if (!File.Exists(cache + @"/scenery_packs.ini"))
+                    if (!File.Exists(customScenery + @"/scenery_packs.ini"))
                     {
                         _appStateManager.MessageBox("Scenery Sync Error", "Could not find the scenery_packs.ini file");
                         return;
