@@ -86,24 +86,24 @@ namespace Acars.ViewModels
             // Custom member renamer to disable automatic camel casing and use the original name
             context.MemberRenamer = member => member.Name;
 
-            string template = Assembly
+            string resourcePath = Assembly
                 .GetExecutingAssembly()
                 .GetManifestResourceNames()
                 .FirstOrDefault(q => q.Contains("Summary.template"));
 
             // A missing resource is only logged; the next statement then throws on the null name.
-            if (template == null)
+            if (resourcePath == null)
             {
                 Logger.Error("Resource for summary template not found!");
             }
 
-            using (var resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(template!))
+            using (var resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath!))
             using (var reader = new StreamReader(resource ?? throw new InvalidOperationException()))
             {
                 // Parses a template 
-                var scriban = Template.Parse(reader.ReadToEnd());
+                var template = Template.Parse(reader.ReadToEnd());
 
-                PirepSummary = scriban.Render(context);
+                PirepSummary = template.Render(context);
             }
         }
 
