@@ -159,7 +159,7 @@ namespace Acars.Flightplans.Parsers
         private void ParseXp11(StreamReader stream)
         {
             var cruisingAlt = 0;
-            var metExists = false;
+            var numenrSeen = false;
 
             while (!stream.EndOfStream)
             {
@@ -172,11 +172,11 @@ namespace Acars.Flightplans.Parsers
 
                 // Lines before the NUMENR line are header data and are skipped. The NUMENR line
                 // itself is not parsed as a waypoint.
-                if (!metExists)
+                if (!numenrSeen)
                 {
                     if (substr[0] == "NUMENR")
                     {
-                        metExists = true;
+                        numenrSeen = true;
                     }
                 } 
                 else
