@@ -13,5 +13,5 @@ public class AcarsLogDto : AbstractAcarsUpdate
     }
 
     [JsonPropertyName("logs")]
-    public List<AcarsDto> _dto => Acars.ConvertAll(a => AcarsDto.Create(a));
+    public List<AcarsDto> Logs => Acars.ConvertAll(a => AcarsDto.Create(a));
 }
