@@ -25,12 +25,12 @@ public class Settings : Model
         set => SetProperty(ref _simType, value);
     }
 
-    private DisplayUnit _displayDisplayUnit = DisplayUnit.Metric;
+    private DisplayUnit _displayUnit = DisplayUnit.Metric;
 
     public DisplayUnit DisplayUnit
     {
-        get => _displayDisplayUnit;
-        set => SetProperty(ref _displayDisplayUnit, value);
+        get => _displayUnit;
+        set => SetProperty(ref _displayUnit, value);
     }
 
     private string _p3dPath;
