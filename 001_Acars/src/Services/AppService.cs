@@ -50,10 +50,10 @@ namespace Acars.Services
         private static readonly Object Lock = new();
 
         private bool _isLoaded;
-        private string loadingError;
+        private string _loadingError;
 
         public bool IsLoaded { get => _isLoaded;  set => _isLoaded = value;  }
-        public string LoadingError { get => loadingError;  set => loadingError = value;  }
+        public string LoadingError { get => _loadingError;  set => _loadingError = value;  }
         
         public AppService(AppConfig appConfig, AppStateManager appStateManager, IAirlineService airlineService,
             IApiClient apiClient, DatabaseInterface databaseInterface, IEventAggregator events, IRulesCollection rulesCollection,

@@ -3,15 +3,15 @@ using System.Text.Json.Serialization;
 namespace Acars.Models.Dto;
 
 public record FlightPlanDto {
-    private List<RoutePoint>? points;
+    private List<RoutePoint>? _points;
 
     [JsonPropertyName("route")]
     public List<RoutePoint> Points {
         // When unset, returns a new empty list each time, so items added to it are lost.
-        get => points ?? new List<RoutePoint>();
+        get => _points ?? new List<RoutePoint>();
         set {
             // Keeps only points where both coordinates are nonzero. A null value stays null.
-            points = value?.FindAll(p => p.Latitude != 0.0 && p.Longitude != 0.0);
+            _points = value?.FindAll(p => p.Latitude != 0.0 && p.Longitude != 0.0);
         }
     }
 }
