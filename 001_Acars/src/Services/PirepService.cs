@@ -44,10 +44,10 @@ namespace Acars.Services
         {
             try
             {
-                ILiteCollection<Pirep> pirepColleciton = _database.GetCollection<Pirep>(_tableName);
+                ILiteCollection<Pirep> pirepCollection = _database.GetCollection<Pirep>(_tableName);
                 // A cast failure means the stored data does not match the Pirep shape; the
                 // collection contents are reported and null is returned.
-                return _database.GetFirstEntryFromCollection(pirepColleciton);
+                return _database.GetFirstEntryFromCollection(pirepCollection);
             }
             catch (InvalidCastException ex)
             {
