@@ -31,12 +31,12 @@ public abstract class AbstractAcarsUpdate
     {
         // Returns early so the per-entry loop costs nothing when debug logging is off.
         if (!Log.IsDebugEnabled) return;
-        var x = 1;
+        var entry = 1;
         Log.Debug("ACARS Data messages queued=" + Acars.Count);
         foreach (var local in Acars)
         {
-            Log.Debug("Entry " + x + " sim time=" + local.SimTime);
-            x++;
+            Log.Debug("Entry " + entry + " sim time=" + local.SimTime);
+            entry++;
         }
     }
 }
