@@ -298,11 +298,11 @@ namespace AcarsLib.SimObjects
             // farther than that from the centre line may give no intersection.
             FsLatLonLineSegment playerParallelToRunway = new FsLatLonLineSegment(playerPosition.OffsetByFeet(parallelToRwyB, 1000), playerPosition.OffsetByFeet(parallelToRwyC, 1000));
 
-            var test = playerParallelToRunway.GetIntersection(runwayCenterLineSeg);
+            var intersection = playerParallelToRunway.GetIntersection(runwayCenterLineSeg);
 
             // With no intersection (the player beyond a runway end or over 1000 ft off the line),
             // the distance comes from the triangle method, which measures to the extended line.
-            return test.HasValue ? playerPosition.DistanceFromInFeet(test.Value) : GetDistanceFromCenterLine(playerPosition);
+            return intersection.HasValue ? playerPosition.DistanceFromInFeet(intersection.Value) : GetDistanceFromCenterLine(playerPosition);
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace AcarsLib.SimObjects
         {
             get
             {
-                FsRunwayID abc = new FsRunwayID();
+                FsRunwayID reciprocal = new FsRunwayID();
 
                 // Flip N to S
                 switch (this.Number)
@@ -477,33 +477,33 @@ namespace AcarsLib.SimObjects
                     // Compass points map to the one four steps round, e.g. N (37) to S (41) and NW
                     // (44) to SE (40).
                     case 37:
-                        abc.Number = 41;
+                        reciprocal.Number = 41;
                         break;
                     case 38:
-                        abc.Number = 42;
+                        reciprocal.Number = 42;
                         break;
                     case 39:
-                        abc.Number = 43;
+                        reciprocal.Number = 43;
                         break;
                     case 40:
-                        abc.Number = 44;
+                        reciprocal.Number = 44;
                         break;
                     case 41:
-                        abc.Number = 37;
+                        reciprocal.Number = 37;
                         break;
                     case 42:
-                        abc.Number = 38;
+                        reciprocal.Number = 38;
                         break;
                     case 43:
-                        abc.Number = 39;
+                        reciprocal.Number = 39;
                         break;
                     case 44:
-                        abc.Number = 40;
+                        reciprocal.Number = 40;
                         break;
                     default:
                         // Adds 18 within 1..36: 15 gives (32 % 36)+1 = 33, 36 gives (53 % 36)+1 =
                         // 18. Number 0 gives 18.
-                        abc.Number = (byte)((this.Number + 17) % 36 + 1);
+                        reciprocal.Number = (byte)((this.Number + 17) % 36 + 1);
                         break;
                 }
 
@@ -511,16 +511,16 @@ namespace AcarsLib.SimObjects
                 {
                     // Left and right swap for the reciprocal end; every other designator is kept.
                     case FSRunwayDesignator.Left:
-                        abc.Designator = FSRunwayDesignator.Right;
+                        reciprocal.Designator = FSRunwayDesignator.Right;
                         break;
                     case FSRunwayDesignator.Right:
-                        abc.Designator = FSRunwayDesignator.Left;
+                        reciprocal.Designator = FSRunwayDesignator.Left;
                         break;
                     default:
-                        abc.Designator = this.Designator;
+                        reciprocal.Designator = this.Designator;
                         break;
                 }
-                return abc;
+                return reciprocal;
             }
         }
 
