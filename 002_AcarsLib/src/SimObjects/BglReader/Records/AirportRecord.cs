@@ -140,30 +140,30 @@ namespace AcarsLib.SimObjects.BglReader.Records
                     case 4:
                     case 62:
                     case 206:
-                        var RunwaySubRecord = new SubRecordAirportRunway(this, subRecordId, subRecordSize, subRecordOffset);
-                        RunwaySubRecord.Read(fileReader, subRecordSize - 6);
-                        Runways.Add(RunwaySubRecord);
-                        _childNodes.Add(RunwaySubRecord);
+                        var runwaySubRecord = new SubRecordAirportRunway(this, subRecordId, subRecordSize, subRecordOffset);
+                        runwaySubRecord.Read(fileReader, subRecordSize - 6);
+                        Runways.Add(runwaySubRecord);
+                        _childNodes.Add(runwaySubRecord);
                         break;
                     case 17:
-                        var AirportSubRecord = new SubRecordAirportStart(this, subRecordId, subRecordSize, subRecordOffset);
-                        AirportSubRecord.Read(fileReader, subRecordSize - 6);
-                        SubRecords.Add(AirportSubRecord);
-                        _childNodes.Add(AirportSubRecord);
+                        var startSubRecord = new SubRecordAirportStart(this, subRecordId, subRecordSize, subRecordOffset);
+                        startSubRecord.Read(fileReader, subRecordSize - 6);
+                        SubRecords.Add(startSubRecord);
+                        _childNodes.Add(startSubRecord);
                         break;
                     case 25:
-                        var AirportName = new SubRecordAirportName(this, subRecordId, subRecordSize, subRecordOffset);
-                        AirportName.Read(fileReader, subRecordSize - 6);
-                        this.Name = AirportName.Name;
-                        _childNodes.Add(AirportName);
+                        var nameSubRecord = new SubRecordAirportName(this, subRecordId, subRecordSize, subRecordOffset);
+                        nameSubRecord.Read(fileReader, subRecordSize - 6);
+                        this.Name = nameSubRecord.Name;
+                        _childNodes.Add(nameSubRecord);
                         break;
 
                     case 61:
                     case 231:
-                        var TaxiwayParkingSubRecord = new SubRecordAirportTaxiwayParking(this, subRecordId, subRecordSize, subRecordOffset);
-                        TaxiwayParkingSubRecord.Read(fileReader, subRecordSize - 6);
-                        Parking = TaxiwayParkingSubRecord.TaxiwayParkings;
-                        _childNodes.Add(TaxiwayParkingSubRecord);
+                        var parkingSubRecord = new SubRecordAirportTaxiwayParking(this, subRecordId, subRecordSize, subRecordOffset);
+                        parkingSubRecord.Read(fileReader, subRecordSize - 6);
+                        Parking = parkingSubRecord.TaxiwayParkings;
+                        _childNodes.Add(parkingSubRecord);
                         break;
                     case 51:
                         // A delete record: the airport replaces the default one.
