@@ -99,8 +99,7 @@ namespace AcarsLib.SimObjects.BglReader.Utils
 					dWord = (dWord - others2) / 38;
 					if (dWord < 38)
 					{
-						var others3 = dWord;
-						others.Insert(0, others3);
+						others.Insert(0, dWord);
 					}
 				}
 			}
@@ -131,8 +130,7 @@ namespace AcarsLib.SimObjects.BglReader.Utils
 						break;
 				}
 			}
-			var name = System.Text.Encoding.ASCII.GetString(byteList.ToArray());
-			return name;
+			return System.Text.Encoding.ASCII.GetString(byteList.ToArray());
 
 		}
 
@@ -192,9 +190,7 @@ namespace AcarsLib.SimObjects.BglReader.Utils
 
 			Array.Copy(val1, val2, nbBytesToRead);
 
-			var val4 = BitConverter.ToUInt32(val2, 0);
-
-			return val4;
+			return BitConverter.ToUInt32(val2, 0);
 		}
 
 		/// <summary>
