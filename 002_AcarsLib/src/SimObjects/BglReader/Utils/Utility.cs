@@ -81,31 +81,31 @@ namespace AcarsLib.SimObjects.BglReader.Utils
 			if (dWord == 0)
 				return string.Empty;
 
-			var others = new List<uint>();			
+			var digits = new List<uint>();			
 			// Shifted identifiers keep their value above the low 5 bits, which are dropped here.
 			if (shifted)	
 				dWord = dWord >> 5;
 			if (dWord < 38)
 			{
-				others.Insert(0, dWord);
+				digits.Insert(0, dWord);
 			}
 			else
 			{
 				while (dWord > 37)
 				{
-					var others2 = dWord % 38;
+					var digit = dWord % 38;
 					// Insert at the front because the remainders come out least significant first.
-					others.Insert(0, others2);
-					dWord = (dWord - others2) / 38;
+					digits.Insert(0, digit);
+					dWord = (dWord - digit) / 38;
 					if (dWord < 38)
 					{
-						others.Insert(0, dWord);
+						digits.Insert(0, dWord);
 					}
 				}
 			}
 
 			var byteList = new List<byte>();
-			foreach (var byteVal in others)
+			foreach (var byteVal in digits)
 			{
 				switch (byteVal)
 				{
@@ -185,12 +185,12 @@ namespace AcarsLib.SimObjects.BglReader.Utils
 		/// <returns></returns>
 		public static uint ReadToUint(BinaryReader fileReader, int nbBytesToRead)
 		{
-			var val1 = fileReader.ReadBytes(nbBytesToRead);
-			var val2 = new byte[4];
+			var bytes = fileReader.ReadBytes(nbBytesToRead);
+			var dwordBytes = new byte[4];
 
-			Array.Copy(val1, val2, nbBytesToRead);
+			Array.Copy(bytes, dwordBytes, nbBytesToRead);
 
-			return BitConverter.ToUInt32(val2, 0);
+			return BitConverter.ToUInt32(dwordBytes, 0);
 		}
 
 		/// <summary>
