@@ -77,9 +77,7 @@ namespace AcarsLib.SimObjects.BglReader.Utils
                         whole = 0;
                     }
                 }
-                // Degrees that carry from 0 keep sign 0 only when the input was 0, so −0.99999°
-                // comes back as 1 with a positive sign... the sign is taken from the input, so it
-                // gives −1.
+                // The sign is taken from the input, so −0.99999° carries to −1.
                 result = whole * sign;
 
             }
